@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using SytaRen.TransferModel.Extensions;
-using SytaRen.TransferModel.Data;
 using Newtonsoft.Json;
 
 namespace SytaRen.TransferModel.Customer

@@ -1,6 +1,5 @@
 using System;
 using SytaRen.TransferModel.Extensions;
-using SytaRen.TransferModel.Data;
 using Newtonsoft.Json;
 
 namespace SytaRen.TransferModel.Customer

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using SytaRen.TransferModel.Extensions;
-using SytaRen.TransferModel.Data;
 using SytaRen.Utilities.Extensions;
 using Newtonsoft.Json;
 using SytaRen.TransferModel.User;

@@ -1,4 +1,3 @@
-using SytaRen.TransferModel.Utilities.Extensions;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

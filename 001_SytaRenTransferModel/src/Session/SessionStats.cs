@@ -1,6 +1,5 @@
 using SytaRen.TransferModel.Basic;
 using SytaRen.TransferModel.Utilities.Fixation;
-using SytaRen.Utilities.Collections;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 

@@ -144,6 +144,11 @@ namespace SytaRen.Utilities.Extensions
 
 		#region Index functions
 
+		public static int IndexOf<T>( this IEnumerable<T> coll, T item )
+		{
+			return coll.IndexOf( t => EqualityComparer<T>.Default.Equals( t, item ) );
+		}
+
 		public static int IndexOf<T>( this IEnumerable<T> coll, Predicate<T> predicate )
 		{
 			if( predicate == null )

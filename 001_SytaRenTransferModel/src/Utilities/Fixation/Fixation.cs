@@ -1,7 +1,7 @@
 using SytaRen.TransferModel.Basic;
 using SytaRen.TransferModel.Extensions;
 using SytaRen.TransferModel.Session;
-using SytaRen.TransferModel.Session.SessionData;
+using static SytaRen.TransferModel.Session.SessionData;
 using SytaRen.Utilities;
 using SytaRen.Utilities.Extensions;
 using System;
@@ -48,7 +48,7 @@ namespace SytaRen.TransferModel.Utilities.Fixation
             {
                 // Cached after the first read, so changing the point list later does not update
                 // it; an empty list throws here.
-                return MetaUtils.LazyIn(startTime, ref startTime, () => (float?)points.Min(p => p.StartTime)).Value;
+                return MetaUtils.LazyIn(startTime, out startTime, () => (float?)points.Min(p => p.StartTime)).Value;
             }
         }
 
@@ -56,7 +56,7 @@ namespace SytaRen.TransferModel.Utilities.Fixation
         {
             get
             {
-                return MetaUtils.LazyIn(endTime, ref endTime, () => (float?)points.Max(p => p.EndTime)).Value;
+                return MetaUtils.LazyIn(endTime, out endTime, () => (float?)points.Max(p => p.EndTime)).Value;
             }
         }
 
@@ -66,7 +66,7 @@ namespace SytaRen.TransferModel.Utilities.Fixation
             {
                 // Measured from earliest start to latest end, so gaps between points count, e.g.
                 // points 100-150 and 180-200 give 100.
-                return MetaUtils.LazyIn(duration, ref duration, () => (float?)(EndTime - StartTime)).Value;
+                return MetaUtils.LazyIn(duration, out duration, () => (float?)(EndTime - StartTime)).Value;
             }
         }
 
@@ -74,7 +74,7 @@ namespace SytaRen.TransferModel.Utilities.Fixation
         {
             get
             {
-                return MetaUtils.LazyIn(count, ref count, () => (int?)points.Count()).Value;
+                return MetaUtils.LazyIn(count, out count, () => (int?)points.Count()).Value;
             }
         }
 

@@ -2,7 +2,7 @@ using SytaRen.TransferModel.Basic;
 using SytaRen.TransferModel.Book;
 using SytaRen.TransferModel.Extensions;
 using SytaRen.TransferModel.Session;
-using SytaRen.TransferModel.Session.SessionData;
+using static SytaRen.TransferModel.Session.SessionData;
 using SytaRen.Utilities.Extensions;
 using System.Collections.Generic;
 using System.Linq;
