@@ -45,8 +45,8 @@ namespace SytaRen.Extensions {
 		}
 		
 		private static bool IsValid( this tobii_calibration_point_data_t point ) {
-			return point.left_status != tobii_validity_t.TOBII_VALIDITY_INVALID ||
-			       point.right_status != tobii_validity_t.TOBII_VALIDITY_INVALID;
+			return point.left_status != tobii_calibration_point_status_t.TOBII_CALIBRATION_POINT_STATUS_FAILED_OR_INVALID ||
+			       point.right_status != tobii_calibration_point_status_t.TOBII_CALIBRATION_POINT_STATUS_FAILED_OR_INVALID;
 		}
 
 		/// <summary>

@@ -10,6 +10,7 @@ using Debug = UnityEngine.Debug;
 
 namespace SytaRen.EyeTracking.Tobii
 {
+    using IEyeTracker = global::Tobii.Research.IEyeTracker;
     /// <summary>
     /// Wraps a single Tobii Pro eye tracker: finds it, applies its licence, runs screen-based
     /// calibration, maps device timestamps to local DateTime and forwards tracker events while
