@@ -1,0 +1,8 @@
+namespace Frontend.WiX.Core
+{
+    public enum CustomActionResult
+    {
+        Success,
+        Failure
+    }
+}
