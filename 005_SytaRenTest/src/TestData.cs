@@ -12,7 +12,6 @@ using SytaRen.TransferModel.External;
 using SytaRen.TransferModel.Planning;
 using SytaRen.TransferModel.Session;
 using SytaRen.TransferModel.User;
-using SytaRen.Utilities;
 using SytaRen.Utilities.Extensions;
 using UnityEngine;
 
@@ -169,7 +168,7 @@ namespace SytaRen.Test
             Set(new District
             {
                 Id = 1,
-                DataSource = DataSource.ExternalSystem,
+                DataSource = DataSource.UniLogin,
                 Name = "D1",
                 SourceKey = "D1",
             });
@@ -178,7 +177,7 @@ namespace SytaRen.Test
             {
                 Id = 1,
                 District = Get<District>(1),
-                DataSource = DataSource.ExternalSystem,
+                DataSource = DataSource.UniLogin,
                 SourceKey = "I1",
                 Name = "I1",
                 InExperimental = false,
@@ -188,7 +187,7 @@ namespace SytaRen.Test
             {
                 Id = 2,
                 District = Get<District>(1),
-                DataSource = DataSource.InternalSystem,
+                DataSource = DataSource.Local,
                 SourceKey = "TWO",
                 Name = "Two",
                 InExperimental = false,
@@ -217,7 +216,7 @@ namespace SytaRen.Test
             Set(new User
             {
                 Id = 1,
-                DataSource = DataSource.ExternalSystem,
+                DataSource = DataSource.UniLogin,
                 FullName = "1",
                 IsTeacher = false,
                 SourceKey = "1",
@@ -229,7 +228,7 @@ namespace SytaRen.Test
             Set(new User
             {
                 Id = 2,
-                DataSource = DataSource.ExternalSystem,
+                DataSource = DataSource.UniLogin,
                 FullName = "2",
                 IsTeacher = false,
                 SourceKey = "1",
@@ -240,7 +239,7 @@ namespace SytaRen.Test
             Set(new User
             {
                 Id = 3,
-                DataSource = DataSource.InternalSystem,
+                DataSource = DataSource.Local,
                 FullName = "Three",
                 IsTeacher = false,
                 SourceKey = "THREE",
@@ -251,7 +250,7 @@ namespace SytaRen.Test
             Set(new User
             {
                 Id = 4,
-                DataSource = DataSource.InternalSystem,
+                DataSource = DataSource.Local,
                 FullName = "Four",
                 IsTeacher = true,
                 SourceKey = "FOUR",
@@ -264,7 +263,7 @@ namespace SytaRen.Test
             // cases.
             Set(new ExternalUser
             {
-                ExternalType = (sbyte) DataSource.InternalSystem,
+                ExternalType = (sbyte) DataSource.Local,
                 Key = "THREE",
                 GivenName = "Three",
                 StudentAt = new List<ExternalUser.StudentRole>
@@ -282,7 +281,7 @@ namespace SytaRen.Test
 
             Set(new ExternalUser
             {
-                ExternalType = (sbyte) DataSource.InternalSystem,
+                ExternalType = (sbyte) DataSource.Local,
                 Key = "FIVE",
                 GivenName = "Five",
                 StudentAt = new List<ExternalUser.StudentRole>
@@ -307,11 +306,11 @@ namespace SytaRen.Test
                 {
                     AllowedHelp = new HashSet<ReadingHelpType> {ReadingHelpType.PageTurn},
                     BookOptions = new HashSet<long> {1},
-                    EndRule = ReadingSettings.TerminationRule.PagesRead,
+                    EndRule = ReadingSettings.TerminationRule.Page,
                     EndValue = null,
                     Font = "ComicSans",
                     FontSize =  50,
-                    StartRule = ReadingSettings.FromRule.LastRead,
+                    StartRule = ReadingSettings.FromRule.Continue,
                     StartValue = null,
                 },
             });

@@ -1,9 +1,7 @@
 using SytaRen.Audio;
 using SytaRen.Services;
 using SytaRen.TransferModel.Customer;
-using SytaRen.TransferModel.External;
 using SytaRen.TransferModel.User;
-using SytaRen.Utilities;
 using SytaRen.Web;
 using NSubstitute;
 using Zenject;
@@ -40,7 +38,7 @@ namespace SytaRen.Test
         {
             config.LANGUAGE.Returns("da-DK");
             config.LANGUAGE_CULTURE.Returns(System.Globalization.CultureInfo.CreateSpecificCulture("da"));
-            config.LOGIN_METHOD.Returns(DataSource.ExternalSystem);
+            config.LOGIN_METHOD.Returns(DataSource.UniLogin);
         }
 
         private void DefineLogger(IErrorLogger logger)

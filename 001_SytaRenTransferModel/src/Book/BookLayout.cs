@@ -446,7 +446,7 @@ namespace SytaRen.TransferModel.Book
             bool isBold,
             bool isItalic,
             JsonRect rect,
-            List<float> charWidths)
+            List<float> charWidths = null)
         {
             this.Word = word;
             this.WordRaw = wordRaw;

@@ -5,6 +5,6 @@ namespace SytaRen.TransferModel.Customer
     /// </summary>
     public enum DataSource
     {
-        Local, UniLogin, Research
+        Local, UniLogin, Research, Scolio
     }
 }

@@ -8,6 +8,7 @@ namespace SytaRen.TransferModel.Enum
         Unknown,
         Success,
         Failure,
-        Ongoing
+        Ongoing,
+        Manually
     }
 }

@@ -9,6 +9,8 @@ namespace SytaRen.TransferModel.Enum
         Manually,
         EndOfBook,
         Time,
-        BookLimit
+        BookLimit,
+        Abort,
+        HelpRequest
     }
 }

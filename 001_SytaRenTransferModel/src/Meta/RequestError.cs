@@ -43,7 +43,8 @@ namespace SytaRen.TransferModel.Meta
 			InvalidAuthorization,
 			InvalidName,
 			ResponseParsing,
-			UsedEmail
+			UsedEmail,
+			InvalidClientVersion
 		}
 	}
 }

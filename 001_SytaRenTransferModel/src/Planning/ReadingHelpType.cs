@@ -12,7 +12,11 @@ public enum ReadingHelpType
     Syllables,
     Audio,
     Morphemes,
-    SignLanguage
+    SignLanguage,
+    MirrorWord,
+    Font,
+    TextFormat,
+    PageTurn
 };
 
 }

@@ -14,6 +14,8 @@ public enum ReportElementType
     Graph,
     Label,
     Circle,
+    Percentage,
+    TitleOverview,
 };
 
 }

@@ -29,6 +29,8 @@ namespace SytaRen.TransferModel.Session {
       HeadboxWarning,
       HeadboxDismissed,
       SessionChange,
+      HeadboxResume,
+      WordCalibrationDone,
     }
 
     /// <summary>

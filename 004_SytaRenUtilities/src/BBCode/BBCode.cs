@@ -62,6 +62,7 @@ namespace SytaRen.Utilities.BBCode
 		public const string ITALIC 		= "i";
 		public const string LIST		= "list";
 		public const string LIST_POINT  = "*";
+		public const string RIGHT_SIDE  = "right";
 		
 		[Flags]
 		public enum Tokens {
@@ -74,7 +75,8 @@ namespace SytaRen.Utilities.BBCode
 			Bold 		= 1 << 5,
 			Italic 		= 1 << 6,
 			List 		= 1 << 7,
-			ListPoint 	= 1 << 8
+			ListPoint 	= 1 << 8,
+			RightSide 	= 1 << 9
 		}
 		
 		/// <summary>
@@ -83,7 +85,7 @@ namespace SytaRen.Utilities.BBCode
 		private static readonly Regex regexBBToken = new Regex(@"\[\/?([^=\]]+)(=""(.*)"")?\]");
 		
 		private static readonly string[] TokenStrings = new string[] {
-			PAGE, SENTENCE_END, BREAK_LINE, IMAGE, HEADER, BOLD, ITALIC, LIST, LIST_POINT
+			PAGE, SENTENCE_END, BREAK_LINE, IMAGE, HEADER, BOLD, ITALIC, LIST, LIST_POINT, RIGHT_SIDE
 		};
 		
 		/// <summary>
@@ -91,7 +93,7 @@ namespace SytaRen.Utilities.BBCode
 		/// </summary>
 		private static readonly Tokens[] TokenValues = new Tokens[] {
 			Tokens.Page, Tokens.NewSentense, Tokens.NewLine, Tokens.Image, Tokens.Header, 
-			Tokens.Bold, Tokens.Italic, Tokens.List, Tokens.ListPoint
+			Tokens.Bold, Tokens.Italic, Tokens.List, Tokens.ListPoint, Tokens.RightSide
 		};
 		
 		public static string[] GetAllTokenNames()
@@ -103,7 +105,7 @@ namespace SytaRen.Utilities.BBCode
 		/// Opening a known token sets its flag and closing clears it. Unknown names leave the set
 		/// unchanged.
 		/// </summary>
-		public static Tokens ApplyToken(Tokens tokens, string tokenName, bool isClosed)
+		public static Tokens ApplyToken(Tokens tokens, string tokenName, bool isClosed = false)
 		{
 			int tokenIdx = Array.IndexOf(TokenStrings, tokenName);
 			

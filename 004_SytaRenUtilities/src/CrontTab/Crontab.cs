@@ -37,7 +37,7 @@ namespace SytaRen.Utilities.CrontTab {
 		public override string ToString ()
 		{
 			// Null or empty fields print as "*", so the output always has five fields.
-			return data.BuildString(CheckNull, " ");
+			return Array.ConvertAll(data, CheckNull).BuildString(" ");
 		}
 		
 		private string CheckNull(string str) {

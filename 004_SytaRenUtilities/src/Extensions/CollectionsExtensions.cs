@@ -33,7 +33,7 @@ namespace SytaRen.Utilities.Extensions {
             return list[list.Count - 1];
         }
 
-        public static T TryGet<T>(this List<T> list, int index, T defaultValue) {
+        public static T TryGet<T>(this List<T> list, int index, T defaultValue = default) {
             // Any index outside the list, negative or too large, gives the default value.
             return list.Count <= index || index < 0 ? defaultValue : list[index];
         }
@@ -139,7 +139,7 @@ namespace SytaRen.Utilities.Extensions {
         }
 
 				public static V TryGetWithDefault<T,V>(this Dictionary<T,V> dict, T key,
-					V defaultValue) {
+					V defaultValue = default) {
 					if (!dict.ContainsKey (key)) {
 						return defaultValue;
 					}

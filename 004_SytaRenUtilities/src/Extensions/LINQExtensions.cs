@@ -91,9 +91,9 @@ namespace SytaRen.Utilities.Extensions
 			return BuildString(coll,(Func<int,T,string>)null,(string)null);
 		}
 
-		public static string BuildString<T>( this IEnumerable<T> coll, string sep )
+		public static string BuildString<T>( this IEnumerable<T> coll, string separator )
 		{
-			return BuildString(coll,(Func<int,T,string>)null,sep);
+			return BuildString(coll,(Func<int,T,string>)null,separator);
 		}
 
 

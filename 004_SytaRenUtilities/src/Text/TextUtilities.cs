@@ -38,9 +38,18 @@ namespace SytaRen.Utilities.Text
 		}
 
 
-		public static string CleanWord(string word)
+		public static string CleanWord(this string word)
 		{
 			return cleanWord.Replace(word.Trim().ToLower(), "");
+		}
+
+		/// <summary>
+		/// Each letter of the word is its own sound, the lower-case letter, written in the mapping
+		/// format WordLetterSounds reads; for use when no mapping can be had for the word.
+		/// </summary>
+		public static WordLetterSounds GetDefaultWordSounds(this string word)
+		{
+			return new WordLetterSounds(word.Where(c => c.IsLetter()).BuildString(c => string.Format("{0} -> {1}", c, char.ToLower(c)), ", "));
 		}
 
 		public static string OnlyWord(string word)

@@ -146,6 +146,14 @@ namespace SytaRen.TransferModel.Utilities.Fixation
             Index = points.Distinct(p => p.Fixation).WithValue().Single();
         }
 
+        /// <summary>
+        /// True when the fixation overlaps the span from start to end; touching either end counts.
+        /// </summary>
+        public bool IntersectsWith(float start, float end)
+        {
+            return StartTime <= end && EndTime >= start;
+        }
+
         public JsonVector2 GetWeightedAverage()
         {
             // Each point counts in proportion to its cluster count.
