@@ -1,0 +1,29 @@
+// Stands in for the Unity engine: Behaviour, a component that can be enabled and disabled.
+using System;
+
+namespace UnityEngine
+{
+    public class Behaviour : Component
+    {
+        [NonSerialized] internal bool m_Enabled = true;
+
+        public bool enabled
+        {
+            get { return m_Enabled; }
+            set
+            {
+                if (m_Enabled == value)
+                {
+                    return;
+                }
+                m_Enabled = value;
+                Lifecycle.OnEnabledChanged(this);
+            }
+        }
+
+        public bool isActiveAndEnabled
+        {
+            get { return m_Enabled && !m_Destroyed && (object)m_GameObject != null && m_GameObject.activeInHierarchy; }
+        }
+    }
+}
