@@ -50,7 +50,7 @@ public static class BasicUtils
         return (T)Enum.ToObject(typeof(T), number);
     }
 
-    public static float SecondsSince(DateTime datetime)
+    public static float SecondsSince(this DateTime datetime)
     {
         // Uses local time, so datetime should also be local for the difference to be right.
         return (float)(DateTime.Now - datetime).TotalSeconds;

@@ -69,7 +69,7 @@ public class ComponentType {
         /// size start at zero.
         /// </summary>
         public PlacedElement() {
-            ElementType = ReportElementType.text;
+            ElementType = ReportElementType.Text;
             Name = null;
             IsEditable = true;
             RelativeTo = null;
@@ -129,14 +129,14 @@ public class ComponentType {
         PlacedElement el;
 
         el = new PlacedElement();
-        el.ElementType = ReportElementType.header;
+        el.ElementType = ReportElementType.Header;
         el.Name = "header";
         el.Size = new JsonVector2(0, 50);
         el.ElementConfig = "report.placeholder.header";
         COMP_TEXT.Elements.Add(el);
 
         el = new PlacedElement();
-        el.ElementType = ReportElementType.text;
+        el.ElementType = ReportElementType.Text;
         el.Name = "text";
         el.Size = new JsonVector2(0, 100);
         el.ElementConfig = "report.placeholder.text";
@@ -145,18 +145,18 @@ public class ComponentType {
         allComps.Add(COMP_TEXT.Id, COMP_TEXT);
 
         ComponentType COMP_ATTENTION = new ComponentType();
-        COMP_ATTENTION.Id = (long)ReportComponentType.AttentionPoint;
+        COMP_ATTENTION.Id = (long)ReportComponentType.Attention;
         COMP_ATTENTION.Name = "report.comp.attention";
 
         el = new PlacedElement();
-        el.ElementType = ReportElementType.header;
+        el.ElementType = ReportElementType.Header;
         el.Name = "header";
         el.IsEditable = false;
         el.Size = new JsonVector2(0, 50);
         COMP_ATTENTION.Elements.Add(el);
 
         el = new PlacedElement();
-        el.ElementType = ReportElementType.image;
+        el.ElementType = ReportElementType.Image;
         el.Name = "icon";
         el.IsEditable = false;
         // RelativeTo names a sibling element, so the element it names must be added earlier in the
@@ -169,7 +169,7 @@ public class ComponentType {
         COMP_ATTENTION.Elements.Add(el);
 
         el = new PlacedElement();
-        el.ElementType = ReportElementType.text;
+        el.ElementType = ReportElementType.Text;
         el.Name = "notes";
         el.IsEditable = false;
         el.RelativeTo = "icon";
@@ -180,7 +180,7 @@ public class ComponentType {
         COMP_ATTENTION.Elements.Add(el);
 
         el = new PlacedElement();
-        el.ElementType = ReportElementType.progressbar;
+        el.ElementType = ReportElementType.Circle;
         el.Name = "circle";
         el.IsEditable = false;
         el.RelativeTo = "icon";
@@ -195,7 +195,7 @@ public class ComponentType {
         COMP_ATTENTION.Elements.Add(el);
 
         el = new PlacedElement();
-        el.ElementType = ReportElementType.label;
+        el.ElementType = ReportElementType.Label;
         el.Name = "count";
         el.IsEditable = false;
         el.RelativeTo = "icon";
@@ -223,11 +223,11 @@ public class ComponentType {
         allComps.Add(COMP_ATTENTION.Id, COMP_ATTENTION);
 
         ComponentType COMP_TITLE = new ComponentType();
-        COMP_TITLE.Id = (long)ReportComponentType.TitleView;
+        COMP_TITLE.Id = (long)ReportComponentType.Title;
         COMP_TITLE.Name = "report.comp.title";
 
         el = new PlacedElement();
-        el.ElementType = ReportElementType.title;
+        el.ElementType = ReportElementType.Title;
         el.Name = "title";
         el.IsEditable = true;
         el.ElementConfig = "report.placeholder.header";
@@ -239,11 +239,11 @@ public class ComponentType {
         allComps.Add(COMP_TITLE.Id, COMP_TITLE);
 
         ComponentType COMP_GRAPH = new ComponentType();
-        COMP_GRAPH.Id = (long)ReportComponentType.GraphView;
+        COMP_GRAPH.Id = (long)ReportComponentType.Graph;
         COMP_GRAPH.Name = "report.comp.graph";
 
         el = new PlacedElement();
-        el.ElementType = ReportElementType.graph;
+        el.ElementType = ReportElementType.Graph;
         el.Name = "graph";
         el.Pivot = null;
         el.Size = new JsonVector2(0, 300);
@@ -252,11 +252,11 @@ public class ComponentType {
         allComps.Add(COMP_GRAPH.Id, COMP_GRAPH);
 
         ComponentType COMP_NOTES = new ComponentType();
-        COMP_NOTES.Id = (long)ReportComponentType.NotesView;
+        COMP_NOTES.Id = (long)ReportComponentType.Notes;
         COMP_NOTES.Name = "report.comp.notes";
 
         el = new PlacedElement();
-        el.ElementType = ReportElementType.text;
+        el.ElementType = ReportElementType.Text;
         el.Name = "notes";
         el.IsEditable = false;
         el.Size = JsonVector2.Zero;
@@ -265,11 +265,11 @@ public class ComponentType {
         allComps.Add(COMP_NOTES.Id, COMP_NOTES);
 
         ComponentType COMP_MISREAD = new ComponentType();
-        COMP_MISREAD.Id = (long)ReportComponentType.MisreadWordsView;
+        COMP_MISREAD.Id = (long)ReportComponentType.Misread;
         COMP_MISREAD.Name = "report.comp.misread";
 
         el = new PlacedElement();
-        el.ElementType = ReportElementType.label;
+        el.ElementType = ReportElementType.Label;
         el.Name = "word";
         el.IsEditable = false;
         el.Size = JsonVector2.Zero;

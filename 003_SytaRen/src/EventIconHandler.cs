@@ -55,8 +55,8 @@ public class EventIconHandler : ScreenPosMirrorer {
 		var events = this.source.GetEvents();
 		var visualEvents = events.Where((e) => ToVisualize(e.EventType));
 		// Remove start session event if there are any navigation events
-		if (visualEvents.Any((e) => e.EventType == TransferModel.Session.SessionData.SessionEventType.NavigateBook)) {
-			visualEvents = visualEvents.Where((e) => e.EventType == TransferModel.Session.SessionData.SessionEventType.NavigateBook);
+		if (visualEvents.Any((e) => e.EventType == TransferModel.Session.SessionData.SessionEventType.SessionChange)) {
+			visualEvents = visualEvents.Where((e) => e.EventType == TransferModel.Session.SessionData.SessionEventType.SessionChange);
 		}
 		foreach (var e in visualEvents) {
 			SessionData.SessionEvent finalE = e;
@@ -77,7 +77,7 @@ public class EventIconHandler : ScreenPosMirrorer {
 		icons.Sort();
 		// This uses all events, not the filtered ones. The first navigation gets no line, and each
 		// later one marks a boundary.
-		foreach (var e in events.Where((e0) => e0.EventType == TransferModel.Session.SessionData.SessionEventType.NavigateBook).Skip(1)) {
+		foreach (var e in events.Where((e0) => e0.EventType == TransferModel.Session.SessionData.SessionEventType.SessionChange).Skip(1)) {
 			Image image = cache.Get<Image>();
 			image.transform.SetParent(transform, false);
 			image.color = DRASATORConstants.COLOR_GRAY_BOOK_WORD;
@@ -96,17 +96,17 @@ public class EventIconHandler : ScreenPosMirrorer {
 
 	private object GetText(SessionData.SessionEvent e) {
 		switch (e.EventType) {
-			case TransferModel.Session.SessionData.SessionEventType.StartSession: {
+			case TransferModel.Session.SessionData.SessionEventType.PageChange: {
 				var b = source.GetEventBefore(e);
 				// If there's a book navigation event shortly before and no navigation occurred, return null (don't show
 				// any icon).
-				if (b != null && b.EventType == TransferModel.Session.SessionData.SessionEventType.NavigateBook && b.Time >= e.Time - 2f) {
+				if (b != null && b.EventType == TransferModel.Session.SessionData.SessionEventType.SessionChange && b.Time >= e.Time - 2f) {
 					return null;
 				}
 				// The value is shown one-based, so 0 is displayed as "1".
 				return e.GetValueInt() + 1;
 			}
-			case TransferModel.Session.SessionData.SessionEventType.NavigateBook:
+			case TransferModel.Session.SessionData.SessionEventType.SessionChange:
 				return source.GetInfo(e.Time).GlobalStartTime.LocalDateTime.ToString(DRASATORConstants.TIMESTAMP_FORMAT_MONTHDAY_SHORT, Culture);
 			default:
 				return string.Empty;
@@ -125,8 +125,8 @@ public class EventIconHandler : ScreenPosMirrorer {
 	}
 
 	private bool ToVisualize(SytaRen.TransferModel.Session.SessionData.SessionEventType eType) {
-		return eType == TransferModel.Session.SessionData.SessionEventType.StartSession ||
-					 eType == TransferModel.Session.SessionData.SessionEventType.NavigateBook;
+		return eType == TransferModel.Session.SessionData.SessionEventType.PageChange ||
+					 eType == TransferModel.Session.SessionData.SessionEventType.SessionChange;
 	}
 
 	private float GetXOffset(SessionData.SessionEvent e) {

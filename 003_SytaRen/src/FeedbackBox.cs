@@ -2,7 +2,6 @@ using DG.Tweening;
 using SytaRen;
 using SytaRen.Extensions;
 using SytaRen.Screen.Controller;
-using SytaRen.Screen.View;
 using SytaRen.Services;
 using SytaRen.TransferModel.User;
 using SytaRen.Web;
@@ -131,7 +130,7 @@ public class FeedbackBox : MonoBehaviour {
 	private void OnFeedbackSent(bool success, HttpStatusCode status) {
 		// Failures are silent, and only success raises OnDataSaved.
 		if (success) {
-			EventManager.TriggerEvent(EventManager.Event.OnDataSaved, this);
+			EventManager.TriggerEvent(EventManager.Event.OnDataSaved, this, null);
 		}
 	}
 

@@ -35,6 +35,15 @@ public class GuiEventIcon : MonoBehaviour, System.IComparable<GuiEventIcon> {
 		return sessionEvent;
 	}
 
+	public void SetEvent(SessionData.SessionEvent sessionEvent, object text, System.Action onClick) {
+		// Icons come back from a cache, so the previous click listener is dropped first.
+		this.sessionEvent = sessionEvent;
+		SetText(text);
+		button = this.SecureComponent<Button>();
+		button.onClick.RemoveAllListeners();
+		button.onClick.AddListener(() => onClick());
+	}
+
 	public void SetHighlighted(bool isHighlighted) {
 		// The highlighted color marks the latest event the replay has reached.
 		SetTextColor(isHighlighted ? DRASATORConstants.COLOR_GRAY_REPLAY_SECONDARY : DRASATORConstants.COLOR_GRAY_TEXT);

@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
+using SytaRen.Extensions;
 
 /// <summary>
 /// Gives its preferred values based on those of another RectTransform

@@ -1,5 +1,4 @@
 using SytaRen.TransferModel.Session;
-using SytaRen.TransferModel.Session.Event;
 using SytaRen.Utilities.Extensions;
 using System.Collections.Generic;
 using System.Linq;

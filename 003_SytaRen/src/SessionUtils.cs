@@ -34,10 +34,10 @@ public static class SessionUtils
         // Min and Max take a default of 0, so a session with no page exposure events gets first
         // and last page 0 rather than throwing.
         data.Info.FirstPage = data.Events
-            .Where(e => e.EventType == SessionData.SessionEventType.PageExposure)
+            .Where(e => e.EventType == SessionData.SessionEventType.PageChange)
             .Min(e => e.GetValueInt(), 0);
         data.Info.LastPage = data.Events
-            .Where(e => e.EventType == SessionData.SessionEventType.PageExposure)
+            .Where(e => e.EventType == SessionData.SessionEventType.PageChange)
             .Max(e => e.GetValueInt(), 0);
         data.Info.PresentedWordsCount = GetPresentedWordsCount(data);
         data.Info.PresentedWPM = GetPresentedWordsPerMinute(data);
@@ -69,7 +69,7 @@ public static class SessionUtils
         return GetFractionMisread(info, misreadWords);
     }
 
-    public static float GetAverageSeenWPM(IEnumerable<SessionInfo> data)
+    public static float GetAverageSeenWPM(this IEnumerable<SessionInfo> data)
     {
         var sessions = data.Where(s => s.IsEyeTracked);
         // -1 marks "no eye-tracked sessions"; FormatPositiveNumber shows any negative value as
@@ -78,7 +78,7 @@ public static class SessionUtils
         return sessions.Average(s => s.SeenWPM);
     }
 
-    public static float GetAveragePresentedWPM(IEnumerable<SessionInfo> data)
+    public static float GetAveragePresentedWPM(this IEnumerable<SessionInfo> data)
     {
         // Enumerates the sequence twice; -1 marks an empty input, as in GetAverageSeenWPM.
         if (data.Count() == 0) return -1;
@@ -92,12 +92,12 @@ public static class SessionUtils
     }
 
 
-    public static int GetTotalSeenWords(IEnumerable<SessionInfo> data)
+    public static int GetTotalSeenWords(this IEnumerable<SessionInfo> data)
     {
         return data.Sum(s => s.SeenWordsCount);
     }
 
-    public static int GetTotalPresentedWords(IEnumerable<SessionInfo> data)
+    public static int GetTotalPresentedWords(this IEnumerable<SessionInfo> data)
     {
         return data.Sum(s => s.PresentedWordsCount);
     }
@@ -155,7 +155,7 @@ public static class SessionUtils
         foreach (var scanpathPoint in scanpath
             .Where(r => r.StartTime >= startTime && r.StartTime < endTime))
         {
-            if (scanpathPoint.Hit != ScanpathPoint.HitType.NotSkipped)
+            if (scanpathPoint.Hit != ScanpathPoint.HitType.Word)
                 continue;
             // The gap is measured from the end of the previous non-skipped point; skipped points
             // in between do not reset it.
@@ -178,7 +178,7 @@ public static class SessionUtils
     public static int GetSeenWordsCount(IEnumerable<ScanpathPoint> scanpath, float startTime, float endTime)
     {
         return scanpath
-                .Where(r => r.Hit == ScanpathPoint.HitType.NotSkipped && r.EndTime >= startTime && r.StartTime < endTime && r.WordIndex != null)
+                .Where(r => r.Hit == ScanpathPoint.HitType.Word && r.EndTime >= startTime && r.StartTime < endTime && r.WordIndex != null)
                 .Distinct(v => v.WordIndex)
                 .Count();
     }
@@ -191,7 +191,7 @@ public static class SessionUtils
     public static int GetPresentedWordsCount(SessionData data)
     {
         var pages = data.Events
-            .Where(e => e.EventType == SessionData.SessionEventType.PageExposure)
+            .Where(e => e.EventType == SessionData.SessionEventType.PageChange)
             .Distinct(e => e.GetValueInt());
 
         var nReadWords = pages
@@ -281,7 +281,7 @@ public static class SessionUtils
                 labels.ForEach(t => t.SetColorAlpha(0.5f));
 
             if (showChanges && finalUser.HasChanges)
-                labels.ForEach(t => t.SetBold());
+                labels.ForEach(t => t.SetBold(true));
 
             if (allowHide)
             {

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using SytaRen;
 using SytaRen.Extensions;
+using SytaRen.Utilities.Extensions;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

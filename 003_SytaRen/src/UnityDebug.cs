@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text;
 using UnityEngine;
 using Zenject;
+using Debug = UnityEngine.Debug;
 
 public class UnityDebug : IInitializable
 {

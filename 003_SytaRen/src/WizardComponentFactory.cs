@@ -1,5 +1,5 @@
 using SytaRen;
-using SytaRen.Screen.Wizard.GuiWizard;
+using static SytaRen.Screen.Wizard.GuiWizard;
 using UnityEngine;
 using Zenject;
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using SytaRen;
 using SytaRen.Utilities.Extensions;
+using SytaRen.Utilities.Text;
 using UnityEngine;
 
 /// <summary>

@@ -1,8 +1,6 @@
 using System;
-using System.Diagnostics;
 using NSubstitute;
 using Zenject;
-using Debug = UnityEngine.Debug;
 
 namespace SytaRen.Test
 {

@@ -52,7 +52,7 @@ namespace SytaRen
         /// <param name="yMin">The top level of the area to scroll to. If you want only the top of an area, just set this value</param>
         /// <param name="yMax">The bottom level of the area to Scroll to. If you want an exact position, use positionToYMin</param>
         /// <param name="animateTime">The amount of time to scroll. Use a value less than or equal to zero to scroll immediately without animation</param>
-        public static void ScrollToVerticalArea(RectTransform target, float yMin, float yMax, float animateTime)
+        public static void ScrollToVerticalArea(this RectTransform target, float yMin, float yMax, float animateTime)
         {
             //first get the current scroll, in pixels.
             var curScroll = GetScrollPosition(target);
@@ -93,7 +93,7 @@ namespace SytaRen
         /// </summary>
         /// <param name="go">The element</param>
         /// <param name="animateTime">How long to animate</param>
-        public static void ScrollToElement(GameObject go, float animateTime)
+        public static void ScrollToElement(this GameObject go, float animateTime)
         {
             // This is the content object of the nearest ScrollRect. Its RectTransform is the one
             // that gets moved.
@@ -138,13 +138,13 @@ namespace SytaRen
             }
         }  
 
-        public static void SetScrollPosition(RectTransform rt, float pix)
+        public static void SetScrollPosition(this RectTransform rt, float pix)
         {
             // Scrolling changes only the y of the content's anchoredPosition and keeps x as it is.
             rt.anchoredPosition = new Vector2(rt.anchoredPosition.x, pix);
         }
 
-        public static float GetScrollPosition(RectTransform rt)
+        public static float GetScrollPosition(this RectTransform rt)
         {
             return rt.anchoredPosition.y;
         }

@@ -5,7 +5,6 @@ using SytaRen.Utilities.Extensions;
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using SytaRen.Constants;
 using UnityEngine;
 
 namespace SytaRen

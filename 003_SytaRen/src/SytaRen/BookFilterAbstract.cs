@@ -1,10 +1,6 @@
 using SytaRen.Extensions;
-using SytaRen.Screens.IO.Import.Summary;
-using SytaRen.Screens.Library;
 using SytaRen.Table;
 using SytaRen.TransferModel.Book;
-using SytaRen.TransferModel.DTOs;
-using SytaRen.UI;
 using SytaRen.Utilities;
 using SytaRen.Utilities.Extensions;
 using SytaRen.Web;
@@ -48,10 +44,10 @@ namespace SytaRen
         {
             // Ranges are computed when the group fetches them and saved, so toggle index i maps to
             // ranges[i]; Evaluate relies on that order.
-            group = selector.AddExpandableAsyncGroup(row, GetName(),
-                onFetchRange: a => a(GetAndSaveRanges(books)),
-                elementToCell: r => RangesToCells(books, r),
-                context: this);
+            group = selector.AddExpandableAsyncGroup<T>(row, GetName(),
+                elemDelegate: a => a(GetAndSaveRanges(books)),
+                mapElement: r => RangesToCells(books, r),
+                tag: this);
             group.OnGroupExpanded.AddListener(OnGroupExpanded);
         }
 

@@ -23,7 +23,7 @@ namespace SytaRen
         protected override List<BookBundle> GetRanges(IEnumerable<BookInfo> books)
         {
             // Bundles are de-duplicated by Id, so two objects with the same Id give one option.
-            return books.SelectMany(b => b.BookBundles).DistinctBy(bb => bb.Id).OrderBy(bb => bb.SortOrder).ToList();
+            return LINQExtensions.DistinctBy(books.SelectMany(b => b.BookBundles), bb => bb.Id).OrderBy(bb => bb.SortOrder).ToList();
         }
 
         protected override string RangeToString(BookBundle value)

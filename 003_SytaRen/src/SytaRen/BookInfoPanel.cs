@@ -1,5 +1,6 @@
 using SytaRen.Extensions;
 using SytaRen.TransferModel.Book;
+using SytaRen.Utilities.Extensions;
 using SytaRen.Web;
 using HtmlAgilityPack;
 using JWT;

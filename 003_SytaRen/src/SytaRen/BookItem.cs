@@ -69,7 +69,7 @@ namespace SytaRen
 
             if (this.textureCover.sprite == null)
             {
-                this.textureCover.SetSprite();
+                this.textureCover.SetSprite((Sprite)null);
             }
         }
 

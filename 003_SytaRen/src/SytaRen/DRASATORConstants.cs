@@ -3,7 +3,6 @@ using TMPro;
 using DG.Tweening;
 using SytaRen.Extensions;
 using SytaRen.TransferModel.Basic;
-using SytaRen.TransferModel.Reading.Profile;
 
 namespace SytaRen
 {

@@ -6,14 +6,12 @@ using SytaRen.Unity;
 using System.Collections;
 using System.Collections.Generic;
 using SytaRen.Utilities.Extensions;
-using SytaRen.Utilities.Diagnostics;
 using System;
 using System.Linq;
 using System.Text;
 using SytaRen.Extensions;
 using System.Diagnostics.CodeAnalysis;
 using UnityEngine;
-using Disturbance = SytaRen.Utilities.Diagnostics.Disturbance;
 
 namespace SytaRen
 {
@@ -270,7 +268,7 @@ namespace SytaRen
 			// Duplicates are keyed on the serialized stack trace plus the message, so the same
 			// text from a different call site counts separately.
 			nameToCheck = SimpleJson.SerializeObject(raygunMessage.Details.Error.StackTrace) + "--" + raygunMessage.Details.Error.Message;
-			int count = alreadySentMessages.GetValueOrDefault(nameToCheck);
+			int count = Extensions.CollectionExtensions.GetValueOrDefault(alreadySentMessages, nameToCheck);
 			// The first five copies of a key are sent, with copies two to five marked as
 			// duplicates; the fifth gets "DuplicateSpam". Example: count 4 is tagged Duplicate4
 			// and DuplicateSpam, and count 5 is dropped until the next reset.

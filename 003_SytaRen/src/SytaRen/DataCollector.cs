@@ -10,7 +10,7 @@ namespace SytaRen
     /// <summary>
     /// Represents additional data that is being sent with Rollbar Reporting
     /// </summary>
-    public class DataCollector
+    public class DataCollector : IEnumerable
     {
         private IDictionary data;
         private IList<string> tags;
@@ -98,6 +98,19 @@ namespace SytaRen
 
                 data[BuildPrefix(key.ToString())] = strVal;
             }
+        }
+
+        /// <summary>
+        /// Lets a collection initializer fill the collector; each pair goes through the indexer.
+        /// </summary>
+        public void Add(object key, object value)
+        {
+            this[key] = value;
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return data.GetEnumerator();
         }
 
         public void AddThreadData()

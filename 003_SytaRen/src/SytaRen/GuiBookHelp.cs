@@ -69,7 +69,7 @@ namespace SytaRen
 		// The original word that this help is attached to
 		private Word originalWord;
 		// The help type that is currently applied
-		private ReadingHelpType curHelpType = ReadingHelpType.Plain;
+		private ReadingHelpType curHelpType = ReadingHelpType.None;
 		// All available reading help methods for the current plan and participant
 		public IEnumerable<ReadingHelp> allHelpOptions { get; private set; }
 		private ReadingHelp[] visibleHelpOptions;
@@ -127,10 +127,10 @@ namespace SytaRen
 						if (wordIndex != lastHoverWord)
 						{
 							var wordInfo = labelText.textInfo.wordInfo[wordIndex];
-							ColorOnlyCharacters(wordInfo.firstCharacterIndex.Range(wordInfo.lastCharacterIndex));
+							ColorOnlyCharacters(PrimitiveUtils.Range(wordInfo.firstCharacterIndex, wordInfo.lastCharacterIndex));
 							lastHoverWord = wordIndex;
 							// report the character under cursor
-							var wordValue = new HelpCharacterEventValue(GetWordIndex(), wordInfo.firstCharacterIndex.Range(wordInfo.lastCharacterIndex));
+							var wordValue = new HelpCharacterEventValue(GetWordIndex(), PrimitiveUtils.Range(wordInfo.firstCharacterIndex, wordInfo.lastCharacterIndex));
 							EventManager.TriggerEvent(EventManager.Event.OnHelpCharacter, this, wordValue);
 						}
 					}
@@ -145,7 +145,7 @@ namespace SytaRen
 					#endregion
         	// switch to next help on space
 					if (Input.GetKeyUp(KeyCode.Space)
-						&& curHelpType != ReadingHelpType.Plain)
+						&& curHelpType != ReadingHelpType.None)
 					{
 						// If the current type is not among the visible options, FindIndex gives -1
 						// and the cycle restarts at index 0; with a single option it stays on that
@@ -164,7 +164,7 @@ namespace SytaRen
 
 		private void OnEnable()
 		{
-			if (curHelpType != ReadingHelpType.Plain)
+			if (curHelpType != ReadingHelpType.None)
 				TriggerIntroAnimation();
 
 		}
@@ -220,7 +220,7 @@ namespace SytaRen
 			originalWord = original;
 			// reset in case multiple dialogs are created consecutively, which initializes the help to the new one
 			// before it was reset once
-			curHelpType = ReadingHelpType.Plain;
+			curHelpType = ReadingHelpType.None;
 			GetCenterWord().Font = originalWord.Font;
 			SelectReadingHelp(helpType, formatted);
 
@@ -310,7 +310,7 @@ namespace SytaRen
 				var curIndex = originalWord == null ? (int?)null : originalWord.GetIndex();
 				// trigger hide event
 				EventManager.TriggerEvent(EventManager.Event.OnSelectHelp, this,
-					new HelpSelectedEventValue(curIndex, ReadingHelpType.Plain));
+					new HelpSelectedEventValue(curIndex, ReadingHelpType.None));
 
 				TriggerExitAnimation();
 			}
@@ -320,7 +320,7 @@ namespace SytaRen
 			}
 			// State is reset right away, even though the exit animation is still running, so
 			// IsShowing reports the GUI as closing at once.
-			curHelpType = ReadingHelpType.Plain;
+			curHelpType = ReadingHelpType.None;
 			isShowing = false;
 			if (word != null)
 			{
@@ -367,7 +367,7 @@ namespace SytaRen
 		{
 			if (IsShowing())
 				return curHelpType;
-			return ReadingHelpType.Plain;
+			return ReadingHelpType.None;
 		}
 
 		/// <summary>
@@ -400,7 +400,7 @@ namespace SytaRen
 				{
 					var helpOption = visibleHelpOptions[i];
 					// ControlledScale counts as visible but gets no toggle of its own.
-					if (helpOption.GetHelpType() == ReadingHelpType.ControlledScale)
+					if (helpOption.GetHelpType() == ReadingHelpType.Enhance)
 						continue;
 
 					var helpToggle = Instantiate(imageTogglePrefab);
@@ -452,7 +452,7 @@ namespace SytaRen
 		{
 			var thisRT = GetComponent<RectTransform>();
 			// width and height
-			var parentCenter = new Vector2(Screen.width, Screen.height) / 2;
+			var parentCenter = new Vector2(UnityEngine.Screen.width, UnityEngine.Screen.height) / 2;
 			// character width/height at target size
 			var oldSize = GetLabel().fontSize;
 			GetLabel().fontSize = TARGET_FONT_SIZE;
@@ -528,10 +528,10 @@ namespace SytaRen
 			var wordCenter = originalWord.GetWordPageAreaPosition().center;
 			// The start point is offset by 10% of the screen from the word's page-area center,
 			// then made relative to screen center, since the GUI is laid out around its middle.
-			var wordEndPos = wordCenter + new Vector2(Screen.width * 0.1f, Screen.height * 0.1f);
+			var wordEndPos = wordCenter + new Vector2(UnityEngine.Screen.width * 0.1f, UnityEngine.Screen.height * 0.1f);
 			var guiPos = this.GetGUIPosition();
 			// now all relative to GUI top left corner
-			originalWordLocalPos = new Vector2(wordEndPos.x - Screen.width * 0.5f, wordEndPos.y - Screen.height * 0.5f);
+			originalWordLocalPos = new Vector2(wordEndPos.x - UnityEngine.Screen.width * 0.5f, wordEndPos.y - UnityEngine.Screen.height * 0.5f);
 			GetLabel().GetComponent<RectTransform>().localPosition = originalWordLocalPos;
 			centerCircle.rectTransform.localPosition = originalWordLocalPos;
 			videoPlayer.GetComponent<RectTransform>().localPosition = originalWordLocalPos;
@@ -728,7 +728,7 @@ namespace SytaRen
 		private void SelectReadingHelp(ReadingHelpType helpType, string formatted)
 		{
 			Start();
-			if (helpType == ReadingHelpType.Plain || curHelpType == helpType)
+			if (helpType == ReadingHelpType.None || curHelpType == helpType)
 			{
 				Debug.Log("Selecting current help mode. Nothing to do.");
 			}
@@ -784,12 +784,12 @@ namespace SytaRen
 			{
 				var curIndex = originalWord.GetIndex();
 				// toggle off
-				if (!isOn && visibleHelpOptions != null && visibleHelpOptions.Any(rh => rh.GetHelpType() == ReadingHelpType.ControlledScale))
+				if (!isOn && visibleHelpOptions != null && visibleHelpOptions.Any(rh => rh.GetHelpType() == ReadingHelpType.Enhance))
 				{
 					Debug.Log("Toggle Off");
 					// trigger hide event
 					EventManager.TriggerEvent(EventManager.Event.OnSelectHelp, this,
-						new HelpSelectedEventValue(curIndex, ReadingHelpType.ControlledScale));
+						new HelpSelectedEventValue(curIndex, ReadingHelpType.Enhance));
 
 					StopAudio();
 				}
@@ -945,7 +945,7 @@ namespace SytaRen
 			cleanedWord = ColorUnknownCharactersInString(cleanedWord);
 			// set word and resize object
 			var newWord = GetCenterWord();
-			newWord.Initialize(cleanedWord, originalWord.GetLanguage());
+			newWord.Initialize(cleanedWord, originalWord.GetLanguage(), -1, -1);
 			// Avoid lost mouse tracks and be safe for oversize words.
 			CheckHover();
 			var labelButton = GetLabel().SecureComponent<Button>();
@@ -1077,14 +1077,14 @@ namespace SytaRen
 			}
 			// stop other readings
 			EventManager.TriggerEvent(EventManager.Event.OnSelectHelp, this,
-				new HelpSelectedEventValue(GetWordIndex(), ReadingHelpType.VoiceHelp, charIndex));
+				new HelpSelectedEventValue(GetWordIndex(), ReadingHelpType.Audio, charIndex));
 			// speak clicked char
 			OnCharacterClicked(charIndex, GetLabel(), response);
 		}
 
 		private bool PRAllowsVoiceHelp()
 		{
-			return GetAllowedReadingHelp().Any(h => h.GetHelpType() == ReadingHelpType.VoiceHelp);
+			return GetAllowedReadingHelp().Any(h => h.GetHelpType() == ReadingHelpType.Audio);
 		}
 
 		private bool PRAllowsSignLanguageHelp()

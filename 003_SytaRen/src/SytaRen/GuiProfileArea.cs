@@ -6,14 +6,13 @@ using System.Net;
 using SytaRen.Extensions;
 using SytaRen.Loading;
 using SytaRen.Screen;
-using SytaRen.Screen.GuiReplay;
+using static SytaRen.Screen.GuiReplay;
 using SytaRen.Screen.Transition;
 using SytaRen.Services;
 using SytaRen.Table;
 using SytaRen.TransferModel.Book;
 using SytaRen.TransferModel.Basic;
 using SytaRen.TransferModel.Meta;
-using SytaRen.TransferModel.Planning.PlannedReadingChain;
 using SytaRen.TransferModel.Session;
 using SytaRen.TransferModel.User;
 using SytaRen.Utilities.Extensions;
@@ -163,8 +162,8 @@ namespace SytaRen
             // until the rebuild ends so the handlers below ignore those events and the two
             // dropdowns do not rebuild each other in a loop.
             allowUpdate = false;
-            var booksOrdered = data.Select(s => s.Book)
-                .DistinctBy(b => b.Id)
+            var booksOrdered = LINQExtensions.DistinctBy(data.Select(s => s.Book)
+                , b => b.Id)
                 .Where(b => b.Metadata != null)
                 .OrderBy(b => b.Metadata.Title);
 
@@ -200,10 +199,10 @@ namespace SytaRen
             chainDescriptions.Add(new Tuple<string, object>(LanguageManager.Instance.GetTextValue("student.profile.filter.chain"), null));
             // Only completed sessions with a chain appear in the list. Each chain appears once,
             // ordered by id, and its title is shown in quotes.
-            IEnumerable<Tuple<string, object>> chains = data.Where(s => s.IsCompleted)
+            IEnumerable<Tuple<string, object>> chains = LINQExtensions.DistinctBy(data.Where(s => s.IsCompleted)
                 .Select(s => s.ChainInfo)
                 .Where(c => c != null)
-                .DistinctBy(c => c.Id)
+                , c => c.Id)
                 .OrderBy(c => c.Id)
                 .Select(c => new Tuple<string, object>(string.Format("\"{0}\"", c.Title), c.Id));
 
@@ -423,14 +422,14 @@ namespace SytaRen
 
                 // The seen rate averages only eye-tracked sessions. The presented rate averages
                 // all sessions in the group.
-                float avgSwpm = group.Where(s => s.IsEyeTracked).AverageSafe(s => s.SeenWPM);
-                float avgPwpm = group.AverageSafe(s => s.PresentedWPM);
+                float avgSwpm = group.Where(s => s.IsEyeTracked).AverageSafe(s => s.SeenWPM, 0);
+                float avgPwpm = group.AverageSafe(s => s.PresentedWPM, 0);
                 var wpmValues = new List<float>();
                 wpmValues.Add(avgSwpm);
                 wpmValues.Add(avgPwpm);
                 // This is the total number of presented words in the group, not an average.
                 float avgWords = group.Sum(s => s.PresentedWordsCount);
-                float avgErrate = group.AverageSafe(s => SessionUtils.GetFractionMisread(s, stats));
+                float avgErrate = group.AverageSafe(s => SessionUtils.GetFractionMisread(s, stats), 0);
                 string xTitle = GetSessionInfoGroupTitle(group);
                 graph.AddPoint(xValues[i], xTitle, avgWords, wpmValues.ToArray(), avgErrate, onClick);
             }

@@ -9,7 +9,7 @@ using SytaRen.Table;
 using TMPro;
 using SmartLocalization;
 using System.Globalization;
-using SytaRen.Screen.GuiReplay;
+using static SytaRen.Screen.GuiReplay;
 using SytaRen.Extensions;
 using SytaRen.Screen.Transition;
 using SytaRen.Web;
@@ -174,7 +174,7 @@ namespace SytaRen
         {
             // Only a session still being processed is blocked; any other state, including one not
             // yet queued, opens the replay.
-            if(info.IsProcessed != TransferModel.Enum.SessionProcessed.PROCESSING)
+            if(info.IsProcessed != TransferModel.Enum.SessionProcessed.Ongoing)
             {
                 EventManager.TriggerEvent(EventManager.Event.InvokeTransition, this, TransitionShowReplay(new ReplayArguments(info.Id)));
             }

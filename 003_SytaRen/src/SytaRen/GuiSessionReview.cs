@@ -25,6 +25,7 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using Zenject;
 using Debug = UnityEngine.Debug;
+using EventValues = SytaRen.TransferModel.EventValues;
 
 namespace SytaRen
 {
@@ -209,7 +210,7 @@ namespace SytaRen
 	        // Pairs every audio event with the HelpSelected event preceding it, which tells which
 	        // word the audio belonged to. After ordering by time, only the earliest audio event
 	        // per word index is kept.
-	        var openBeforeEvents =
+	        var openBeforeEvents = LINQExtensions.DistinctBy(
 	            (
 	                from e in data.GetAudioEvents()
 	                select new Tuple<SessionData.SessionEvent, SessionData.SessionEvent>
@@ -217,7 +218,7 @@ namespace SytaRen
 	                    e,
 	                    data.GetEventBefore(e, SessionData.SessionEventType.HelpSelected)
 	                )
-	            ).OrderBy(t => t.Item1.Time).DistinctBy(g => g.Item2.GetValue<EventValues.HelpSelectedEventValue>().WordIndex);
+	            ).OrderBy(t => t.Item1.Time), g => g.Item2.GetValue<EventValues.HelpSelectedEventValue>().WordIndex);
 
 	        var allHelp = HelpFactory.CreateAll().ToArray();
 
@@ -421,7 +422,7 @@ namespace SytaRen
 				float speed = SessionUtils.GetSeenWordsPerMinute(data.CleanedScanpath, start, end);
 				readingSpeedGraph.AddPoint
                 (
-                    string.Format(LanguageManager.Instance.GetTextValueFormatted("review.speed.seconds", start, end)), speed
+                    string.Format(LanguageManager.Instance.GetTextValueFormatted("review.speed.seconds", start, end)), speed, null
                 );
 			}
 		}

@@ -4,9 +4,9 @@ using TMPro;
 using System.Collections.Generic;
 using SytaRen.TransferModel.Session;
 using System;
-using SytaRen.Screen.GuiReplay;
+using static SytaRen.Screen.GuiReplay;
 using SytaRen.Extensions;
-using SytaRen.Screen.GuiReplay.ReplayArguments;
+using static SytaRen.Screen.GuiReplay.ReplayArguments;
 
 namespace SytaRen {
     /// <summary>

@@ -204,14 +204,12 @@ namespace SytaRen
 
 		private void GoBackToBooksMenu()
 		{
-			// The result screen is popped, then book selection is pushed as secure and modal, so
-			// the back action cannot return to the result.
+			// The result screen is popped, then book selection is secured, so the back action
+			// cannot return to the result.
 			var transition = ScreenTransition.CreateCustomTransition<GuiBookSelection>(c => {
 				c.PopScreen (false);
-				c.PushScreen<GuiBookSelection> (
-					secure: true,	//Can't- get back from result
-					modal: true,
-					init: s => s.ResetBooks()
+				c.SecureScreen<GuiBookSelection> (	//Can't- get back from result
+					beforeShow: s => s.ResetBooks()
 				);
 			});
 			EventManager.TriggerEvent(global::EventManager.Event.InvokeTransition, this, transition);
@@ -372,7 +370,7 @@ namespace SytaRen
 
 			// Local database institutions create users from a form. Other sources also load the
 			// institution's users so that existing external users can be chosen and activated.
-			if (curInst.DataSource == DataSource.LocalDB)
+			if (curInst.DataSource == DataSource.Local)
 			{
 				task.SetOnComplete(OnCreateLocalUserReady);
 			}
@@ -534,7 +532,7 @@ namespace SytaRen
 			// The analysis tab is picked by index 2 of the student screen's tabs, so changing the
 			// tab order changes what opens here.
 			ScreenController.PushTabScreen<GuiStudent, User>(data.Item1,
-				init: s => s.SetPlotSettings(data.Item2), defaultSelection: 2);
+				beforeShow: s => s.SetPlotSettings(data.Item2), targetTabIndex: 2);
 		}
 
 		private void OnEditGroup(MonoBehaviour source, ReadingGroup group)

@@ -175,7 +175,7 @@ namespace SytaRen {
 
             // Shuffled so a different subset of covers shows each time the selection is larger
             // than the shown count.
-            var selectedBooks = books.Where(b => settings.BookOptions.Contains(b.Id)).Shuffle().ToList();
+            var selectedBooks = LINQExtensions.Shuffle(books.Where(b => settings.BookOptions.Contains(b.Id))).ToList();
 
             // Exactly 5 books shows all 5; otherwise at most 4 covers, leaving the fifth slot for
             // the "+N" label. With 7 books: 4 covers and "+3".

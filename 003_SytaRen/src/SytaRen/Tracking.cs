@@ -80,7 +80,7 @@ namespace SytaRen
         {
             if (quitting)
             {
-                DRASATORRaygun.SendRaygun("Start tracking being called after Application Quit!", toast: false);
+                DRASATORRaygun.SendRaygun("Start tracking being called after Application Quit!");
                 return;
             }
 
@@ -396,7 +396,7 @@ namespace SytaRen
                 return;
 
             TransferModel.EventValues.HelpSelectedEventValue help = (TransferModel.EventValues.HelpSelectedEventValue) payload;
-            session.AddEvent(DateTime.Now, SessionData.SessionEventType.Help, help);
+            session.AddEvent(DateTime.Now, SessionData.SessionEventType.HelpSelected, help);
         }
 
         private void LogHelpCharacterEvent(MonoBehaviour source, Object payload)
@@ -405,7 +405,7 @@ namespace SytaRen
                 return;
 
             TransferModel.EventValues.HelpCharacterEventValue help = (TransferModel.EventValues.HelpCharacterEventValue) payload;
-            session.AddEvent(DateTime.Now, SessionData.SessionEventType.PermissionCharacter, help);
+            session.AddEvent(DateTime.Now, SessionData.SessionEventType.HelpCharacter, help);
         }
 
         private void LogAudioEvent(MonoBehaviour source, Object payload)

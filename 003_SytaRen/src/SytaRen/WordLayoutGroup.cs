@@ -88,7 +88,7 @@ namespace SytaRen
             return _words;
         }
 
-        void IInitializable.Initialize()
+        public void Initialize()
         {
             if (Measurer.gameObject.transform.parent == null)
             {
@@ -328,7 +328,7 @@ namespace SytaRen
                         if (bbToken?.Name == null)
                         {
                             bool isBold = (tokens & BBToken.Tokens.Bold) == BBToken.Tokens.Bold ||
-                                           (tokens & BBToken.Tokens.H1) == BBToken.Tokens.H1;
+                                           (tokens & BBToken.Tokens.Header) == BBToken.Tokens.Header;
                             bool isItalic = (tokens & BBToken.Tokens.Italic) == BBToken.Tokens.Italic;
 
                             if ((tokens & BBToken.Tokens.RightSide) == BBToken.Tokens.RightSide)

@@ -4,7 +4,6 @@ using UnityEngine;
 using SytaRen.Extensions;
 using SytaRen.TransferModel.Extensions;
 
-using ATT_TYPE_ID = SytaRen.TransferModel.Constants.AttentionConstants.TypeIdEnum;
 
 using Session = SytaRen.TransferModel.Session;
 

@@ -8,7 +8,6 @@ using SytaRen.TransferModel.Session;
 using SytaRen.TransferModel.Utilities.Fixation;
 
 using SytaRen.Utilities.Extensions;
-using SytaRen.TransferModel.Utilities.Gaze;
 
 namespace SytaRen.AttentionPatterns
 {
@@ -32,10 +31,10 @@ namespace SytaRen.AttentionPatterns
       FixationCollection coll = session.GetFixations();
 			// Keeps only fixations from this attention's session whose index is listed, dropping
 			// duplicate indices; the list order follows the collection.
-			fixations = coll
+			fixations = LINQExtensions.DistinctBy(coll
 				.Where(f => f.Members.First().Parent.Id == fAtt.SessionId)
                 .Where(f => att.FixationIndices.Contains(f.Index))
-                .DistinctBy(f => f.Index)
+                , f => f.Index)
 				.ToList();
 		}
 

@@ -5,8 +5,6 @@ using UnityEngine;
 using Debug = UnityEngine.Debug;
 using SytaRen.Extensions;
 using SytaRen.TransferModel.Extensions;
-using SytaRen.TransferModel.Utilities.Gaze;
-using Text = SytaRen.TransferModel.Session.BookLayout;
 using SegmentationModel = SytaRen.TransferModel.Session;
 using ScanpathPoint = SytaRen.TransferModel.Session.SessionData.ScanpathPoint;
 using SytaRen.TransferModel.Session;

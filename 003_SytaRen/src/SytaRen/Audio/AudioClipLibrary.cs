@@ -31,7 +31,7 @@ namespace SytaRen.Audio
                 var sou = soundFileMapping.text.Split('\n').Skip(1).Select(l => l.Split('\t')).Where(l => l.Length > 1);
                 // Only the file name without its extension is kept, since Resources.Load paths
                 // omit extensions.
-                dictSoundFile = sou.DistinctBy(l => l.First()).ToDictionary(l => l[0], l => Path.GetFileNameWithoutExtension(l[1].Trim()));
+                dictSoundFile = LINQExtensions.DistinctBy(sou, l => l.First()).ToDictionary(l => l[0], l => Path.GetFileNameWithoutExtension(l[1].Trim()));
 
                 isAwake = true;
             }

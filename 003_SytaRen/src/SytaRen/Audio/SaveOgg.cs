@@ -22,7 +22,7 @@ namespace SytaRen.Audio
             var wavFormat = new NAudio.Wave.WaveFormat(sampleRate, bitsPerSample, channels);
             // For 44100 Hz stereo this gives 88200 in the sampleRate*channels field and 176400
             // average bytes per second.
-            var ogg = NAudio.Wave.WaveFormat.CreateCustomFormat(NAudio.Wave.WaveFormatEncoding.OggVorbisMode1, sampleRate * channels, 1, sampleRate * 2 * channels, channels , 16);
+            var ogg = NAudio.Wave.WaveFormat.CreateCustomFormat(NAudio.Wave.WaveFormatEncoding.Vorbis1, sampleRate * channels, 1, sampleRate * 2 * channels, channels , 16);
 
             using (var srcMemStram = new MemoryStream(SaveWav.ToWavBytes(clip)))
             using (var reader = new NAudio.Wave.WaveFileReader(srcMemStram))
@@ -57,9 +57,9 @@ namespace SytaRen.Audio
                     var serial = new System.Random().Next();
                     var oggStream = new OggVorbisEncoder.OggStream(serial);
 
-                    var infoPacket = new OggVorbisEncoder.HeaderPacketBuilder().BuildInfoPacket(info);
-                    var commentsPacket = new OggVorbisEncoder.HeaderPacketBuilder().BuildCommentsPacket(new OggVorbisEncoder.Comments());
-                    var booksPacket = new OggVorbisEncoder.HeaderPacketBuilder().BuildBooksPacket(info);
+                    var infoPacket = OggVorbisEncoder.HeaderPacketBuilder.BuildInfoPacket(info);
+                    var commentsPacket = OggVorbisEncoder.HeaderPacketBuilder.BuildCommentsPacket(new OggVorbisEncoder.Comments());
+                    var booksPacket = OggVorbisEncoder.HeaderPacketBuilder.BuildBooksPacket(info);
                     // Vorbis needs the info, comments and codebook headers in this order before
                     // any audio packet.
                     oggStream.PacketIn(infoPacket);

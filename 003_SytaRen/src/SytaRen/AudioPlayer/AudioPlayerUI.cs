@@ -6,7 +6,6 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using Zenject;
 using System;
-using UnityEngine.Audio;
 using System.Collections.Generic;
 using SytaRen.Extensions;
 using SytaRen.Utilities;

@@ -39,7 +39,7 @@ namespace SytaRen.Books {
 
         private IImageResolver imageResolver;
 
-        public DrasatorThinBook(string content, BookInfo info, ServerImageResolver.Factory ImageFactory) : base(info) {
+        public DrasatorThinBook(string content, BookInfo info, ServerImageResolver.Factory ImageFactory = null) : base(info) {
             this.tokens = DrasatorBookUtils.StringToTokens(content);
             // Without a factory there is no resolver, and image requests then never call back.
             this.imageResolver = ImageFactory?.Create(info, null);

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Net;
-using SytaRen.Exceptions;
 using SytaRen.TransferModel.Book;
 using SytaRen.TransferModel.Meta;
 using SytaRen.Web;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Threading;
 using SytaRen.Extensions;
-using SytaRen.TransferModel.ViewModel;
 using SytaRen.Services;
 using Zenject;
 using UnityEngine;

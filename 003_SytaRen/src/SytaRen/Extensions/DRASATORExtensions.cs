@@ -8,16 +8,12 @@ using System.Text;
 using DG.Tweening;
 using SytaRen.Books;
 using SytaRen.Crypto;
-using SytaRen.Layout;
 using SytaRen.Loading;
 using SytaRen.Plot;
 using SytaRen.Screen;
-using SytaRen.Screen.Content;
-using SytaRen.Screen.Operation;
 using SytaRen.Table;
 using SytaRen.TransferModel.Book;
 using SytaRen.TransferModel.Planning;
-using SytaRen.TransferModel.Serialized;
 using SytaRen.Utilities.Extensions;
 using SytaRen.Web;
 using SmartLocalization;
@@ -210,7 +206,7 @@ public static class DRASATORExtensions {
   public static string GetBooksTitle(this ReadingSettings settings, IEnumerable<PlannedReading> readings,
                                      IEnumerable<BookInfo> bookInfos) {
     // settings could be UI preview settings
-    var bookIds = settings.BookOptions ?? new long[] { };
+    var bookIds = settings.BookOptions ?? new HashSet<long>();
     // Deferred query: it is re-evaluated by every Count() and Any() below, scanning bookInfos each
     // time.
     var bookOptions = bookIds.Select(i => bookInfos.FirstOrDefault(b => b.Id == i)).

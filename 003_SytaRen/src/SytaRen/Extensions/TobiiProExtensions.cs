@@ -73,7 +73,7 @@ namespace SytaRen.Extensions
             // Both eyes of every sample are averaged together, including eyes whose data may be
             // invalid.
             var allEyes = samples.SelectMany(s => new[] { s.LeftEye, s.RightEye });
-            return allEyes.AverageSafe(e => Vector2.Distance(e.PositionOnDisplayArea.ToVector(), target.ToVector()));
+            return allEyes.AverageSafe(e => Vector2.Distance(e.PositionOnDisplayArea.ToVector(), target.ToVector()), float.MaxValue);
         }
     }
 }

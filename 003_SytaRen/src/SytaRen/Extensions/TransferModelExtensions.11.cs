@@ -128,7 +128,7 @@ namespace SytaRen.Extensions
         {
             // Each page is counted once however often it was shown; pages without a layout or
             // words are skipped.
-            return data.GetEvents(SessionEventType.PAGECHANGE)
+            return data.GetEvents(SessionEventType.PageChange)
                 .Distinct(e => e.GetValueInt())
                 .Where(p => data.BookLayout?.GetPageLayout(p)?.Words != null)
                 .SelectMany(p => data.BookLayout
@@ -141,18 +141,18 @@ namespace SytaRen.Extensions
         public static void LogScanpathUnknown(this SessionData data, JsonVector2 raw, JsonVector2 leftEye, JsonVector2 rightEye, DateTime start, DateTime end, float? avgLeftPupil, float? avgRightPupil, int clusterCount)
         {
             // Unknown hits have no position on the page, so the relative coordinates are zero.
-            data.LogScanpath(ScanpathPoint.HitType.UNKNOWN, null, null, new JsonVector2(), raw, leftEye, rightEye, start, end, avgLeftPupil, avgRightPupil, clusterCount);
+            data.LogScanpath(ScanpathPoint.HitType.Unknown, null, null, new JsonVector2(), raw, leftEye, rightEye, start, end, avgLeftPupil, avgRightPupil, clusterCount);
         }
         public static void LogScanpathImage(this SessionData data, int imagePage, JsonVector2 rel, JsonVector2 raw, JsonVector2 leftEye, JsonVector2 rightEye, DateTime start, DateTime end, float? avgLeftPupil, float? avgRightPupil, int clusterCount)
         {
             // Image hits store the page negated in WordIndex, which keeps them apart from word
             // indices on text hits.
-            data.LogScanpath(ScanpathPoint.HitType.IMAGE, -imagePage, null, rel, raw, leftEye, rightEye, start, end, avgLeftPupil, avgRightPupil, clusterCount);
+            data.LogScanpath(ScanpathPoint.HitType.Image, -imagePage, null, rel, raw, leftEye, rightEye, start, end, avgLeftPupil, avgRightPupil, clusterCount);
         }
         public static void LogScanpathWord(this SessionData data, string word, int wordIndex, int tokenIndex, int charIndex, JsonVector2 rel, JsonVector2 raw, JsonVector2 leftEye, JsonVector2 rightEye, DateTime start, DateTime end, float? avgLeftPupil, float? avgRightPupil, int clusterCount)
         {
             // word and tokenIndex are not stored; only wordIndex and charIndex are.
-            data.LogScanpath(ScanpathPoint.HitType.TEXT, wordIndex, charIndex, rel, raw, leftEye, rightEye, start, end, avgLeftPupil, avgRightPupil, clusterCount);
+            data.LogScanpath(ScanpathPoint.HitType.Word, wordIndex, charIndex, rel, raw, leftEye, rightEye, start, end, avgLeftPupil, avgRightPupil, clusterCount);
         }
 
         private static void LogScanpath(this SessionData data, ScanpathPoint.HitType type, int? wordIndex, int? charIndex, JsonVector2 rel, JsonVector2 raw, JsonVector2 leftEye, JsonVector2 rightEye, DateTime start, DateTime end, float? avgLeftPupil, float? avgRightPupil, int clusterCount)
@@ -201,7 +201,7 @@ namespace SytaRen.Extensions
 
         public static void AddAudioEvent(this SessionData data, float relativeTime, string path)
         {
-            data.AddEvent(relativeTime, SessionEventType.AUDIO, path);
+            data.AddEvent(relativeTime, SessionEventType.AudioFilePlayed, path);
         }
 
         public static void AddAudioEvent(this SessionData data, DateTime globalTime, string path)

@@ -19,7 +19,7 @@ namespace SytaRen.Extensions
 
         public static bool ToChangePassword(this User user)
         {
-            return user.Notices.Any(t => t.First == UserNotice.PASSWORD_RESET);
+            return user.Notices.Any(t => t.First == UserNotice.ChangePassword);
         }
 
         public static string GetTitle(this ReadingGroup group)

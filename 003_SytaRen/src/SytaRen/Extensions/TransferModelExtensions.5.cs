@@ -19,10 +19,10 @@ namespace SytaRen.Extensions
             // page 0.
             switch (rule)
             {
-                case FromRule.ABSOLUTE:
+                case FromRule.Page:
                     // An absolute rule with no value starts at page 0.
                     return value??0;
-                case FromRule.GLOBAL:
+                case FromRule.Beginning:
                     return 0;
                 default:
                     Debug.LogWarningFormat("GetStartPage: FromRule of PR was {0} which is incompatible with a value of '{1}'", rule, value);

@@ -29,9 +29,9 @@ namespace SytaRen.Extensions
                     result.BookOptions = new HashSet<long>(bundle.BookOptions.Select(b => b.Id));
                     result.AllowedHelp = new HashSet<ReadingHelpType>(GetAllReadingHelpTypes());
                     result.FontSize = 50;
-                    result.StartRule = ReadingSettings.FromRule.PERSONAL;
+                    result.StartRule = ReadingSettings.FromRule.Free;
                     result.StartValue = null;
-                    result.EndRule = ReadingSettings.TerminationRule.BOOK;
+                    result.EndRule = ReadingSettings.TerminationRule.None;
                     result.EndValue = null;
                     result.Font = "Quicksand";
                     return result;
@@ -51,7 +51,7 @@ namespace SytaRen.Extensions
         {
             return System.Enum.GetValues(typeof(ReadingHelpType))
                 .Cast<ReadingHelpType>()
-                .Where(h => h != ReadingHelpType.NONE);
+                .Where(h => h != ReadingHelpType.None);
         }
     }
 }

@@ -47,7 +47,7 @@ namespace SytaRen.EyeTracking {
     private void Update() {
 
       // Don't display guide checkmarks during calibration
-      if (calibrationController.State != CalibrationState.IDLE) {
+      if (calibrationController.State != CalibrationController.CalibrationState.welcomeState) {
         return;
       }
 

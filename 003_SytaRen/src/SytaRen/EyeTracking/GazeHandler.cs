@@ -9,11 +9,11 @@ using SytaRen.Unity;
 using SytaRen.DI.Factories;
 using SytaRen.TransferModel.User;
 using SytaRen.Utilities.Extensions;
-using Grammophone.CanvasTransformAnchors;
 using System.Collections.Generic;
 
 namespace SytaRen.EyeTracking
 {
+  using Screen = UnityEngine.Screen;
   public class GazeHandler : MonoBehaviour
   {
     [Inject]

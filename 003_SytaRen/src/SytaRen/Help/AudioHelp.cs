@@ -26,7 +26,7 @@ namespace SytaRen.Help {
         public override IEnumerable<ReadingHelpType> ToBeSatisfied(IEnumerable<ReadingHelpType> enabledIds) {
             // When the dependency check fails this asks for EnhanceWord. With the base check
             // always true, the list is empty.
-            return DependencySatisfied(enabledIds) ? new ReadingHelpType[] { } : new[] { ReadingHelpType.EnhanceWord };
+            return DependencySatisfied(enabledIds) ? new ReadingHelpType[] { } : new[] { ReadingHelpType.Enhance };
         }
     }
 }

@@ -1,5 +1,4 @@
 using SytaRen.TransferModel.Basic;
-using SytaRen.UI;
 using UnityEngine;
 using UnityEngine.UI;
 

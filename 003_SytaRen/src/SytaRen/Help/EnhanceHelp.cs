@@ -9,7 +9,7 @@ namespace SytaRen.Help {
         public static byte ID = 1;
 
         public override ReadingHelpType GetHelpType() {
-            return ReadingHelpType.EnhanceWord;
+            return ReadingHelpType.Enhance;
         }
 
         public override string GetName() {

@@ -46,11 +46,11 @@ namespace SytaRen.Help {
 
         public override bool DependencySatisfied(IEnumerable<ReadingHelpType> enabledIds) {
             // Sign-language help can only be enabled while text-to-speech is enabled as well.
-            return enabledIds.Contains(ReadingHelpType.TextToSpeech);
+            return enabledIds.Contains(ReadingHelpType.Audio);
         }
 
         public override IEnumerable<ReadingHelpType> ToBeSatisfied(IEnumerable<ReadingHelpType> enabledIds) {
-            return this.DependencySatisfied(enabledIds) ? new ReadingHelpType[0] : new[] { ReadingHelpType.TextToSpeech };
+            return this.DependencySatisfied(enabledIds) ? new ReadingHelpType[0] : new[] { ReadingHelpType.Audio };
         }
 
         void IWordHighlighter.HighLightWord(List<WordMeasure> wordList, int index, Word word, JsonRect rect) {

@@ -8,7 +8,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using SytaRen.Screen;
-using SytaRen.LayoutEngine;
 using SytaRen.Web;
 using SmartLocalization;
 using SytaRen.Extensions;
@@ -477,7 +476,7 @@ namespace SytaRen.Loading
 							string msg = GetTaskTimestampsString();
 							Debug.LogWarningFormat(msg);
 							DRASATORRaygun.LogErrorToRaygunGrouped("TaskSlow: " + curTask.Id, "TaskSlow {0} Job={1}/{2}", curTask.Id, curTask.Cursor, curTask.Count);
-							Logger.LogError("TaskSlow", msg, LogType.Warning, log: true, throttle: true);
+							Logger.LogError("TaskSlow", msg, LogType.Warning);
 							curTask.Warned = true;
 						}
 					}
@@ -494,7 +493,7 @@ namespace SytaRen.Loading
 						DRASATORRaygun.LogErrorToRaygunGrouped("TaskTimeout: " + curTask.Id, "TaskTimeout {0} Job={1}/{2}", curTask.Id, curTask.Cursor, curTask.Count);
 						Debug.LogWarningFormat("TaskTimeout: " + curTask.Id, "TaskTimeout {0} Job={1}/{2}", curTask.Id, curTask.Cursor, curTask.Count);
 						// Log the error (but don't raise the error)
-						Logger.LogError("TaskTimeout", GetTaskTimestampsString(), LogType.Log, log: true, throttle: false);
+						Logger.LogError("TaskTimeout", GetTaskTimestampsString(), LogType.Log, bypassSpamFilter: true);
 					}
 
 					hasYielded = true;
@@ -542,9 +541,9 @@ namespace SytaRen.Loading
 
 					// Log the error to the server
 					if (curTask.HasTaskFailed())
-						Logger.LogError("TaskFailed", GetTaskTimestampsString(), LogType.Log, log: true, throttle: false);
+						Logger.LogError("TaskFailed", GetTaskTimestampsString(), LogType.Log, bypassSpamFilter: true);
 					else
-						Logger.LogError("TaskSlowComplete", GetTaskTimestampsString(), LogType.Log, log: true, throttle: true);
+						Logger.LogError("TaskSlowComplete", GetTaskTimestampsString(), LogType.Log);
 				}
 			}
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using SytaRen.Web;
-using SytaRen.ErrorLogging;
 using UnityEngine;
 using UnityEngine.UI;
 using Zenject;

@@ -1,11 +1,9 @@
 using DG.Tweening;
 using SytaRen.Extensions;
-using SytaRen.Games.Level;
 using SytaRen.Screen;
-using SytaRen.Screen.GuiReplay;
+using static SytaRen.Screen.GuiReplay;
 using SytaRen.Screen.Transition;
 using SytaRen.Services;
-using SytaRen.TransferModel.Collections;
 using SytaRen.TransferModel.Session;
 using SytaRen.Utilities.Extensions;
 using SmartLocalization;
@@ -53,7 +51,7 @@ namespace SytaRen.Reports
 
                 // Setting the options raises the change event, which reaches SetConfig through
                 // AttentionOptionChanged.
-                ddAttentions.SetOptions(GetAttentionTypeOptions(), triggerEvent: true);
+                ddAttentions.SetOptions(GetAttentionTypeOptions(), resetValue: true);
                 ddAttentions.onValueChanged.AddListener(AttentionOptionChanged);
                 isStarted = true;
             }
@@ -140,7 +138,7 @@ namespace SytaRen.Reports
             {
                 // A null or non-long config, including the "unselected" option, falls back to the
                 // source's default data.
-                SetData(GetSource().DefaultData);
+                SetData(GetSource().DefaultData, null);
             }
 
             ReorderElements();

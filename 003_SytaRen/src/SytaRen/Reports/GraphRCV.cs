@@ -1,9 +1,7 @@
 using DG.Tweening;
 using SytaRen.Extensions;
-using SytaRen.TransferModel.Collections;
 using SytaRen.TransferModel.Report;
 using SytaRen.TransferModel.Session;
-using SytaRen.TransferModel.Summary;
 using SytaRen.Utilities.Extensions;
 using SmartLocalization;
 using System;

@@ -1,9 +1,6 @@
 using DG.Tweening;
 using SytaRen.Extensions;
 using SytaRen.TransferModel.Basic;
-using SytaRen.TransferModel.Collections;
-using SytaRen.TransferModel.Data;
-using SytaRen.TransferModel.Login;
 using SytaRen.TransferModel.Report;
 using SytaRen.Utilities.Extensions;
 using SmartLocalization;
@@ -70,7 +67,7 @@ namespace SytaRen.Reports
                     data.ApplyTo(graph);
                     // Turns off sorting overrides on nested canvases so the graph draws in the
                     // report's own order.
-                    GetSubclassComponentsInDescendants<Canvas>(graph.gameObject).ForEach((c) => c.overrideSorting = false);
+                    graph.gameObject.GetSubclassComponentsInDescendants<Canvas>().ForEach((c) => c.overrideSorting = false);
                     NotifyDataChanged();
                 }
             }

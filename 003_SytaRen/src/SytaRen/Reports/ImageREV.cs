@@ -1,7 +1,6 @@
 using DG.Tweening;
 using SytaRen.Extensions;
 using SytaRen.TransferModel.Basic;
-using SytaRen.TransferModel.Collections;
 using SmartLocalization;
 using UnityEngine;
 using UnityEngine.UI;

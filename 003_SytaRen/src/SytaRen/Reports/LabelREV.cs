@@ -1,9 +1,7 @@
 using SytaRen.Extensions;
 using SytaRen.TransferModel.Basic;
-using SytaRen.TransferModel.Collections;
 using SytaRen.Utilities.Extensions;
 using SmartLocalization;
-using SmartLocalization.Editor;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

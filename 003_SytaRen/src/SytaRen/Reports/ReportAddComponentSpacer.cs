@@ -144,7 +144,7 @@ namespace SytaRen.Reports {
         private IEnumerable<Tuple<string, object>> CreateComponentOptions()
         {
             var options = ComponentType.GetAll().Values
-                .Select(t => new Tuple<string, object>(t.GetLocalizedName(), BasicUtils.GetEnumMember<ReportComponentType>(t.Id)))
+                .Select(t => new Tuple<string, object>(t.GetLocalizedName(), BasicUtils.GetEnumMember<ReportComponentType>((int)t.Id)))
                 .OrderBy(t => t.Item1).ToArray();
 
             var ret = new Tuple<string, object>[options.Length + 1];

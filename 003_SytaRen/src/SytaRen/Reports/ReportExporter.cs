@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using SytaRen.DI.Factories;
-using SytaRen.DI.Managers;
 using SytaRen.Extensions;
 using SytaRen.TransferModel.Basic;
 using SytaRen.TransferModel.Report;
@@ -230,7 +229,7 @@ namespace SytaRen.Reports
                                 predefinedAlignment.csCenter, color);
                     }
                     break;
-                    case ReportElementType.PercentageCircle:
+                    case ReportElementType.Circle:
                     // For circles, the colour comes from the element config, not from the element
                     // data.
                     string hex = elemConfig as string;

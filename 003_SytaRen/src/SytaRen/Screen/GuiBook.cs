@@ -13,11 +13,11 @@ using SytaRen.TransferModel;
 using SytaRen.TransferModel.Book;
 using SytaRen.TransferModel.Enum;
 using SytaRen.TransferModel.EventValues;
-using SytaRen.TransferModel.Exceptions;
 using SytaRen.TransferModel.Extensions;
 using SytaRen.TransferModel.Meta;
 using SytaRen.TransferModel.Planning;
 using SytaRen.Unity;
+using Zenject;
 using SytaRen.Utilities.Extensions;
 using Newtonsoft.Json;
 using TMPro;
@@ -226,7 +226,7 @@ namespace SytaRen.Screen
 			return 0f;
 		}
 
-		public override float Show(bool reset, bool refresh, IEnumerable<IGuiScreen> subscreens)
+		public override float Show(bool reset, bool refresh, IEnumerable<IGuiScreen> subscreens = null)
 		{
 			base.Show(reset, refresh, subscreens);
 			gameObject.SetActive(true);
@@ -454,7 +454,7 @@ namespace SytaRen.Screen
 
 			if(args.DisplayMode == DisplayMode.Read)
 			{
-				if (args.ReadingSettings.EndRule == ReadingSettings.TerminationRule.Time)
+				if (args.ReadingSettings.EndRule == ReadingSettings.TerminationRule.Minutes)
 				{
 					// EndValue is given in minutes and the alarm takes seconds, so 15 becomes 900.
 					alarm.SetTime(args.ReadingSettings.EndValue.Value * 60);
@@ -581,7 +581,7 @@ namespace SytaRen.Screen
 			// A run-out alarm ends the session on any page request, backwards included.
 			if (IsTimedAndRunOut())
 			{
-				EndBook(SessionTermination.Alarm);
+				EndBook(SessionTermination.Time);
 			}
 			else if (IsLastPageToShow(currentPageIndex) && i > currentPageIndex)
 			{
@@ -680,12 +680,12 @@ namespace SytaRen.Screen
 			alarm.StopTimer();
 			// For timed sessions, or word-count sessions before the limit is reached, a manual end
 			// counts as terminating the session rather than finishing it.
-			if (GetStartArgs().ReadingSettings.EndRule == ReadingSettings.TerminationRule.Time || (GetStartArgs().ReadingSettings.EndRule == ReadingSettings.TerminationRule.Count && !IsLastPageToShow(GetPage())))
+			if (GetStartArgs().ReadingSettings.EndRule == ReadingSettings.TerminationRule.Minutes || (GetStartArgs().ReadingSettings.EndRule == ReadingSettings.TerminationRule.Words && !IsLastPageToShow(GetPage())))
 			{
 				EventManager.TriggerEvent(EventManager.Event.OnSessionTerminated);
 			}
 			else
-				EndBook(SessionTermination.UserChoice);
+				EndBook(SessionTermination.Manually);
 		}
 
 		public Vector2 GetResolution()
@@ -784,7 +784,7 @@ namespace SytaRen.Screen
 
 		public void SecureHelpMode(ReadingHelpType helpType)
 		{
-			if (helpType == ReadingHelpType.Undefined)
+			if (helpType == ReadingHelpType.None)
 			{
 				return;
 			}
@@ -802,7 +802,7 @@ namespace SytaRen.Screen
 			if (selectedHelp == null ||
 				!selectedHelp.WordIndex.HasValue ||
 				selectedHelp.WordIndex.Value < 0 ||
-				selectedHelp.HelpMode == ReadingHelpType.Undefined)
+				selectedHelp.HelpMode == ReadingHelpType.None)
 			{
 				return;
 			}
@@ -866,7 +866,7 @@ namespace SytaRen.Screen
 			// lower.
 			if (selectedWord.HighLight != null)
 			{
-				helpMode = ReadingHelpType.WordHighlight;
+				helpMode = ReadingHelpType.SignLanguage;
 			}
 
 			EventManager.TriggerEvent(EventManager.Event.OnSelectHelp, this, new HelpSelectedEventValue(wordIndex, helpMode));
@@ -1062,11 +1062,11 @@ namespace SytaRen.Screen
 			// forced by the criteria.
 			if (IsPastWordLimit(pl, page) || IsPastPageLimit(page))
 			{
-				return SessionTermination.ForcedByCriteria;
+				return SessionTermination.BookLimit;
 			}
 			else if (IsTimedAndRunOut())
 			{
-				return SessionTermination.Alarm;
+				return SessionTermination.Time;
 			}
 			else if (IsLastPage(page))
 			{
@@ -1088,14 +1088,14 @@ namespace SytaRen.Screen
 
 		private bool IsTimedAndRunOut()
 		{
-			return GetStartArgs().ReadingSettings.EndRule == ReadingSettings.TerminationRule.Time && alarm.HasEnded();
+			return GetStartArgs().ReadingSettings.EndRule == ReadingSettings.TerminationRule.Minutes && alarm.HasEnded();
 		}
 
 		private bool IsPastPageLimit(int pageIndex)
 		{
 			// EndValue is compared with the zero-based page index, so with EndValue 3 the page at
 			// index 3 (the fourth page) is already past the limit.
-			return GetStartArgs().ReadingSettings.EndRule == ReadingSettings.TerminationRule.Pages
+			return GetStartArgs().ReadingSettings.EndRule == ReadingSettings.TerminationRule.Page
 				&& pageIndex >= GetStartArgs().ReadingSettings.EndValue.Value;
 		}
 
@@ -1103,7 +1103,7 @@ namespace SytaRen.Screen
 		{
 			// A page passes the limit once its highest word index reaches the target; a page with
 			// no words yields -1 and never passes.
-			return GetStartArgs().ReadingSettings.EndRule == ReadingSettings.TerminationRule.Count && pl.HasPage(pageIndex)
+			return GetStartArgs().ReadingSettings.EndRule == ReadingSettings.TerminationRule.Words && pl.HasPage(pageIndex)
 					&& pl.GetPage(pageIndex).GetWords().Max(w => w.GetIndex(), -1) >= GetTargetWordIndex(pl);
 		}
 

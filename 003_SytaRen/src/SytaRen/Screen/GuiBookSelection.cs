@@ -6,11 +6,11 @@ namespace SytaRen.Screen
     using SytaRen.Services;
     using SytaRen.TransferModel.Book;
     using SytaRen.TransferModel.Planning;
+    using Planning = SytaRen.TransferModel.Planning;
     using SytaRen.TransferModel.User;
     using SytaRen.Utilities.Extensions;
     using SytaRen.Unity;
     using SytaRen.Utilities;
-    using global::SytaRen.Unity.Utilities;
     using System.Collections.Generic;
     using System.Linq;
     using TMPro;
@@ -162,10 +162,10 @@ namespace SytaRen.Screen
             var book = storyItems[index].GetBookInfo();
             switch (playMode)
             {
-                case Planning.ReadingSettings.FromRule.GO_BOOK:
+                case Planning.ReadingSettings.FromRule.Free:
                     OnPlayClicked(book);
                     break;
-                case Planning.ReadingSettings.FromRule.CONTINUE:
+                case Planning.ReadingSettings.FromRule.Continue:
                     OnContinueClicked(book);
                     break;
                 default:
@@ -209,7 +209,7 @@ namespace SytaRen.Screen
             {
                 return GetReadingBundle().UserSettings.DefaultReading.StartRule;
             }
-            return Planning.ReadingSettings.FromRule.PAGE_ONE;
+            return Planning.ReadingSettings.FromRule.Beginning;
         }
 
         private int GetStartPage(BookInfo book)
@@ -224,7 +224,7 @@ namespace SytaRen.Screen
             if (GetReadingBundle().UserSettings != null && bundle.UserSettings.DefaultReading != null)
             {
                 var defaultReadingSettings = GetReadingBundle().UserSettings.DefaultReading;
-                if (defaultReadingSettings.StartRule == Planning.ReadingSettings.FromRule.TEST_PREP_BOOK && defaultReadingSettings.StartValue.HasValue)
+                if (defaultReadingSettings.StartRule == Planning.ReadingSettings.FromRule.Page && defaultReadingSettings.StartValue.HasValue)
                 {
                     return defaultReadingSettings.StartValue.Value;
                 }
@@ -247,11 +247,11 @@ namespace SytaRen.Screen
                 var currentlyAssigned = bundle.IsReading(book.Id);
 
                 // Show Play button if the start rule is GO_BOOK, PAGE_ONE or TEST_PREP_BOOK.
-                var showPlayButton = readFromRule == Planning.ReadingSettings.FromRule.GO_BOOK || readFromRule == Planning.ReadingSettings.FromRule.PAGE_ONE || readFromRule == Planning.ReadingSettings.FromRule.TEST_PREP_BOOK;
+                var showPlayButton = readFromRule == Planning.ReadingSettings.FromRule.Free || readFromRule == Planning.ReadingSettings.FromRule.Beginning || readFromRule == Planning.ReadingSettings.FromRule.Page;
 
                 // Show Resume button if the start rule is CONTINUE, or PAGE_ONE with progress in this book
-                var showResumeButton = readFromRule == Planning.ReadingSettings.FromRule.CONTINUE
-                                        || readFromRule == Planning.ReadingSettings.FromRule.PAGE_ONE && HasProgressInBook(book.Id);
+                var showResumeButton = readFromRule == Planning.ReadingSettings.FromRule.Continue
+                                        || readFromRule == Planning.ReadingSettings.FromRule.Beginning && HasProgressInBook(book.Id);
 
                 var item = BookItemFactory.Create(book, showPlayButton, showResumeButton);
                 item.gameObject.name = $"GuiStoryItem ({book.Metadata.Title.Truncate(15)})";

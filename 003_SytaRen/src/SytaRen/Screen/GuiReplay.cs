@@ -42,7 +42,6 @@ using Vectrosity;
 
 using Zenject;
 
-using static SytaRen.Extensions.UnityExtensions;
 using static SytaRen.TransferModel.Session.SessionData;
 
 namespace SytaRen.Screen
@@ -736,7 +735,7 @@ namespace SytaRen.Screen
             {
                 // A float time is applied on the next frame, after this frame's setup has
                 // completed.
-                StartNextFrame(this, () => SetTime((float) args.StartObject));
+                this.StartNextFrame(() => SetTime((float) args.StartObject));
             }
             else if (args.StartObject is Attention)
             {
@@ -767,7 +766,7 @@ namespace SytaRen.Screen
             var att = attIconHandler.GetAttentions().FirstOrDefault(a => a.Attention.Id == attId);
             if (att != null)
             {
-                StartNextFrame(this, () =>
+                this.StartNextFrame(() =>
                 {
                     attIconHandler.ToggleAttentionGroup(att, true);
                     attIconHandler.ClickAttention(att);
@@ -796,7 +795,7 @@ namespace SytaRen.Screen
                 if (page != null && !string.IsNullOrEmpty(page.ImageKey))
                 {
                     var imageResolver = ImageFactory.Create(data.GetInfo(pageEvent.Time).Book, bookLayout);
-                    imageResolver.GetImageAsync(page.ImageKey);
+                    imageResolver.GetImageAsync(page.ImageKey, null);
                 }
             }
         }
@@ -1599,13 +1598,13 @@ namespace SytaRen.Screen
 
             // A headbox transfer means fresh tracking data, so any HeadBoxLost in the same window
             // is dropped and the warning can only fade out.
-            if (newEvents.Any(e => e.EventType == SessionEventType.HeadBoxTransfer)) // There is a recent data point
+            if (newEvents.Any(e => e.EventType == SessionEventType.HeadboxDismissed)) // There is a recent data point
             {
-                newEvents = newEvents.Where(e => e.EventType != SessionEventType.HeadBoxLost).ToList();
+                newEvents = newEvents.Where(e => e.EventType != SessionEventType.HeadboxWarning).ToList();
             }
-            else if (!newEvents.Any(e => e.EventType == SessionEventType.HeadBoxLost)) // If nothing has changed, check for previous states
+            else if (!newEvents.Any(e => e.EventType == SessionEventType.HeadboxWarning)) // If nothing has changed, check for previous states
             {
-                var prevStates = args.Data.GetEventsBetween(0, lastTime, SessionEventType.HeadBoxLost);
+                var prevStates = args.Data.GetEventsBetween(0, lastTime, SessionEventType.HeadboxWarning);
                 if (prevStates.Count == 0 || prevStates.Last().GetValue <bool> () == false)
                 {
                     headboxWarning.alpha = 0f;
@@ -1622,11 +1621,11 @@ namespace SytaRen.Screen
                     case SessionEventType.PageChange:
                     case SessionEventType.HelpSelected:
                     case SessionEventType.HelpCharacter:
-                    case SessionEventType.HeadBoxLost:
-                    case SessionEventType.HeadBoxTransfer:
+                    case SessionEventType.HeadboxWarning:
+                    case SessionEventType.HeadboxDismissed:
                         ExecuteEvent(new Tuple<SessionEventType, IEnumerable<SessionEvent>>(group.Key, group));
                         break;
-                    case SessionEventType.HeadBoxResume:
+                    case SessionEventType.HeadboxResume:
                         break;
                     default:
                         Debug.LogWarningFormat("{0} Events ({1}) not handled in Replay:\n{2}", group.Count(), group.Key, group.BuildString("\n"));
@@ -1709,13 +1708,13 @@ namespace SytaRen.Screen
                     var hce = curEventGroup.Item2.Last().GetValue<HelpCharacterEventValue>();
                     guiBook.ColorHelpCharacters(hce.CharacterIndices);
                     break;
-                case SessionEventType.HeadBoxLost:
-                case SessionEventType.HeadBoxTransfer:
+                case SessionEventType.HeadboxWarning:
+                case SessionEventType.HeadboxDismissed:
                     bool isShowing = headboxWarning.alpha > 0f;
                     var hse = curEventGroup.Item2.Last();
                     // A transfer always hides the warning, and a lost event shows it only when its
                     // value is true. The fades go only between hidden and 0.5 alpha.
-                    bool shouldShow = hse.EventType != SessionEventType.HeadBoxTransfer && hse.GetValue<bool>();
+                    bool shouldShow = hse.EventType != SessionEventType.HeadboxDismissed && hse.GetValue<bool>();
 
                     if ( !isShowing && shouldShow ) // FadeIn
                     {

@@ -11,6 +11,7 @@ using SytaRen.Loading;
 using SytaRen.Reports;
 using SytaRen.TransferModel.Report;
 using SytaRen.TransferModel.Meta;
+using SytaRen.Utilities.Extensions;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -1,5 +1,5 @@
-using Zalnorex;
 using SytaRen.DI.Factories;
+using SytaRen.Extensions;
 using SytaRen.Loading;
 using SytaRen.Plot.Sessions;
 using SytaRen.Screen.Transition;
@@ -13,6 +13,8 @@ using SytaRen.TransferModel.Meta;
 using SytaRen.TransferModel.Planning;
 using SytaRen.TransferModel.Session;
 using SytaRen.TransferModel.User;
+using SytaRen.Utilities;
+using SytaRen.Utilities.Extensions;
 using SytaRen.Web;
 using SmartLocalization;
 using System;
@@ -25,7 +27,6 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using Zenject;
 using static EventManager;
-using OrderbyDirection = SytaRen.Table.TableView.OrderbyDirection;
 
 namespace SytaRen.Screen {
     public class GuiStudent : GuiTabScreen, IInitializable<User> {
@@ -451,7 +452,7 @@ namespace SytaRen.Screen {
 
             // Sessions still processing get a loading icon in column 0, tagged with the session id
             // so it can be found later.
-            long[] requestedSessions = sessions.Where(s => s.IsProcessed == SessionProcessed.PROCESSING).Select(s => s.Id).ToArray();
+            long[] requestedSessions = sessions.Where(s => s.IsProcessed == SessionProcessed.Ongoing).Select(s => s.Id).ToArray();
             if (requestedSessions.Length != 0) {
                 foreach (long sid in requestedSessions) {
                     int r = sessionsTable.GetRowOfTag(sid);
@@ -485,7 +486,7 @@ namespace SytaRen.Screen {
                     sessionsTable.DeleteElement(element);
                     SessionInfo session = sessions.FirstOrDefault(s => s.Id == sid);
                     if (session != null) {
-                        session.IsProcessed = SessionProcessed.PROCESSED;
+                        session.IsProcessed = SessionProcessed.Success;
                     }
                 }
             }
@@ -572,7 +573,7 @@ namespace SytaRen.Screen {
                 || wizardUser.Email != this.user.Email
                 || wizardUser.FullName != this.user.FullName
                 || !string.IsNullOrEmpty(wizardUser.Password)
-                || wizardUser.ChangePassword != this.user.Notices.Any(t => t.First == UserNotice.PasswordReset));
+                || wizardUser.ChangePassword != this.user.Notices.Any(t => t.First == UserNotice.ChangePassword));
         }
 
         private void OnUserSettingsSaved(LoadingCarry carry, bool success) {

@@ -1,13 +1,9 @@
-using Controller.EyeTracker;
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.UI;
 using SytaRen.Screen.Controller;
 using SytaRen.EyeTracking;
-using Screen.Gui.Guiffitis;
 using TMPro;
-using UnityEngine.Assertions;
-using UnityJRTClient.Screen;
 
 // In order to use TabController
 

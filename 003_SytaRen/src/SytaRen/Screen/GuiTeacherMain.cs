@@ -18,7 +18,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Zenject;
-using static GuiMenu;
+using static SytaRen.Screen.GuiMenu;
 
 namespace SytaRen.Screen
 {

@@ -111,19 +111,19 @@ namespace SytaRen.Screen
 
             switch (err)
             {
-                case RequestError.ErrorType.NameRequired:
+                case RequestError.ErrorType.InvalidUser:
                     msg = "wizard.user.error.username";
                     break;
-                case RequestError.ErrorType.EmailRequired:
+                case RequestError.ErrorType.InvalidEmail:
                     msg = "wizard.user.error.email";
                     break;
-                case RequestError.ErrorType.FirstName:
+                case RequestError.ErrorType.InvalidName:
                     msg = "wizard.user.error.name";
                     break;
-                case RequestError.ErrorType.PasswordRequired:
+                case RequestError.ErrorType.InvalidPassword:
                     msg = "wizard.user.error.password";
                     break;
-                case RequestError.ErrorType.EmailInUse:
+                case RequestError.ErrorType.UsedEmail:
                     msg = "wizard.user.error.emailused";
                     break;
                 default:

@@ -185,7 +185,7 @@ namespace SytaRen.Services
           else
           {
             // Student logged in
-            if (!CurrentUser.ConsentOptionKeys.Contains(ConsentOptionKey.OFFER_REPORTING.ToString()))
+            if (!CurrentUser.ConsentOptionKeys.Contains(ConsentOptionKey.InformedRights.ToString()))
             {
               Toast.Show(LanguageManager.Instance.GetTextValue("error.studentnotinformed"), true);
               // Handle error

@@ -114,7 +114,7 @@ namespace SytaRen.Services
 
         private void OnSessionTerminated()
         {
-            ProcessFinishedSession(true, SessionTermination.Terminated);
+            ProcessFinishedSession(true, SessionTermination.Manually);
         }
         private void OnSessionComplete(MonoBehaviour source, SessionTermination termination)
         {
@@ -282,9 +282,9 @@ namespace SytaRen.Services
                 // With no tracker, the stats are default values and show as zeros in the report.
                 TrackingStats stats = tracker?.GetTrackingStats() ?? default(TrackingStats);
                 int? calStars = data.CalibrationResult?.Stars;
-                var headboxAppearedEvent = data.Events.FirstOrDefault(e => e.EventType == SessionData.SessionEventType.HEADBOX_APPEARED);
+                var headboxAppearedEvent = data.Events.FirstOrDefault(e => e.EventType == SessionData.SessionEventType.HeadboxDismissed);
                 int headboxAppeared = data.Events.Count(e =>
-                    e.EventType == SessionData.SessionEventType.HEADBOX_VISIBLE && e.GetValue<bool>());
+                    e.EventType == SessionData.SessionEventType.HeadboxWarning && e.GetValue<bool>());
                 string headboxDismissed =
                     $"{headboxAppearedEvent != null} (at {headboxAppearedEvent?.Time.ToString() ?? string.Empty} sec)";
 
@@ -363,7 +363,7 @@ namespace SytaRen.Services
             {
                 return Server.GetSessionInfos(
                     new [] { task.GetCarry().GetValue<SessionData>("data").Id },
-                    OnlyValid: true,
+                    allowHidden: false,
                     (r, s) => OnSessionInfoUpdate(task, r, s)
                 );
                 

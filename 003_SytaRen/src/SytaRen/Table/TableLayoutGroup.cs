@@ -10,6 +10,7 @@ using SytaRen.Utilities.Extensions;
 
 namespace SytaRen.Table
 {
+	using Screen = UnityEngine.Screen;
 	[RequireComponent(typeof(RectTransform))]
 	public partial class TableLayoutGroup : LayoutGroup, ILayoutSelfController
 	{

@@ -3,9 +3,7 @@ using System;
 using UnityEngine.Networking;
 
 using SytaRen;
-using SytaRen.Logging;
 using SytaRen.Services;
-using SytaRen.Web.Interface;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -34,7 +32,7 @@ namespace SytaRen.Web {
 
             public JsonWebTokenPayload OpenToken(string clientSecret) {
                 if (payload == null) {
-                    string payloadJson = JsonWebToken.Decode(AccessToken, clientSecret, false);
+                    string payloadJson = new JwtDecoder(new JWT.Serializers.JsonNetSerializer(), new JwtBase64UrlEncoder()).Decode(AccessToken, clientSecret, false);
                     payload = new JsonWebTokenPayload(payloadJson);
                 }
                 return payload;

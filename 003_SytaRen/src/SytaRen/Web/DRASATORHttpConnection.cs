@@ -4,7 +4,6 @@ using UnityEngine.Networking;
 
 using SytaRen;
 using SytaRen.Services;
-using SytaRen.Web.Interface;
 
 using Zenject;
 

@@ -70,7 +70,7 @@ namespace SytaRen.Web
                     error = JsonConvert.DeserializeObject<TransferModel.Meta.RequestError>(tokenJson);
                 } catch (Exception e) {
                     error = new TransferModel.Meta.RequestError() {
-                        Code = TransferModel.Meta.RequestError.ErrorType.AuthenticationError,
+                        Code = TransferModel.Meta.RequestError.ErrorType.InvalidAuthentication,
                         Description = "Invalid JWT Token",
                         Text = "invalid_grant"
                     };
@@ -1118,7 +1118,7 @@ namespace SytaRen.Web
 				catch (Exception e) {
 					if (r.GetResponseCode() == (int) HttpStatusCode.OK) {
 						parseError = new TransferModel.Meta.RequestError() {
-							Code = TransferModel.Meta.RequestError.ErrorType.ProcessError,
+							Code = TransferModel.Meta.RequestError.ErrorType.ResponseParsing,
 							Text = e.GetType().ToString(),
 							Description = $"Failed to process response:\nResultType={typeof(T).ToString()}" +
 							              $"\nBody=\"{r.GetBody()}\""
@@ -1192,10 +1192,10 @@ namespace SytaRen.Web
 		private void VerifyCode(TransferModel.Meta.RequestError error) {
             if (error == null)
                 return;
-            if (error.Code == TransferModel.Meta.RequestError.ErrorType.ServerError)
+            if (error.Code == TransferModel.Meta.RequestError.ErrorType.Unknown)
             {
                 if (error.Text == "invalid_grant")
-                    error.Code = TransferModel.Meta.RequestError.ErrorType.AuthenticationError;
+                    error.Code = TransferModel.Meta.RequestError.ErrorType.InvalidAuthentication;
             }
 		}
 

@@ -154,11 +154,11 @@ namespace SytaRen.Web
 			{
 			case LogType.Exception:
 			case LogType.Error:
-				return ClientError.ErrorLevel.Error;
+				return ClientError.ErrorLevel.Critical;
 			case LogType.Warning:
 				return ClientError.ErrorLevel.Warning;
 			default:
-				return ClientError.ErrorLevel.Info;
+				return ClientError.ErrorLevel.Debug;
 			}
 		}
 
@@ -176,7 +176,7 @@ namespace SytaRen.Web
 
         private void OnGlobalServerError(RequestError error, HttpStatusCode status)
         {
-            Debug.LogFormat("Global Server Error: Code={0}, Text={1}, Description={2}, HttpStatus={3}", error == null ? RequestError.ErrorType.Undefined : error.Code, error == null ? "null" : error.Text, error == null ? "null" : error.Description, status);
+            Debug.LogFormat("Global Server Error: Code={0}, Text={1}, Description={2}, HttpStatus={3}", error == null ? RequestError.ErrorType.Unknown : error.Code, error == null ? "null" : error.Text, error == null ? "null" : error.Description, status);
             switch (status)
             {
                 // A status of 0 means no HTTP response was received, so it is shown to the user as
@@ -190,7 +190,7 @@ namespace SytaRen.Web
             }
 
 			// Surface some server code in the log to help diagnose game version mismatch.
-			if (error != null && error.Code == RequestError.ErrorType.Server_invalidClientVersion)
+			if (error != null && error.Code == RequestError.ErrorType.InvalidClientVersion)
 			{
 				// This goes through LogError and so through the spam filter: a version mismatch is
 				// reported at most once per five minutes.

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using SytaRen.Debug;
 using SytaRen.Utilities.Extensions;
 using UnityEngine;
 using Zenject;

@@ -1,4 +1,3 @@
-using SytaRen.Debug;
 using SytaRen.EyeTracking;
 using SytaRen.Services;
 using SytaRen.Unity;
@@ -67,6 +66,16 @@ namespace SytaRen.Web
 			Runner.GetMono().StartCoroutine(WaitForRequest(httpRequest, onComplete, DateTime.Now, true));
 			return httpRequest;
 		}
+
+		/// <summary>
+		/// A plain connection holds no token: authentication is Auth2HttpConnection's, which sends
+		/// its token requests over a plain connection.
+		/// </summary>
+		public bool IsAuthenticated() => false;
+
+		public HttpRequest Authenticate(string username, string password, Action<long?, HttpResponse> onComplete) => null;
+
+		public long? Authenticate(string tokenJson) => null;
 
         public bool IsActive()
 		{

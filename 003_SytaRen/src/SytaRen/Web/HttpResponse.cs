@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Networking;
-using UnityEngine.Networking.Types;
 using SytaRen.Utilities.Extensions;
 using System.Text;
 

@@ -97,7 +97,7 @@ namespace SytaRen.Web
     /// <remarks>
     /// The successful response is <c>true</c> if valid, <c>false</c> otherwise.
     /// </remarks>
-    void ValidateUsername(string username, ResponseDelegate<bool> callback, ErrorDelegate errorDelegate);
+    void ValidateUsername(string username, ResponseDelegate<bool> callback, ErrorDelegate errorDelegate = null);
     /// <summary>
     /// Gets users by the users' IDs.
     /// </summary>
@@ -122,7 +122,7 @@ namespace SytaRen.Web
     /// Returns a <see cref="HttpRequest"/> object that is fulfilled when the response is ready. When it is ready the successful response
     /// is a list of users.
     /// </returns>
-    HttpRequest GetUsersForInstitution(long institutionId, ResponseDelegate<List<User>> callback, ErrorDelegate errorCallback);
+    HttpRequest GetUsersForInstitution(long institutionId, ResponseDelegate<List<User>> callback, ErrorDelegate errorCallback = null);
     /// <summary>
     /// Gets the stats for users specified by the user IDs.
     /// </summary>
@@ -186,8 +186,8 @@ namespace SytaRen.Web
     /// Returns a <see cref="HttpRequest"/> object that is fulfilled when the response is ready. When it is ready the successful response
     /// is a <c>bool</c> indicating success.
     /// </returns>
-    HttpRequest SetUserVisible(long userId, long toUserId, bool isHidden, ResponseDelegate<bool> callback,
-      ErrorDelegate errorCallback);
+    HttpRequest SetUserVisible(long userId, long toUserId, bool isHidden, ResponseDelegate<bool> callback = null,
+      ErrorDelegate errorCallback = null);
     /// <summary>
     /// Authorizes the teachers.
     /// </summary>
@@ -199,8 +199,8 @@ namespace SytaRen.Web
     /// Returns a <see cref="HttpRequest"/> object that is fulfilled when the response is ready. When it is ready the successful response
     /// is a <c>bool</c> indicating success.
     /// </returns>
-    HttpRequest AuthorizeTeachers(long institutionId, List<User> authorizations, ResponseDelegate<bool> callback,
-      ErrorDelegate errorCallback);
+    HttpRequest AuthorizeTeachers(long institutionId, List<User> authorizations, ResponseDelegate<bool> callback = null,
+      ErrorDelegate errorCallback = null);
     /// <summary>
     /// Gets the districts for a user.
     /// </summary>
@@ -351,7 +351,7 @@ namespace SytaRen.Web
     /// is a list of planned readings.
     /// </returns>
     HttpRequest GetNextPlannedReading(long userId, long institutionId,
-      ResponseDelegate<NextReadingBundle> callback, ErrorDelegate errorCallback);
+      ResponseDelegate<NextReadingBundle> callback, ErrorDelegate errorCallback = null);
     /// <summary>
     /// Saves a planned reading.
     /// </summary>
@@ -375,7 +375,7 @@ namespace SytaRen.Web
     /// <c>bool</c> indicating the success.
     /// </returns>
     HttpRequest ExcludeUserFromPlannedReading(long plannedReadingId, long userId, bool isExcluded,
-      ResponseDelegate<bool> callback, ErrorDelegate errorCallback);
+      ResponseDelegate<bool> callback = null, ErrorDelegate errorCallback = null);
     /// <summary>
     /// Gets a planned reading chain.
     /// </summary>
@@ -594,7 +594,7 @@ namespace SytaRen.Web
     /// Returns a <see cref="HttpRequest"/> object that is fulfilled when the response is ready. When it is ready the successful response
     /// is a <c>bool</c> indicating the success.
     /// </returns>
-    HttpRequest MarkMisread(MisreadWord misreadWord, ResponseDelegate<bool> callback, ErrorDelegate errorCallback);
+    HttpRequest MarkMisread(MisreadWord misreadWord, ResponseDelegate<bool> callback = null, ErrorDelegate errorCallback = null);
     /// <summary>
     /// Sets the session note.
     /// </summary>
@@ -607,7 +607,7 @@ namespace SytaRen.Web
     /// is a <c>bool</c> indicating the success.
     /// </returns>
     HttpRequest SetSessionNote(long sessionId, string note, ResponseDelegate<bool> callback,
-      ErrorDelegate errorCallback);
+      ErrorDelegate errorCallback = null);
     /// <summary>
     /// Marks a session as corrected.
     /// </summary>
@@ -619,8 +619,8 @@ namespace SytaRen.Web
     /// Returns a <see cref="HttpRequest"/> object that is fulfilled when the response is ready. When it is ready the successful response
     /// is the corrected status.
     /// </returns>
-    HttpRequest SetSessionCorrected(long sessionId, bool isCorrected, ResponseDelegate<bool> callback,
-      ErrorDelegate errorCallback);
+    HttpRequest SetSessionCorrected(long sessionId, bool isCorrected, ResponseDelegate<bool> callback = null,
+      ErrorDelegate errorCallback = null);
     /// <summary>
     /// Gets the session stats for sessions by session IDs.
     /// </summary>
@@ -645,7 +645,7 @@ namespace SytaRen.Web
     /// is the list of fixations.
     /// </returns>
     HttpRequest GetSessionLongestFix(long sessionId, int limit,
-      ResponseDelegate<List<FixationInfo>> callback, ErrorDelegate errorCallback);
+      ResponseDelegate<List<FixationInfo>> callback, ErrorDelegate errorCallback = null);
     /// <summary>
     /// Gets the session snippets for a misread word.
     /// </summary>
@@ -707,7 +707,7 @@ namespace SytaRen.Web
     /// is a list of report templates.
     /// </returns>
     HttpRequest GetReportTemplatesForInstitution(long institutionId, ResponseDelegate<List<ReportTemplate>> callback,  
-      ErrorDelegate errorCallback);
+      ErrorDelegate errorCallback = null);
     /// <summary>
     /// Saves the report template.
     /// </summary>
@@ -780,7 +780,7 @@ namespace SytaRen.Web
     /// is the saved report information.
     /// </returns>
     HttpRequest SaveReportInfo(ReportInfo reportInfo, ResponseDelegate<bool> callback, 
-      ErrorDelegate errorCallback);
+      ErrorDelegate errorCallback = null);
     /// <summary>
     /// Gets the report.
     /// </summary>
@@ -813,7 +813,7 @@ namespace SytaRen.Web
     /// Returns a <see cref="HttpRequest"/> object that is fulfilled when the response is ready. When it is ready the successful response
     /// is a <c>bool</c> indicating success.
     /// </returns>
-    HttpRequest SaveReportGlobalData(Report report, ResponseDelegate<bool> callback, ErrorDelegate errorCallback);
+    HttpRequest SaveReportGlobalData(Report report, ResponseDelegate<bool> callback, ErrorDelegate errorCallback = null);
     /// <summary>
     /// Saves the report user data.
     /// </summary>
@@ -825,7 +825,7 @@ namespace SytaRen.Web
     /// Returns a <see cref="HttpRequest"/> object that is fulfilled when the response is ready. When it is ready the successful response
     /// is a <c>bool</c> indicating success.
     /// </returns>
-    HttpRequest SaveReportUserData(Report report, long userId, ResponseDelegate<bool> callback, ErrorDelegate errorCallback);
+    HttpRequest SaveReportUserData(Report report, long userId, ResponseDelegate<bool> callback, ErrorDelegate errorCallback = null);
     /// <summary>
     /// Gets the book cover by the a book's ID.
     /// </summary>
@@ -836,7 +836,7 @@ namespace SytaRen.Web
     /// Returns a <see cref="HttpRequest"/> object that is fulfilled when the response is ready. When it is ready the successful response
     /// is the book cover sprite.
     /// </returns>
-    HttpRequest GetBookCover(long bookId, ResponseDelegate<Sprite> callback, ErrorDelegate errorCallback);
+    HttpRequest GetBookCover(long bookId, ResponseDelegate<Sprite> callback, ErrorDelegate errorCallback = null);
     /// <summary>
     /// Gets the specified book.
     /// </summary>
@@ -877,7 +877,7 @@ namespace SytaRen.Web
     /// format WAV.
     /// </remarks>
     HttpRequest GetAudio(SessionInfo session, bool stream, ResponseDelegate<AudioClip> callback,
-      ErrorDelegate errorCallback);
+      ErrorDelegate errorCallback = null);
     /// <summary>
     /// Saves the audio.
     /// </summary>
@@ -885,7 +885,7 @@ namespace SytaRen.Web
     /// <param name="audio">The audio.</param>
     /// <param name="callback">The delegate to call when the response is ready.</param>
     /// <param name="errorCallback">(Optional) The delegate to call when an error has occurred.</param>
-    void SaveAudio(long sessionId, AudioClip audio, ResponseDelegate<bool> callback, ErrorDelegate errorCallback);
+    void SaveAudio(long sessionId, AudioClip audio, ResponseDelegate<bool> callback, ErrorDelegate errorCallback = null);
     /// <summary>
     /// Gets the external groups for an institution.
     /// </summary>
@@ -981,7 +981,7 @@ namespace SytaRen.Web
     /// is the text asset.
     /// </returns>
     HttpRequest GetTextAsset(string key, CultureInfo languageCulture, ResponseDelegate<string> callback,
-      ErrorDelegate errorCallback);
+      ErrorDelegate errorCallback = null);
     /// <summary>
     /// Gets the version of the api.
     /// </summary>
@@ -992,7 +992,7 @@ namespace SytaRen.Web
     /// Returns a <see cref="HttpRequest"/> object that is fulfilled when the response is ready. When it is ready the successful response
     /// is a string representing the version number.
     /// </returns>
-    HttpRequest GetVersion(string clientId, ResponseDelegate<string> callback, ErrorDelegate errorCallback);
+    HttpRequest GetVersion(string clientId, ResponseDelegate<string> callback, ErrorDelegate errorCallback = null);
     /// <summary>
     /// Sends feedback.
     /// </summary>
@@ -1003,7 +1003,7 @@ namespace SytaRen.Web
     /// Returns a <see cref="HttpRequest"/> object that is fulfilled when the response is ready. When it is ready the successful response
     /// is a bool indicating success.
     /// </returns>
-    HttpRequest SendFeedback(UserFeedback feedback, ResponseDelegate<bool> callback, ErrorDelegate errorCallback);
+    HttpRequest SendFeedback(UserFeedback feedback, ResponseDelegate<bool> callback, ErrorDelegate errorCallback = null);
     /// <summary>
     /// Gets the syllables of a word.
     /// </summary>

@@ -6,7 +6,6 @@ using System.Collections;
 using SytaRen.Loading;
 using SytaRen.Services;
 using SytaRen.TransferModel.Customer;
-using SytaRen.WebView.Interface;
 
 using ZenFulcrum.EmbeddedBrowser;
 
@@ -157,7 +156,7 @@ namespace SytaRen.WebView {
                     loadingTask.MarkJobSuccess(-1);
                 }
                 isLoading = false;
-                Login.Login(json, DataSource.UNILOGIN_NATIVE);
+                Login.Login(json, DataSource.UniLogin);
             });
         }
 

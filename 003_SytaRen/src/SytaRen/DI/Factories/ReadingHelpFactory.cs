@@ -32,7 +32,7 @@ namespace SytaRen.DI.Factories
                     cache.Add(ReadingHelpType.Enhance,  Container.Instantiate<EnhanceHelp>());
                     cache.Add(ReadingHelpType.Syllables, Container.Instantiate<SyllablesHelp>());
                     cache.Add(ReadingHelpType.Audio, Container.Instantiate<AudioHelp>());
-                    cache.Add(ReadingHelpType.Morpheme, Container.Instantiate<MorphemeHelp>());
+                    cache.Add(ReadingHelpType.Morphemes, Container.Instantiate<MorphemeHelp>());
                     cache.Add(ReadingHelpType.SignLanguage, Container.Instantiate<SignLanguageHelp>());
                 }
 

@@ -6,7 +6,6 @@ using Tobii.Research;
 using SytaRen.Unity;
 using SytaRen.Utilities.Extensions;
 using SytaRen.Extensions;
-using Logger = SytaRen.Logging.Logger;
 using SytaRen.TransferModel.Session;
 using UnityEngine;
 using CalibrationResult = SytaRen.TransferModel.Session.CalibrationResult;

@@ -6,7 +6,7 @@ using System.ServiceProcess;
 using SytaRen.Extensions;
 using SytaRen.TransferModel.Meta;
 using SytaRen.Unity;
-using SytaRen.Utilities.Extensions.LINQExtensions;
+using static SytaRen.Utilities.Extensions.LINQExtensions;
 using Tobii.Research;
 using UnityEngine;
 using Zenject;

@@ -8,8 +8,6 @@ using SytaRen.Extensions;
 using SytaRen.TransferModel.Session;
 using Newtonsoft.Json;
 using System.Threading;
-using SytaRen.ApplicationServices;
-using Logger = SytaRen.Logging.Logger;
 using SytaRen.Screen.Controller;
 using SytaRen.Screen;
 using SytaRen.Screen.Transition;

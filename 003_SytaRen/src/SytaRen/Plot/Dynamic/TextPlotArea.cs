@@ -1,5 +1,4 @@
 using DG.Tweening;
-using SytaRen.Plot.Static;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -133,7 +133,7 @@ namespace SytaRen.Plot.Sessions
 			filters.AddFilter(new DropdownRangeFilter<TransferModel.Session.SessionInfo>("lix", ddLix, s => s.Book.GetLixInt(), LanguageManager.Instance.GetTextValue("teacher.analysis.alllix"), 5, Urgency.Normal));
 			filters.AddFilter(new DropdownContainsFilter<TransferModel.Session.SessionInfo, TransferModel.Book.BookInfo>("book", ddBook, s => s.Book, b => b.Metadata.Title, LanguageManager.Instance.GetTextValue("teacher.analysis.allbooks"), b => b.Metadata.Title, Urgency.Normal));
 			// Unchecked lets every session through; checked keeps only corrected ones.
-			filters.AddFilter(new ToggleFilter<TransferModel.Session.SessionInfo>("corrected", toggleCorrected, (t, a, b) => !b || t.IsCorrected, Urgency.Normal));
+			filters.AddFilter(new ToggleFilter<TransferModel.Session.SessionInfo>("corrected", (t, a, b) => !b || t.IsCorrected, toggleCorrected, Urgency.Normal));
 		}
 
 		private void SetSettings(CalendarPopup calendar, object obj)

@@ -12,7 +12,7 @@ using SytaRen.Plot.Users;
 using SytaRen.Screen;
 using SytaRen.Screen.Transition;
 using SytaRen.Screen.Wizard;
-using SytaRen.Screen.Wizard.GuiWizard;
+using static SytaRen.Screen.Wizard.GuiWizard;
 using SytaRen.Services;
 using SytaRen.TransferModel.Customer;
 using SytaRen.TransferModel.Session;

@@ -1,4 +1,3 @@
-using SytaRen.Drawers;
 using SytaRen.Extensions;
 using SytaRen.Loading;
 using SytaRen.Plot.Dynamic;
@@ -504,8 +503,8 @@ namespace SytaRen.Plot.Users
 		[ScreenTransition]
 		public static ScreenTransition TransitionStudentAnalysis(User student, Dictionary<string, object> plotSettings)
 		{
-			return ScreenTransition.CreateCustomTransition<GuiStudent>(c => c.PushTabScreen<GuiStudent, User>(student, popCurrent: true,
-					onSet: s => s.SetPlotSettings(plotSettings)));
+			return ScreenTransition.CreateCustomTransition<GuiStudent>(c => c.PushTabScreen<GuiStudent, User>(student,
+					beforeShow: s => s.SetPlotSettings(plotSettings)));
 		}
 	}
 }

@@ -123,7 +123,7 @@ namespace SytaRen.Screen.Wizard
             {
                 // Any validation failure is reported as PasswordRequired, and the wizard stays
                 // open.
-                onError(RequestError.ErrorType.PasswordRequired);
+                onError(RequestError.ErrorType.InvalidPassword);
 
                 return false;
             }

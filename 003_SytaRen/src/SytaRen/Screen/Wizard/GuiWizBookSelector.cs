@@ -11,8 +11,6 @@ using UnityEngine;
 using Zenject;
 using UnityEngine.UI;
 using UnityEngine.Networking;
-using SytaRen.Book;
-using SytaRen.TransferModel.Student;
 using UnityEngine.Events;
 using SytaRen.Extensions;
 using SytaRen.Table;
@@ -391,7 +389,7 @@ namespace SytaRen.Screen.Wizard
                 args.StartPage = 0;
                 // Inaccessible books open as a 9-page preview with the first bundle's name as a
                 // watermark.
-                args.ReadingSettings.EndRule = ReadingSettings.TerminationRule.PAGES;
+                args.ReadingSettings.EndRule = ReadingSettings.TerminationRule.Page;
                 args.ReadingSettings.EndValue = 9;
                 args.Watermark = book.BookBundles.First()?.Name;
             }

@@ -13,7 +13,6 @@ using SytaRen.Extensions;
 using System.Diagnostics.CodeAnalysis;
 using SytaRen.Services;
 using SytaRen.Utilities.Extensions;
-using SytaRen.Utilities.LINQ;
 using TMPro;
 using SmartLocalization;
 
@@ -137,7 +136,7 @@ namespace SytaRen.Screen.Wizard
         {
             // Wayfinding is offered only when the selected institution's name is on the list
             // below; every other help type is always allowed.
-            if (readingHelp.GetHelpType() == ReadingHelpType.Wayfinding)
+            if (readingHelp.GetHelpType() == ReadingHelpType.SignLanguage)
             {
                 string[] wayFindingInsitutionWhiteList =
                 {

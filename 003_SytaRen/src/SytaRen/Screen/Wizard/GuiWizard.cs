@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using Zenject;
 using DG.Tweening;
 using SytaRen.Extensions;
-using static SytaRen.Utilities.Utilities;
 using SytaRen.Utilities.Extensions;
 using static DG.Tweening.DOTweenModuleUI;
 using System.Linq;

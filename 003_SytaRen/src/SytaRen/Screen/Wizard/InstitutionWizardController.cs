@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using SytaRen.Extensions;
 using SytaRen.Table;
 using SytaRen.TransferModel.Meta;
 using SytaRen.TransferModel.User;
@@ -111,7 +112,7 @@ namespace SytaRen.Screen.Wizard {
             // The current user cannot change their own authorization here; if they are not in the
             // list, null is passed.
             teachersTable.table.SetToggleInteractable(response.FirstOrDefault(u => curUser.Id == u.Id), false);
-            teachersTable.table.SortByColumn(0);
+            teachersTable.table.SortByColumn(0, true);
         }
 
         private void OnExternalTeachersError(RequestError error, HttpStatusCode status)

@@ -120,9 +120,9 @@ public class LocalBookVisualizer : MonoBehaviour, IWizardController {
                 TransferModel.Planning.ReadingHelpType.Font, TransferModel.Planning.ReadingHelpType.TextFormat,  
             },
             Font = "Quicksand",
-            EndRule = TransferModel.Planning.ReadingSettings.TerminationRule.EndAfterCount,
+            EndRule = TransferModel.Planning.ReadingSettings.TerminationRule.None,
             EndValue = null,
-            StartRule = TransferModel.Planning.ReadingSettings.FromRule.FromPage,
+            StartRule = TransferModel.Planning.ReadingSettings.FromRule.Page,
             StartValue = 0,
         };
         

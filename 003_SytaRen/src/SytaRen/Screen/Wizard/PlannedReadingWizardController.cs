@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using SytaRen.Exceptions;
 using SytaRen.Extensions;
 using SytaRen.TransferModel.Book;
 using SytaRen.TransferModel.Customer;
@@ -213,7 +212,7 @@ namespace SytaRen.Screen.Wizard
         private void ReactToChainType(GuiWizard wizard, PlannedReadingChain.ChainInfo.ChainType curChainType) {
 
             switch (curChainType){
-                case PlannedReadingChain.ChainInfo.ChainType.OppOp:
+                case PlannedReadingChain.ChainInfo.ChainType.RepeatedReading:
                     // This chain type allows only one book to be selected.
                     wizard.GetWizardComponent<GuiWizBookSelector>("books").SetToggleLimit(1);
                     break;

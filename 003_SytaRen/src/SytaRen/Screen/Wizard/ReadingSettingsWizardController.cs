@@ -159,7 +159,7 @@ namespace SytaRen.Screen.Wizard {
       return endRule switch {
         TransferModel.Planning.ReadingSettings.TerminationRule.Minutes => 0,
         TransferModel.Planning.ReadingSettings.TerminationRule.Words => 1,
-        TransferModel.Planning.ReadingSettings.TerminationRule.NoInterrupt => 2,
+        TransferModel.Planning.ReadingSettings.TerminationRule.None => 2,
         _ => 0,
       };
     }
@@ -172,7 +172,7 @@ namespace SytaRen.Screen.Wizard {
       return index switch {
         0 => TransferModel.Planning.ReadingSettings.TerminationRule.Minutes,
         1 => TransferModel.Planning.ReadingSettings.TerminationRule.Words,
-        2 => TransferModel.Planning.ReadingSettings.TerminationRule.NoInterrupt,
+        2 => TransferModel.Planning.ReadingSettings.TerminationRule.None,
         _ => TransferModel.Planning.ReadingSettings.TerminationRule.Minutes,
       };
     }
@@ -268,7 +268,7 @@ namespace SytaRen.Screen.Wizard {
     private void ReflectCustomerPlan(GuiWizard wizard, TransferModel.Customer.CustomerPlan plan) {
       // A missing plan is treated the same as a plan without EduTipps: help is greyed out, made
       // non-interactive and cleared.
-      if (plan == null || !plan.Features.ContainsKey(TransferModel.Enum.PlanFeature.EduTipps)) {
+      if (plan == null || !plan.Features.ContainsKey(TransferModel.Enum.PlanFeature.StudentHelp)) {
         wizard.GetWizardComponent<TMP_Text>("labelHelp").color = DRASATORConstants.COLOR_GRAY_BOOK_WORD.WithAlpha(0.5f);
         var graphic = wizard.GetWizardComponent<GuiWizHelpModes>("help");
         graphic.Interactable = false;
@@ -288,7 +288,7 @@ namespace SytaRen.Screen.Wizard {
         settings.AllowedHelp = new(wizard.GetWizardComponent<GuiWizHelpModes>("help").GetToggledHelp().Select(h => h.GetHelpType()));
         settings.EndRule = EndRuleIndexToEnum(wizard.GetWizardComponent<Switch>("switchTerm").Value);
         switch (settings.EndRule) {
-          case TransferModel.Planning.ReadingSettings.TerminationRule.NoInterrupt:
+          case TransferModel.Planning.ReadingSettings.TerminationRule.None:
             settings.EndValue = null;
             break;
           case TransferModel.Planning.ReadingSettings.TerminationRule.Words:

@@ -6,7 +6,6 @@ using System.Reflection;
 using SytaRen.Extensions;
 using JetBrains.Annotations;
 using SmartLocalization;
-using UI.Tables;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -13,7 +13,6 @@ using SytaRen.TransferModel.User;
 using SytaRen.Web;
 using JetBrains.Annotations;
 using TMPro;
-using UI.Tables;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -40,9 +40,9 @@ namespace SytaRen.Screen.Wizard
 			wizard.SetComponentText("labelSharing", "wizard.teachersettings.sharingnotes");
 
 			var dropdown = wizard.GetWizardComponent<TMPro.TMP_Dropdown>("ddSharingNotes");
-			// The options come from the SharingLevel enum, with INSTITUTION_USERS_PRIVATE passed
+			// The options come from the SharingLevel enum, with Institution's position passed
 			// as an argument, and each option is tagged with its enum value.
-			dropdown.SetEnumOptionsLocalized<SharingLevel>(SharingLevel.INSTITUTION_USERS_PRIVATE);
+			dropdown.SetEnumOptionsLocalized<SharingLevel>((int)SharingLevel.Institution);
 			dropdown.SetValueByTag(settings.SharingNotes);
 		}
 

@@ -156,8 +156,8 @@ namespace SytaRen.Screen.Wizard
                 RequestError.ErrorType error = _userController.IsFormValid(wizard);
                 // A password error is ignored only when no new password is being set, so keeping
                 // the old password still saves name, e-mail and username.
-                if (error == RequestError.ErrorType.None || 
-                    (error == RequestError.ErrorType.Password && string.IsNullOrEmpty(password)))
+                if (error == RequestError.ErrorType.Unknown || 
+                    (error == RequestError.ErrorType.InvalidPassword && string.IsNullOrEmpty(password)))
                 {
                     RegisterModel register = new RegisterModel();
                     register.UserId = _user.Id;

@@ -18,6 +18,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using static SytaRen.Web.PasswordValidator;
 using static TMPro.TMP_Dropdown;
+using ValidationResult = SytaRen.Web.PasswordValidator.ValidationResult;
 
 namespace SytaRen.Screen.Wizard
 {
@@ -249,7 +250,7 @@ namespace SytaRen.Screen.Wizard
             }
 
             RequestError.ErrorType formValid = IsFormValid(wizard);
-            if (formValid != RequestError.ErrorType.None)
+            if (formValid != RequestError.ErrorType.Unknown)
             {
                 _onUserError.Invoke(formValid);
                 return false;
@@ -303,24 +304,24 @@ namespace SytaRen.Screen.Wizard
             // fails.
             if (!string.IsNullOrEmpty(email) && !DRASATORUtils.IsEmail(email))
             {
-                return RequestError.ErrorType.EmailNotValid;
+                return RequestError.ErrorType.InvalidEmail;
             }
             // The validator returns a list of results; only exactly one OK result counts as valid,
             // and any other mix is reported as a general Password error.
             if (results.Count() != 1 || results.First() != ValidationResult.OK)
             {
                 // Password - RepPassword errors could be different :S
-                return RequestError.ErrorType.Password;
+                return RequestError.ErrorType.InvalidPassword;
             }
             if (!IsUsernameWellformed(username))
             {
-                return RequestError.ErrorType.UsernameNotValid;
+                return RequestError.ErrorType.InvalidUser;
             }
             if (name.Length == 0)
             {
-                return RequestError.ErrorType.NameNotValid;
+                return RequestError.ErrorType.InvalidName;
             }
-            return RequestError.ErrorType.None;
+            return RequestError.ErrorType.Unknown;
         }
 
         private void CheckUsernameValid(GuiWizard wizard, string username, TMP_Text label)

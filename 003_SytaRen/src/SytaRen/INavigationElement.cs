@@ -1,0 +1,9 @@
+namespace SytaRen
+{
+    /// <summary>
+    /// An element whose selectables take part in keyboard navigation.
+    /// </summary>
+    public interface INavigationElement
+    {
+    }
+}
