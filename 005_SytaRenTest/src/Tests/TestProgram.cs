@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using SytaRen.DI;
+using SytaRen.Loading;
 using UnityEngine;
 using Zenject;
 
@@ -43,6 +46,9 @@ namespace SytaRen.Test.Tests
             PlayerLoopHost.Reset();
             new GameObject("Main Camera", typeof(Camera));
             DRASATORInstaller.Install(Container);
+            // The EventManager prefab carries only the EventManager and the EventSystem components;
+            // no prefab is shipped, so the test binds the components themselves.
+            Container.Rebind<EventManager>().FromNewComponentOnNewGameObject().AsSingle();
             if (testInstaller)
             {
                 TestInstaller.Install(Container);
@@ -50,6 +56,25 @@ namespace SytaRen.Test.Tests
         }
 
         public T Resolve<T>() => Container.Resolve<T>();
+
+        /// <summary>
+        /// Binds a Canvas holding the loading overlay, which runs the program's loading tasks. The
+        /// Canvas prefab is not shipped, so the test makes the overlay with the label its prefab
+        /// sets; the other parts of the prefab (screens, menu, headbox, toast) stay unbound.
+        /// </summary>
+        public GuiLoading AddLoadingOverlay()
+        {
+            var canvas = new GameObject("Canvas").AddComponent<Canvas>();
+            Container.Rebind<Canvas>().FromInstance(canvas).AsSingle();
+            var overlay = new GameObject("Loading", typeof(CanvasGroup));
+            overlay.SetActive(false);
+            overlay.transform.SetParent(canvas.transform, false);
+            var loading = Container.InstantiateComponent<GuiLoading>(overlay);
+            typeof(GuiLoading).GetField("progressLabel", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(loading, new GameObject("Progress").AddComponent<TMPro.TextMeshProUGUI>());
+            overlay.SetActive(true);
+            return loading;
+        }
 
         public void Frames(int count = 1)
         {
@@ -71,17 +96,11 @@ namespace SytaRen.Test.Tests
             return done();
         }
 
-        public static string ProjectPath(params string[] parts)
-        {
-            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-            {
-                if (File.Exists(Path.Combine(dir.FullName, "SytaRen.sln")))
-                {
-                    return Path.Combine(dir.FullName, Path.Combine(parts));
-                }
-            }
-            throw new DirectoryNotFoundException("SytaRen.sln not found above " + AppContext.BaseDirectory);
-        }
+        /// <summary>A path in the repository, found from where this file was compiled.</summary>
+        public static string ProjectPath(params string[] parts) => Path.GetFullPath(Path.Combine(
+            Path.GetDirectoryName(SourceFile()), "..", "..", "..", Path.Combine(parts)));
+
+        private static string SourceFile([CallerFilePath] string path = "") => path;
 
         public void Dispose() => PlayerLoopHost.Reset();
     }
