@@ -355,6 +355,11 @@ public class EventManager:MonoBehaviour
         // last frame in unity.
         yield return 0;
         UnSubscribeToNow (e, target);
+        // Typed subscriptions are kept among the argument subscribers under the action's Target.
+        if (subscribersWithArg.ContainsKey(e))
+        {
+            subscribersWithArg[e].Remove(target);
+        }
     }
 
     IEnumerator RemoveSubscriber(Event e, OnEventCallbackWithMonoBehaviour callback)

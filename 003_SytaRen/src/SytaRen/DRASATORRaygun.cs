@@ -459,6 +459,8 @@ namespace SytaRen
 
 		void Awake()
 		{
+			// The server connection sends the session guid as a header in batch mode too.
+			SessionGuid = Guid.NewGuid().ToString();
 			// In batch mode no client is created and all send paths return early through the
 			// static DryRun flag.
 			if (Application.isBatchMode)
@@ -470,7 +472,6 @@ namespace SytaRen
 
 			runner = runner;
 
-			SessionGuid = Guid.NewGuid().ToString();
 			raygunClient = new RaygunClient(Configuration.RAYGUN_API_KEY);
 			raygunClient.ApplicationVersion = Configuration.VERSION;
 			RaygunErrorMessage.OnPostProcessStackTrace += ProcessStackTrace;

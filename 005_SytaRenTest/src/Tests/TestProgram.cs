@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using SytaRen.DI;
 using SytaRen.Loading;
+using SytaRen.Screen;
 using UnityEngine;
 using Zenject;
 
@@ -59,8 +60,9 @@ namespace SytaRen.Test.Tests
 
         /// <summary>
         /// Binds a Canvas holding the loading overlay, which runs the program's loading tasks. The
-        /// Canvas prefab is not shipped, so the test makes the overlay with the label its prefab
-        /// sets; the other parts of the prefab (screens, menu, headbox, toast) stay unbound.
+        /// Canvas prefab is not shipped, so the test makes the overlay with the label, the connection
+        /// icon and the menu logo its prefab sets; the other parts of the prefab (screens, menu,
+        /// headbox, toast) stay unbound.
         /// </summary>
         public GuiLoading AddLoadingOverlay()
         {
@@ -72,6 +74,16 @@ namespace SytaRen.Test.Tests
             var loading = Container.InstantiateComponent<GuiLoading>(overlay);
             typeof(GuiLoading).GetField("progressLabel", BindingFlags.NonPublic | BindingFlags.Instance)
                 .SetValue(loading, new GameObject("Progress").AddComponent<TMPro.TextMeshProUGUI>());
+            typeof(GuiLoading).GetField("bgLoadingIcon", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(loading, new GameObject("Connection").AddComponent<UnityEngine.UI.Image>());
+            // The overlay spins the menu's logo while a task runs. The menu is not part of this
+            // overlay, so it gets an inactive menu of its own that holds only that logo.
+            var menuObject = new GameObject("Menu");
+            menuObject.SetActive(false);
+            var menu = menuObject.AddComponent<GuiMenu>();
+            typeof(GuiMenu).GetField("logo", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(menu, new GameObject("Logo", typeof(UnityEngine.UI.Image)).AddComponent<UnityEngine.UI.Button>());
+            loading.Menu = menu;
             overlay.SetActive(true);
             return loading;
         }

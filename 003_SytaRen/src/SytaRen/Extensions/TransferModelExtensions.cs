@@ -55,7 +55,7 @@ namespace SytaRen.Extensions
                 var allElements = globalComp.GetMentionedElements().Union(userComp.GetMentionedElements());
                 foreach (var element in allElements)
                 {
-                    var hidden = userComp.ElementHidden.TryGetWithDefault(element, false);
+                    var hidden = userComp.ElementHidden.TryGetWithDefault(element, globalComp.ElementHidden.TryGetWithDefault(element, false));
                     finalComp.ElementHidden[element] = hidden;
                     if (!hidden)
                     {

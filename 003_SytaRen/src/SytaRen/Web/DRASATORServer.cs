@@ -511,7 +511,7 @@ namespace SytaRen.Web
             if (answer.SessionId > 0)
 			    return SendCacheSecured(builder, BuildSuccessResponseHandler(callback));
 			Debug.Log("About to cache survey!");
-			var processor = new Tuple<string, string>("api/v1/sessiondata", "sessionid");
+			var processor = new Tuple<string, string>("api/v1/session/data", "sessionid");
 			fileCache.CacheThis(builder, processor);
 			return new HttpRequest();
 		}

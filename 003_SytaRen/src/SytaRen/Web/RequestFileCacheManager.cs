@@ -49,8 +49,9 @@ namespace SytaRen.Web
             string folderPath = GetCacheFolder();
 
             // Names are listed relative to the folder, so each one is joined with the absolute
-            // folder path.
-            return FileUtils.GetFilesInFolder(CACHE_FOLDER, "*" + FILE_EXTENSION).Select(f => Path.Combine(folderPath, f));
+            // folder path. They are sorted by name, as Windows lists them, so "cache.dat" comes
+            // before "cache1.dat" that may depend on it.
+            return FileUtils.GetFilesInFolder(CACHE_FOLDER, "*" + FILE_EXTENSION).OrderBy(f => f, StringComparer.Ordinal).Select(f => Path.Combine(folderPath, f));
         }
 
         /// <summary>

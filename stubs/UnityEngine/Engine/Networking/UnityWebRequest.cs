@@ -237,6 +237,11 @@ namespace UnityEngine.Networking
 
         private void Finish(Result outcome, string message)
         {
+            // A request that reached no server leaves its download buffer empty, not missing.
+            if (outcome == Result.ConnectionError && downloadHandler != null && downloadHandler.data == null)
+            {
+                downloadHandler.Receive(new byte[0], new Dictionary<string, string>());
+            }
             result = outcome;
             error = message;
             m_IsDone = true;

@@ -119,7 +119,8 @@ namespace SytaRen.EyeTracking.Tobii
                 }
                 return true;
             }
-			catch (System.InvalidOperationException)
+			// Off Windows the service controller throws PlatformNotSupportedException instead.
+			catch (Exception e) when (e is InvalidOperationException || e is PlatformNotSupportedException)
 			{
                 Debug.LogWarningFormat("Not allowed to handle services.");
                 ExceptionLogger.LogError(

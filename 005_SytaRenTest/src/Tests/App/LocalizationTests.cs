@@ -1,0 +1,40 @@
+using System.Collections.Generic;
+using SmartLocalization;
+using SytaRen.Extensions;
+using SytaRen.TransferModel.Customer;
+using UnityEngine;
+using Xunit;
+
+namespace SytaRen.Test.Tests.App
+{
+    /// <summary>
+    /// No language texts ship, so every key is answered with itself and no culture is supported.
+    /// </summary>
+    public class LocalizationTests
+    {
+        [Fact]
+        public void LookupsWithoutTextsFallBackToTheirKeys()
+        {
+            using var program = new TestProgram();
+            var language = program.Resolve<LanguageManager>();
+
+            Assert.Equal("login.version", language.GetTextValueFormatted("login.version", "1.0.0"));
+            Assert.Equal("enum.datasource.unilogin", language.GetEnumValue(DataSource.UniLogin));
+            Assert.Empty(language.GetTextArray("teacher.students.columns"));
+        }
+
+        [Theory]
+        [InlineData("da-DK", "Language \"da-DK\" or \"da\" not supported. Fix your configuration.")]
+        [InlineData("da", "Language \"da\" not supported. Fix your configuration.")]
+        public void UnsupportedLanguageIsTriedWithoutItsCountryThenReported(string configured, string warning)
+        {
+            using var program = new TestProgram();
+            var warnings = new List<string>();
+            Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Warning) warnings.Add(text); };
+
+            program.Resolve<LanguageManager>().SetLanguage(configured);
+
+            Assert.Equal(new[] { warning }, warnings);
+        }
+    }
+}
