@@ -107,7 +107,7 @@ namespace SytaRen.Utilities
 			float interval = (max - min) / bins;
 			for (int i = 0; i < bins; i++)
 			{
-				int binStart = (int)Math.Ceiling(min + i * interval);
+				int binStart = (int)Math.Floor(min + i * interval) + 1;
 				int binEnd = (int)Math.Floor(min + (i + 1) * interval);
 				if (i == 0)
 					binStart = (int)Math.Floor(min);

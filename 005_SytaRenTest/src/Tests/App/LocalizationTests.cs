@@ -8,7 +8,7 @@ using Xunit;
 namespace SytaRen.Test.Tests.App
 {
     /// <summary>
-    /// No language texts ship, so every key is answered with itself and no culture is supported.
+    /// The shipped cultures are da-DK and en-GB without texts, so every key is answered with itself.
     /// </summary>
     public class LocalizationTests
     {
@@ -24,17 +24,22 @@ namespace SytaRen.Test.Tests.App
         }
 
         [Theory]
-        [InlineData("da-DK", "Language \"da-DK\" or \"da\" not supported. Fix your configuration.")]
+        [InlineData("en-GB", null)]
+        [InlineData("da-AT", "Language \"da-AT\" or \"da\" not supported. Fix your configuration.")]
         [InlineData("da", "Language \"da\" not supported. Fix your configuration.")]
         public void UnsupportedLanguageIsTriedWithoutItsCountryThenReported(string configured, string warning)
         {
             using var program = new TestProgram();
             var warnings = new List<string>();
             Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Warning) warnings.Add(text); };
+            var language = program.Resolve<LanguageManager>();
+            string changedTo = null;
+            language.OnChangeLanguage += manager => changedTo = configured;
 
-            program.Resolve<LanguageManager>().SetLanguage(configured);
+            language.SetLanguage(configured);
 
-            Assert.Equal(new[] { warning }, warnings);
+            Assert.Equal(warning == null ? new string[0] : new[] { warning }, warnings);
+            Assert.Equal(warning == null ? configured : null, changedTo);
         }
     }
 }

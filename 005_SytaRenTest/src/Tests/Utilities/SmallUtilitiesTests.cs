@@ -27,6 +27,12 @@ namespace SytaRen.Test.Tests.Utilities
 		}
 
 		[Fact]
+		public void FloatBinsDoNotShareTheirBoundaries()
+		{
+			Assert.Equal(new[] { new[] { 0, 5 }, new[] { 6, 11 } }, PrimitiveUtils.Bin(0f, 10f, 2));
+		}
+
+		[Fact]
 		public void CrontabBuildsFiveFields()
 		{
 			var crontab = new Crontab(dayOfWeek: null).SetValues(Crontab.Field.Minute, 0, 30).SetRange(Crontab.Field.Hour, 8, 16);
