@@ -49,7 +49,8 @@ namespace SytaRen.Test.Tests
             DRASATORInstaller.Install(Container);
             // The EventManager prefab carries only the EventManager and the EventSystem components;
             // no prefab is shipped, so the test binds the components themselves.
-            Container.Rebind<EventManager>().FromNewComponentOnNewGameObject().AsSingle();
+            var events = new GameObject("EventManager", typeof(UnityEngine.EventSystems.EventSystem));
+            Container.Rebind<EventManager>().FromInstance(events.AddComponent<EventManager>()).AsSingle();
             if (testInstaller)
             {
                 TestInstaller.Install(Container);

@@ -5,7 +5,6 @@ using SytaRen.EyeTracking;
 using SytaRen.EyeTracking.Tobii;
 using SytaRen.Screen;
 using UnityEngine;
-using UnityEngine.EventSystems;
 
 namespace SytaRen.Test.Tests.EyeTracking
 {
@@ -32,12 +31,10 @@ namespace SytaRen.Test.Tests.EyeTracking
 
         /// <summary>
         /// Makes every tracker the program creates the given one, starts the GazeHandler and runs
-        /// past its first second, in which it passes no gaze on. The EventManager prefab carries
-        /// the EventSystem the gaze raycasts through.
+        /// past its first second, in which it passes no gaze on.
         /// </summary>
         public static GazeHandler StartGazeHandler(this TestProgram program, IEyeTracker tracker)
         {
-            program.Resolve<EventManager>().gameObject.AddComponent<EventSystem>();
             program.Container.BindSubstitute<EyeTrackerFactory>(f => f.Create(Arg.Any<EyeTrackerType>()).Returns(tracker));
             var gazeHandler = program.Resolve<GazeHandler>();
             program.Frames(61);

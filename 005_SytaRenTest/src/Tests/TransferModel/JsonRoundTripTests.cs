@@ -13,8 +13,8 @@ namespace SytaRen.Test.Tests.TransferModel
 {
 	public class JsonRoundTripTests
 	{
-		// The settings 003 builds (not in the test build yet): Configuration.JSON_SETTINGS, used to send,
-		// and HttpResponse.JSON_SETTINGS, used to read answers.
+		// The settings 003 uses: Configuration.JSON_SETTINGS to send and HttpResponse's private
+		// JSON_SETTINGS to read answers; this library test restates them rather than start the program.
 		static readonly JsonSerializerSettings Send = new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Auto };
 		static readonly JsonSerializerSettings Read = new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.None };
 

@@ -9,7 +9,6 @@ using SytaRen.Screen.Wizard;
 using SytaRen.Web;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace SytaRen.Test.Tests.Wizards
@@ -42,8 +41,6 @@ namespace SytaRen.Test.Tests.Wizards
             Program.Container.Rebind<IScreenController>().FromInstance(Screens);
             Program.Container.Rebind<IScreenInfo>().FromInstance(Screens);
             Program.Container.Rebind<IToast>().FromInstance(Toast);
-            // The EventManager prefab also carries the EventSystem that input fields ask for focus.
-            Events.gameObject.AddComponent<EventSystem>();
             Program.Resolve<NavigationController>();
             Events.SubscribeTo<GuiWizard.Config>(EventManager.Event.OnShowWizard, (source, config) => Shown = config);
             Events.SubscribeTo(EventManager.Event.OnBack, () => Backs++);
