@@ -81,7 +81,7 @@ namespace SytaRen.Utilities
 			}
 			return first;
 		}
-		public static int[] Range(int first, int last)
+		public static int[] Range(this int first, int last)
 		{
 			// The long overload does the work; values are cast back to int.
 			return Range((long)first, last).Select(l => (int)l).ToArray();

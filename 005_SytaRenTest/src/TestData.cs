@@ -12,6 +12,7 @@ using SytaRen.TransferModel.External;
 using SytaRen.TransferModel.Planning;
 using SytaRen.TransferModel.Session;
 using SytaRen.TransferModel.User;
+using SytaRen.Utilities;
 using SytaRen.Utilities.Extensions;
 using UnityEngine;
 

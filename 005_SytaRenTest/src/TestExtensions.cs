@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using NSubstitute;
 using Zenject;
+using Debug = UnityEngine.Debug;
 
 namespace SytaRen.Test
 {

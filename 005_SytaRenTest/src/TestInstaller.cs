@@ -1,7 +1,9 @@
 using SytaRen.Audio;
 using SytaRen.Services;
 using SytaRen.TransferModel.Customer;
+using SytaRen.TransferModel.External;
 using SytaRen.TransferModel.User;
+using SytaRen.Utilities;
 using SytaRen.Web;
 using NSubstitute;
 using Zenject;

@@ -127,10 +127,10 @@ namespace SytaRen
 						if (wordIndex != lastHoverWord)
 						{
 							var wordInfo = labelText.textInfo.wordInfo[wordIndex];
-							ColorOnlyCharacters(PrimitiveUtils.Range(wordInfo.firstCharacterIndex, wordInfo.lastCharacterIndex));
+							ColorOnlyCharacters(wordInfo.firstCharacterIndex.Range(wordInfo.lastCharacterIndex));
 							lastHoverWord = wordIndex;
 							// report the character under cursor
-							var wordValue = new HelpCharacterEventValue(GetWordIndex(), PrimitiveUtils.Range(wordInfo.firstCharacterIndex, wordInfo.lastCharacterIndex));
+							var wordValue = new HelpCharacterEventValue(GetWordIndex(), wordInfo.firstCharacterIndex.Range(wordInfo.lastCharacterIndex));
 							EventManager.TriggerEvent(EventManager.Event.OnHelpCharacter, this, wordValue);
 						}
 					}

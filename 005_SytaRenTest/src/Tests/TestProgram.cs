@@ -85,6 +85,8 @@ namespace SytaRen.Test.Tests
             typeof(GuiMenu).GetField("logo", BindingFlags.NonPublic | BindingFlags.Instance)
                 .SetValue(menu, new GameObject("Logo", typeof(UnityEngine.UI.Image)).AddComponent<UnityEngine.UI.Button>());
             loading.Menu = menu;
+            // An IInitializable root: the program's start initializes it, so a server error fails the running task.
+            loading.Initialize();
             overlay.SetActive(true);
             return loading;
         }

@@ -42,6 +42,7 @@ using Vectrosity;
 
 using Zenject;
 
+using static SytaRen.Extensions.UnityExtensions;
 using static SytaRen.TransferModel.Session.SessionData;
 
 namespace SytaRen.Screen

@@ -76,7 +76,7 @@ namespace SytaRen.EyeTracking.Tobii
 			{
 				ValidateTobiiService();
 
-                tobiipro = new TobiiProSDK(Runner);
+                tobiipro = new TobiiProSDK(Runner) { ExceptionLogger = ExceptionLogger };
                 bool trackerFound = tobiipro.CheckTrackerConnected();
                 Debug.LogFormat("TobiiPro TrackerFound = {0}", trackerFound);
                 if (!trackerFound)
