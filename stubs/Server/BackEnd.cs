@@ -31,6 +31,11 @@ namespace SytaRen.ServerStandIn {
         /// </summary>
         private static readonly HashSet<string> SINGLE = new HashSet<string> { "user/settings", "plannedreading/chain", "report" };
 
+        /// <summary>
+        /// The password-change notice, as the model numbers UserNotice.
+        /// </summary>
+        private const int CHANGE_PASSWORD = 3;
+
         private record Reply(int Status, string ContentType, byte[] Body);
 
         public static void Main(string[] args) {
@@ -109,6 +114,30 @@ namespace SytaRen.ServerStandIn {
                 }
                 case ("GET", "plannedreading/next"):
                     return Json(NextReading(store, Long("userid"), Long("institutionid")));
+                case ("GET", "plannedreading") when query.ContainsKey("userid"):
+                    return Json(new JArray(store.Items("plannedreading").Where(r => (long?) r["inst_id"] == Long("institutionid") && IsFor(store, r, Long("userid")))));
+
+                case ("POST", "account/register"): {
+                    var institution = store.Items("user").SelectMany(u => u["inst"].Children<JObject>()).FirstOrDefault(i => (string) i["id"] == form?["InstitutionId"].ToString());
+                    if (institution == null)
+                        return Error(404, "not_found", "No such institution.");
+                    var user = new JObject {
+                        ["id"] = 0, ["source"] = 0, ["source_key"] = null, ["creation_time"] = DateTimeOffset.UtcNow.ToString("o"),
+                        ["inst"] = new JArray(institution), ["instgroups"] = new JArray(), ["consent"] = new JArray(),
+                        ["auth_inst"] = new JArray(), ["notices"] = new JArray(), ["plan"] = institution["plan"],
+                    };
+                    Apply(store, user, form);
+                    return Json(store.Save("user", user));
+                }
+                case ("POST", "account/update"): {
+                    var user = store.Items("user").FirstOrDefault(u => (string) u["id"] == form?["UserId"].ToString());
+                    if (user == null)
+                        return Error(404, "not_found", "No such user.");
+                    Apply(store, user, form);
+                    return Json(user);
+                }
+                case ("GET", "user/stats"):
+                    return Json(new JArray(UserStats(store, query)));
 
                 case ("POST", "session/data"): {
                     if (body is not JObject data || data["info"] is not JObject info)
@@ -147,8 +176,12 @@ namespace SytaRen.ServerStandIn {
                     return Json(info["id"]);
                 }
                 case ("POST", "session/info/survey"): {
-                    if (body is not JObject answer || !store.Sessions.TryGetValue((long?) answer["session_id"] ?? 0, out var data))
+                    // An answer resent from the offline cache names its session only in the parameter.
+                    var answer = body as JObject;
+                    var id = (long?) answer?["session_id"] > 0 ? (long) answer["session_id"] : Long("sessionid");
+                    if (answer == null || !store.Sessions.TryGetValue(id, out var data))
                         return Error(404, "not_found", "No such session.");
+                    answer["session_id"] = id;
                     if (data["survey"] is not JArray survey)
                         data["survey"] = survey = new JArray();
                     survey.Add(answer);
@@ -285,19 +318,71 @@ namespace SytaRen.ServerStandIn {
         }
 
         /// <summary>
+        /// The account form onto a user: the fields it fills in (an empty one leaves the value), its
+        /// password, and the password-change notice, held while ChangePassword is True.
+        /// </summary>
+        private static void Apply(Store store, JObject user, IFormCollection form) {
+            var passwords = (JObject) store.Seed["passwords"];
+            var password = (string) passwords[(string) user["username"] ?? string.Empty];
+            foreach (var (field, name) in new[] { ("Username", "username"), ("FullName", "full_name"), ("Email", "e-mail") })
+                if (!string.IsNullOrEmpty(form[field]))
+                    user[name] = form[field].ToString();
+            if (bool.TryParse(form["IsTeacher"], out var teacher))
+                user["teacher"] = teacher;
+            if (!string.IsNullOrEmpty(form["Password"]))
+                password = form["Password"];
+            passwords[(string) user["username"]] = password;
+            var notices = new JArray(user["notices"].Where(n => (int?) n["first"] != CHANGE_PASSWORD));
+            if (bool.TryParse(form["ChangePassword"], out var change) && change)
+                notices.Add(new JObject { ["first"] = CHANGE_PASSWORD, ["second"] = null });
+            user["notices"] = notices;
+        }
+
+        /// <summary>
+        /// A UserStats for each pupil the query names (instid: of that institution, teacherid: of
+        /// the teacher's institutions, ids: those): the user, whether it is shown (as last set
+        /// through user/visible) and its last stored session. The statistics are not computed, so
+        /// the model's defaults stand.
+        /// </summary>
+        private static IEnumerable<JObject> UserStats(Store store, IQueryCollection query) {
+            var institutions = query.ContainsKey("teacherid")
+                ? Store.Ids(store.Items("user").FirstOrDefault(u => (string) u["id"] == query["teacherid"])?["inst"]).ToHashSet()
+                : query.ContainsKey("instid") ? new HashSet<string> { query["instid"] } : null;
+            var ids = query.ContainsKey("ids") ? query["ids"].ToString().Split(',').ToHashSet() : null;
+            return store.Items("user")
+                .Where(u => (bool?) u["teacher"] != true && (institutions == null || Store.Ids(u["inst"]).Any(institutions.Contains)) && (ids == null || ids.Contains((string) u["id"])))
+                .Select(user => {
+                    var id = Store.IdOf(user);
+                    var last = store.Sessions.Values.Select(d => d["info"]).Where(i => (long?) i["user_id"] == id).OrderBy(i => (DateTimeOffset?) i["start_time"]).LastOrDefault();
+                    var visible = store.Items("user/visible").LastOrDefault(v => (string) v["userid"] == id.ToString());
+                    return new JObject {
+                        ["user"] = user, ["visible"] = visible?["value"] ?? true,
+                        ["last_session"] = last?["start_time"], ["last_session_id"] = last?["id"],
+                    };
+                });
+        }
+
+        private static bool Has(JToken list, long id) => Store.Ids(list).Contains(id.ToString());
+
+        /// <summary>
+        /// A planned reading is for the pupil it names, and for the members of its reading group.
+        /// </summary>
+        private static bool IsFor(Store store, JObject reading, long userId) =>
+            Has(reading["users"], userId) || store.Items("readinggroup").Any(g => (long?) g["id"] == (long?) reading["group"] && Has(g["members"], userId));
+
+        /// <summary>
         /// The pupil's settings, the first open planned reading that targets the pupil and that
         /// the pupil has not completed, its books (else those of the settings, else all), and the
         /// last page reached in each book not yet finished.
         /// </summary>
         private static JObject NextReading(Store store, long userId, long institutionId) {
-            bool Has(JToken list, long id) => Store.Ids(list).Contains(id.ToString());
             var settings = store.Items("user/settings").FirstOrDefault(s => (long?) s.SelectToken("user.id") == userId && (long?) s["inst"] == institutionId);
             var sessions = store.Sessions.Values.Select(d => d["info"])
                 .Where(i => (long?) i["user_id"] == userId && (long?) i["inst_id"] == institutionId)
                 .OrderBy(i => (long) i["id"]).ToList();
             var reading = store.Items("plannedreading").FirstOrDefault(r =>
                 (bool?) r["hidden"] != true && (long?) r["inst_id"] == institutionId && !Has(r["excluded"], userId)
-                && (Has(r["users"], userId) || store.Items("readinggroup").Any(g => (long?) g["id"] == (long?) r["group"] && Has(g["members"], userId)))
+                && IsFor(store, r, userId)
                 && !sessions.Any(i => (long?) i["reading_id"] == (long?) r["id"] && (bool?) i["complete"] == true));
             var options = reading?.SelectToken("settings.book_options") as JArray ?? settings?.SelectToken("reading.book_options") as JArray;
             var books = store.Items("book").Where(b => options == null || options.Count == 0 || Has(options, Store.IdOf(b)));

@@ -17,14 +17,15 @@ namespace SytaRen.Test.Tests.Server
     /// names: the real Configuration and server connection, the Canvas parts the server-backed jobs
     /// reach but don't test as substitutes (a screen stack with the login screen on top, the toast),
     /// the loading overlay, and the roots made as the scene's context makes them. The navigation
-    /// root is left out: it answers the jobs' events by showing the Canvas's screens.
+    /// root is left out unless a job needs it (the wizards it opens): it answers the jobs' events by
+    /// showing the Canvas's screens.
     /// </summary>
     internal static class ServerProgram
     {
         public const string Address = "http://127.0.0.1:5080";
 
         /// <summary>bind adds what must be bound before the roots are made.</summary>
-        public static TestProgram Start(Action<DiContainer> bind = null)
+        public static TestProgram Start(Action<DiContainer> bind = null, bool navigation = false)
         {
             var program = new TestProgram(testInstaller: false);
             var loginObject = new GameObject("GuiLogin");
@@ -37,7 +38,10 @@ namespace SytaRen.Test.Tests.Server
             program.Container.Rebind<IScreenController>().FromInstance(screens);
             program.Container.Rebind<IScreenInfo>().FromInstance(screens);
             program.Container.BindSubstitute<IToast>();
-            program.Container.Unbind<NavigationController>();
+            if (!navigation)
+            {
+                program.Container.Unbind<NavigationController>();
+            }
             bind?.Invoke(program.Container);
             // The overlay's services are made when it is, so it comes after the substitutes.
             program.AddLoadingOverlay();

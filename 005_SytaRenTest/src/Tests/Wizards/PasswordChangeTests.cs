@@ -1,16 +1,15 @@
 using System.Linq;
-using System.Net;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using NSubstitute;
 using SytaRen.Extensions;
-using SytaRen.Screen;
+using SytaRen.ServerStandIn;
 using SytaRen.Services;
-using SytaRen.TransferModel.Basic;
-using SytaRen.TransferModel.Customer;
+using SytaRen.Test.Tests.Server;
 using SytaRen.TransferModel.Meta;
 using SytaRen.TransferModel.User;
 using SytaRen.Web;
 using TMPro;
-using UnityEngine;
 using Xunit;
 
 namespace SytaRen.Test.Tests.Wizards
@@ -20,19 +19,14 @@ namespace SytaRen.Test.Tests.Wizards
         [Fact]
         public void LoginWithAPasswordNoticeChangesThePasswordAndClearsTheNotice()
         {
-            using var app = new WizardProgram();
-            var user = new User { Id = 2, Username = "elev", FullName = "Elev" };
-            user.Institutions.Add(TestData.Get<Institution>(1));
-            user.Notices.Add(new JsonTuple<UserNotice, string>(UserNotice.ChangePassword, null));
-            app.Server.Authenticate("elev", "elev123", Arg.InvokeDelegate<ResponseDelegate<User>>(user, HttpStatusCode.OK), Arg.Any<ErrorDelegate>());
-            app.Server.UpdateUser(Arg.Any<RegisterModel>(), Arg.InvokeDelegate<ResponseDelegate<User>>(user, HttpStatusCode.OK), Arg.Any<ErrorDelegate>());
-            var loginScreen = new GameObject("GuiLogin");
-            loginScreen.SetActive(false);
-            app.Screens.GetTopScreen<GuiLogin>().Returns(loginScreen.AddComponent<GuiLogin>());
-            var login = app.Program.Container.InstantiateComponentOnNewGameObject<LoginManager>();
+            using var server = BackEnd.Start(ServerProgram.Address);
+            server.Services.GetRequiredService<Store>().Read(s => s.Items("user").Single(u => (string) u["username"] == "elev")["notices"] =
+                new JArray(new JObject { ["first"] = (int) UserNotice.ChangePassword, ["second"] = null }));
+            using var app = new WizardProgram(ServerProgram.Start());
+            var login = app.Program.Resolve<ILoginManager>();
 
             login.Login("elev", "elev123");
-            Assert.True(app.Program.RunUntil(() => app.Shown != null, 60));
+            Assert.True(app.Program.RunUntil(() => app.Shown != null));
             var config = app.Shown;
             Assert.Equal("wizard.passwordchange.header", config.HeaderText);
             Assert.Equal(new[] { "labelPass hintSame", "inputPass", "inputRepeat" },
@@ -51,13 +45,15 @@ namespace SytaRen.Test.Tests.Wizards
             wizard.GetWizardComponent<TMP_InputField>("inputRepeat").text = "hemmelig";
             Assert.Equal(DRASATORConstants.CHECK_ON_CODE, hint.text);
             Assert.True(config.WizardController.OnWizardCompleted(wizard));
-            app.Program.Frames(5);
-
-            app.Server.Received().UpdateUser(Arg.Is<RegisterModel>(m => m.UserId == 2 && m.Username == "elev"
-                && m.Password == "hemmelig" && !m.ChangePassword), Arg.Any<ResponseDelegate<User>>(), Arg.Any<ErrorDelegate>());
+            Assert.True(app.Program.RunUntil(() => app.Backs == 1));
             app.Toast.Received().Show("toast.passwordchanged", false);
-            Assert.Equal(1, app.Backs);
-            Assert.Same(user, login.CurrentUser);
+
+            // The new password logs in, and the notice is gone: no wizard is shown again.
+            var changed = login.CurrentUser;
+            login.Login("elev", "hemmelig");
+            Assert.True(app.Program.RunUntil(() => login.CurrentUser != changed));
+            Assert.Empty(login.CurrentUser.Notices);
+            Assert.Same(config, app.Shown);
         }
 
         [Theory]

@@ -4,7 +4,9 @@ using System.Net;
 using NSubstitute;
 using SytaRen.Extensions;
 using SytaRen.Screen.Wizard;
+using SytaRen.ServerStandIn;
 using SytaRen.Services;
+using SytaRen.Test.Tests.Server;
 using SytaRen.TransferModel.Basic;
 using SytaRen.TransferModel.Book;
 using SytaRen.TransferModel.Customer;
@@ -29,32 +31,30 @@ namespace SytaRen.Test.Tests.Wizards
         }
 
         [Fact]
-        public void CreatingATeacherAtALocalInstitutionRegistersTheForm()
+        public void ATeacherCreatedAtALocalInstitutionLogsIn()
         {
-            using var app = new WizardProgram();
-            var institution = TestData.Get<Institution>(2);
-            app.Program.Resolve<ILoginManager>().SelectedInstitution.Returns(institution);
-            app.Server.GetInstitutionConsents(2, Arg.InvokeDelegate<ResponseDelegate<List<string>>>(new List<string> { "Research" }, HttpStatusCode.OK), Arg.Any<ErrorDelegate>());
-            app.Server.Register(Arg.Any<RegisterModel>(), Arg.InvokeDelegate<ResponseDelegate<long>>(9L, HttpStatusCode.OK), Arg.Any<ErrorDelegate>());
+            using var server = BackEnd.Start(ServerProgram.Address);
+            using var app = new WizardProgram(ServerProgram.Start(navigation: true));
+            var login = app.Program.LogIn("laerer", "laerer123");
 
             var config = app.Open(EventManager.Event.OnCreateUser);
             Assert.Equal(new[] { "wizard.user.steps0", "wizard.user.steps1", "student.settings.step1",
                 "wizard.reading.steps1", "wizard.reading.steps2", "wizard.reading.steps3" }, config.Tabs.ConvertAll(t => t.Text));
             var wizard = app.Build(config, 3);
             config.WizardController.OnWizardConfigured(wizard);
-            Assert.Same(institution, wizard.GetWizardComponent<TMP_Dropdown>("ddInst").GetTag<Institution>());
+            Assert.Same(login.SelectedInstitution, wizard.GetWizardComponent<TMP_Dropdown>("ddInst").GetTag<Institution>());
             Fill(wizard, "laerer2", "hemmelig", "hemmelig", "Ny Laerer", "ny@skole.dk");
             wizard.GetWizardComponent<Toggle>("toggleTeacher").SetIsOnWithoutNotify(true);
 
             Assert.True(config.WizardController.OnWizardCompleted(wizard));
-            app.Program.Frames(5);
-
-            app.Server.Received(1).Register(Arg.Is<RegisterModel>(m => m.Username == "laerer2" && m.Password == "hemmelig"
-                && m.FullName == "Ny Laerer" && m.Email == "ny@skole.dk" && m.InstitutionId == 2 && m.IsTeacher
-                && !m.IsAdmin && !m.ChangePassword), Arg.Any<ResponseDelegate<long>>(), Arg.Any<ErrorDelegate>());
-            app.Server.DidNotReceiveWithAnyArgs().SaveUserSettings(default, default, default);
+            Assert.True(app.Program.RunUntil(() => app.Backs == 1));
             app.Toast.Received().Show("wizard.user.created.teacher", false);
-            Assert.Equal(1, app.Backs);
+
+            var creator = login.CurrentUser;
+            login.Login("laerer2", "hemmelig");
+            Assert.True(app.Program.RunUntil(() => login.CurrentUser != creator));
+            Assert.Equal(("laerer2", "Ny Laerer", "ny@skole.dk", true, "Eksempelskolen"), (login.CurrentUser.Username,
+                login.CurrentUser.FullName, login.CurrentUser.Email, login.CurrentUser.IsTeacher, login.SelectedInstitution.Name));
         }
 
         [Theory]

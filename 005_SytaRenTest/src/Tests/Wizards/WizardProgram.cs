@@ -23,9 +23,9 @@ namespace SytaRen.Test.Tests.Wizards
     /// </summary>
     internal sealed class WizardProgram : IDisposable
     {
-        public TestProgram Program { get; } = new TestProgram();
-        public IScreenController Screens { get; } = Substitute.For<IScreenController>();
-        public IToast Toast { get; } = Substitute.For<IToast>();
+        public TestProgram Program { get; }
+        public IScreenController Screens { get; }
+        public IToast Toast { get; }
         public IServerAPI Server => Program.Resolve<IServerAPI>();
         public EventManager Events => Program.Resolve<EventManager>();
 
@@ -35,13 +35,26 @@ namespace SytaRen.Test.Tests.Wizards
         /// <summary>How often the program stepped back (the screen stack is a substitute).</summary>
         public int Backs { get; private set; }
 
-        public WizardProgram()
+        /// <summary>
+        /// started: a program already started with its loading overlay, substitutes for the screen
+        /// stack and toast, and its roots (ServerProgram.Start; with navigation where the job opens
+        /// its wizard through NavigationController). Without one, the program is made here, with
+        /// TestInstaller's substitute server.
+        /// </summary>
+        public WizardProgram(TestProgram started = null)
         {
-            Program.AddLoadingOverlay();
-            Program.Container.Rebind<IScreenController>().FromInstance(Screens);
-            Program.Container.Rebind<IScreenInfo>().FromInstance(Screens);
-            Program.Container.Rebind<IToast>().FromInstance(Toast);
-            Program.Resolve<NavigationController>();
+            Program = started ?? new TestProgram();
+            if (started == null)
+            {
+                Program.AddLoadingOverlay();
+                var screens = Substitute.For<IScreenController>();
+                Program.Container.Rebind<IScreenController>().FromInstance(screens);
+                Program.Container.Rebind<IScreenInfo>().FromInstance(screens);
+                Program.Container.Rebind<IToast>().FromInstance(Substitute.For<IToast>());
+                Program.Resolve<NavigationController>();
+            }
+            Screens = Program.Resolve<IScreenController>();
+            Toast = Program.Resolve<IToast>();
             Events.SubscribeTo<GuiWizard.Config>(EventManager.Event.OnShowWizard, (source, config) => Shown = config);
             Events.SubscribeTo(EventManager.Event.OnBack, () => Backs++);
             Program.Frames();
