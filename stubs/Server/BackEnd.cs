@@ -36,6 +36,11 @@ namespace SytaRen.ServerStandIn {
         /// </summary>
         private const int CHANGE_PASSWORD = 3;
 
+        /// <summary>
+        /// The refusal of a taken username, as the model numbers RequestError.ErrorType.
+        /// </summary>
+        private const int INVALID_USER = 1;
+
         private record Reply(int Status, string ContentType, byte[] Body);
 
         public static void Main(string[] args) {
@@ -117,10 +122,16 @@ namespace SytaRen.ServerStandIn {
                 case ("GET", "plannedreading") when query.ContainsKey("userid"):
                     return Json(new JArray(store.Items("plannedreading").Where(r => (long?) r["inst_id"] == Long("institutionid") && IsFor(store, r, Long("userid")))));
 
+                case ("GET", "institution/consent"):
+                    return Json(store.Seed["consents"]?[query["id"].ToString()] ?? new JArray());
+                case ("GET", "account/validate"):
+                    return Json(new JObject { ["result"] = User(store, query["username"]) == null });
                 case ("POST", "account/register"): {
                     var institution = store.Items("user").SelectMany(u => u["inst"].Children<JObject>()).FirstOrDefault(i => (string) i["id"] == form?["InstitutionId"].ToString());
                     if (institution == null)
                         return Error(404, "not_found", "No such institution.");
+                    if (User(store, form["Username"]) != null)
+                        return Error(409, "invalid_user", "The username is taken.", INVALID_USER);
                     var user = new JObject {
                         ["id"] = 0, ["source"] = 0, ["source_key"] = null, ["creation_time"] = DateTimeOffset.UtcNow.ToString("o"),
                         ["inst"] = new JArray(institution), ["instgroups"] = new JArray(), ["consent"] = new JArray(),
@@ -138,6 +149,13 @@ namespace SytaRen.ServerStandIn {
                 }
                 case ("GET", "user/stats"):
                     return Json(new JArray(UserStats(store, query)));
+                case ("POST", "user/settings") when body is JObject settings: {
+                    // Login reads the consents from the user, so those the settings give go there too.
+                    var user = store.Items("user").FirstOrDefault(u => Store.IdOf(u) == Store.IdOf(settings));
+                    if (user != null)
+                        user["consent"] = new JArray(settings["consent"].Where(c => (bool?) c["pos"] == true).Select(c => c["key"]));
+                    return Json(store.Save(path, settings));
+                }
 
                 case ("POST", "session/data"): {
                     if (body is not JObject data || data["info"] is not JObject info)
@@ -287,8 +305,7 @@ namespace SytaRen.ServerStandIn {
                 return Error(400, "invalid_client", "Unknown client.");
             if (form["scope"] != (string) client["scope"])
                 return Error(400, "invalid_scope", "Unknown scope.");
-            var username = form["username"].ToString();
-            var user = store.Items("user").FirstOrDefault(u => string.Equals((string) u["username"], username, StringComparison.OrdinalIgnoreCase));
+            var user = User(store, form["username"]);
             if (user == null || (string) store.Seed["passwords"][(string) user["username"]] != form["password"])
                 return Error(400, "invalid_grant", "invalid_username_or_password");
             var token = JwtBuilder.Create()
@@ -298,6 +315,12 @@ namespace SytaRen.ServerStandIn {
                 .Encode();
             return Json(new JObject { ["access_token"] = token, ["expires_in"] = 31536000, ["token_type"] = "Bearer" });
         }
+
+        /// <summary>
+        /// The user that holds the username, compared without case, or null.
+        /// </summary>
+        private static JObject User(Store store, string username) =>
+            store.Items("user").FirstOrDefault(u => string.Equals((string) u["username"], username, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>
         /// The user id of a bearer token this server signed, or 0.
@@ -406,7 +429,7 @@ namespace SytaRen.ServerStandIn {
 
         private static Reply Text(string text) => new Reply(200, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes(text));
 
-        private static Reply Error(int status, string error, string description) =>
-            new Reply(status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(new JObject { ["code"] = 0, ["error"] = error, ["error_description"] = description }.ToString(Formatting.None)));
+        private static Reply Error(int status, string error, string description, int code = 0) =>
+            new Reply(status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(new JObject { ["code"] = code, ["error"] = error, ["error_description"] = description }.ToString(Formatting.None)));
     }
 }

@@ -1,9 +1,12 @@
 using System.Collections.Generic;
+using System.Linq;
 using NSubstitute;
 using SytaRen.Screen;
 using SytaRen.ServerStandIn;
 using SytaRen.Services;
 using SytaRen.TransferModel.Meta;
+using SytaRen.TransferModel.User;
+using SytaRen.Web;
 using Xunit;
 
 namespace SytaRen.Test.Tests.Server
@@ -42,6 +45,40 @@ namespace SytaRen.Test.Tests.Server
             Assert.Equal(new object[] { RequestError.ErrorType.InvalidAuthentication }, codes);
             Assert.Null(login.CurrentUser);
             program.Resolve<IToast>().Received(1).Show("error.login", false);
+        }
+
+        [Fact]
+        public void APupilIsLetInOnlyOnceTheTeachersSettingsGiveInformedRights()
+        {
+            using var server = BackEnd.Start(ServerProgram.Address);
+            using var program = ServerProgram.Start();
+            var api = program.Resolve<IServerAPI>();
+            var toast = program.Resolve<IToast>();
+            var pupils = 0;
+            program.Resolve<EventManager>().SubscribeTo(EventManager.Event.OnStudentLoggedIn, () => pupils++);
+            var login = program.LogIn("laerer", "laerer123");
+            long id = 0;
+            api.Register(new RegisterModel { Username = "nyelev", Password = "hemmelig", FullName = "Ny Elev", InstitutionId = 1 }, (r, s) => id = r);
+            Assert.True(program.RunUntil(() => id > 0));
+
+            login.Login("nyelev", "hemmelig");
+            Assert.True(program.RunUntil(() => toast.ReceivedCalls().Any()));
+            toast.Received(1).Show("error.studentnotinformed", true);
+            Assert.Equal(0, pupils);
+
+            login.Login("laerer", "laerer123");
+            Assert.True(program.RunUntil(() => login.CurrentUser.IsTeacher));
+            var settings = new UserSettings { InstitutionId = 1 };
+            settings.Id = id;
+            settings.ConsentOptions.Add(new UserSettings.ConsentOption { ConsentKey = "InformedRights", IsPositive = true });
+            var saved = false;
+            api.SaveUserSettings(settings, (r, s) => saved = r, (e, s) => { });
+            Assert.True(program.RunUntil(() => saved));
+
+            login.Login("nyelev", "hemmelig");
+            Assert.True(program.RunUntil(() => pupils == 1));
+            Assert.Equal("nyelev", login.CurrentUser.Username);
+            toast.Received(1).Show("error.studentnotinformed", true);
         }
     }
 }

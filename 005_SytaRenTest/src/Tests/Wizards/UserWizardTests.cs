@@ -76,8 +76,9 @@ namespace SytaRen.Test.Tests.Wizards
         [Fact]
         public void OnlyAWellFormedUsernameIsCheckedWithTheServer()
         {
-            using var app = new WizardProgram();
-            app.Server.ValidateUsername("abc", Arg.InvokeDelegate<ResponseDelegate<bool>>(true, HttpStatusCode.OK), Arg.Any<ErrorDelegate>());
+            using var server = BackEnd.Start(ServerProgram.Address);
+            using var app = new WizardProgram(ServerProgram.Start());
+            app.Program.LogIn("laerer", "laerer123");
             var controller = new UserWizardController(TestData.Get<Institution>(2), new List<BookInfo>(), null,
                 CultureInfo.InvariantCulture, (r, s) => { }, () => { }, e => { });
             var wizard = app.Build(controller.GetWizardConfig(), 2);
@@ -85,11 +86,13 @@ namespace SytaRen.Test.Tests.Wizards
             var input = wizard.GetWizardComponent<TMP_InputField>(UserWizardController.INPUT_USERNAME);
             var hint = wizard.GetWizardComponent<TMP_Text>("hintUsername");
 
+            // Too short: the hint is set at once, without a reply.
             input.onEndEdit.Invoke("ab");
             Assert.Equal("wizard.user.username.taken", hint.text);
-            app.Server.DidNotReceiveWithAnyArgs().ValidateUsername(default, default, default);
-            input.onEndEdit.Invoke("abc");
-            Assert.Equal(DRASATORConstants.CHECK_ON_CODE, hint.text);
+            input.onEndEdit.Invoke("nyelev");
+            Assert.True(app.Program.RunUntil(() => hint.text == DRASATORConstants.CHECK_ON_CODE));
+            input.onEndEdit.Invoke("elev");
+            Assert.True(app.Program.RunUntil(() => hint.text == "wizard.user.username.taken"));
         }
 
         [Theory]
