@@ -58,8 +58,8 @@ namespace SytaRen.TransferModel.Basic
 
             var other = obj as JsonTuple<T1, T2>;
 
-            return this.First.Equals(other.First)
-                && this.Second.Equals(other.Second);
+            return object.Equals(this.First, other.First)
+                && object.Equals(this.Second, other.Second);
         }
 
 
@@ -117,7 +117,7 @@ namespace SytaRen.TransferModel.Basic
 
         public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
         {
-            return ToString();
+            return value != null ? value.ToString() : base.ConvertTo(context, culture, value, destinationType);
         }
     }
 }
