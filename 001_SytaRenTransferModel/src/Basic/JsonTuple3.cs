@@ -55,10 +55,9 @@ namespace SytaRen.TransferModel.Basic
 
             var other = obj as JsonTuple3<T1, T2, T3>;
 
-            // Throws NullReferenceException when this tuple's First, Second or Third is null.
-            return this.First.Equals(other.First)
-                && this.Second.Equals(other.Second)
-                && this.Third.Equals(other.Third);
+            return object.Equals(this.First, other.First)
+                && object.Equals(this.Second, other.Second)
+                && object.Equals(this.Third, other.Third);
         }
 
 
@@ -110,7 +109,7 @@ namespace SytaRen.TransferModel.Basic
 
         public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
         {
-            return ToString();
+            return value != null ? value.ToString() : base.ConvertTo(context, culture, value, destinationType);
         }
     }
 }
