@@ -28,12 +28,11 @@ namespace SytaRen.TransferModel.Book
             return this.IdentityEquals(obj);
         }
         /// <summary>
-        /// Convert.ToInt32 throws OverflowException for an Id outside the int range, so very large
-        /// ids cannot be hashed.
+        /// The hash is taken from the full long Id, so ids of any size can be hashed.
         /// </summary>
         public override int GetHashCode()
         {
-            return Convert.ToInt32(Id);
+            return Id.GetHashCode();
         }
     }
 }
