@@ -90,7 +90,7 @@ namespace SytaRen.TransferModel.Customer
 
         public override int GetHashCode()
         {
-            return Convert.ToInt32(Id);
+            return Id.GetHashCode();
         }
 
         /// <summary>
