@@ -82,10 +82,9 @@ namespace SytaRen.TransferModel.User
 
             var other = obj as User;
 
-            // An unsaved user matches another user with the same source and key, even if that
-            // other user has an id.
+            // An unsaved user matches another unsaved user with the same source and key.
             if (other != null)
-                return other.DataSource == DataSource && other.SourceKey == SourceKey;
+                return other.Id == -1 && other.DataSource == DataSource && other.SourceKey == SourceKey;
 
             return false;
         }
