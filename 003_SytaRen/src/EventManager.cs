@@ -135,13 +135,13 @@ public class EventManager:MonoBehaviour
 
     public void Start()
     {
-        // The handler is not removed in OnDestroy, so it stays on sceneLoaded after this object is
-        // destroyed.
+        // The handler is removed again in OnDestroy.
         SceneManager.sceneLoaded += PrivateOnLevelWasLoaded;
     }
 
     public void OnDestroy()
     {
+        SceneManager.sceneLoaded -= PrivateOnLevelWasLoaded;
         foreach (KeyValuePair<Event, Dictionary<Target, OnEventCallback>> kv in subscribers)
         {
             kv.Value.Clear();
