@@ -97,6 +97,7 @@ public class Switch : MonoBehaviour
             if (i == 0)
             {
                 toggle = firstToggle;
+                toggle.onValueChanged.RemoveAllListeners();
             }
             else
             {
