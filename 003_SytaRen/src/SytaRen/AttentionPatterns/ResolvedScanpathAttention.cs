@@ -69,7 +69,7 @@ namespace SytaRen.AttentionPatterns
 		public override int? GetFocusWordIndex () {
 			// -1 is turned into the last link index by GetLink.
 			int idx = -1; // Last element in list denotes the focus word.
-			return this.GetLink(idx).WordIndex;
+			return this.GetLink(idx)?.WordIndex;
 		}
 
 		/// <summary>
@@ -131,7 +131,7 @@ namespace SytaRen.AttentionPatterns
 
 		private ScanpathPoint GetLink (float time) {
 			// Scans every link in order and returns the first whose span contains the time.
-			return GetLinks().FirstOrDefault(p => p.IsTimeWithin(time));
+			return GetLinks().FirstOrDefault(p => p != null && p.IsTimeWithin(time));
 		}
 
 		private IEnumerable<ScanpathPoint> GetScanpath () {
