@@ -65,10 +65,11 @@ namespace SytaRen
         }
 
         /// <summary>
-        /// Does not call Start, so a push before Start or PushAttentions have run finds no stack.
+        /// Calls Start, so a push before Unity's Start has run still finds a stack.
         /// </summary>
         public void PushAttention(ResolvedAttention att)
         {
+            Start();
             stack.Push(att);
             UpdateVisual();
         }
