@@ -322,7 +322,7 @@ namespace SytaRen.AudioPlayer{
         private void UpdateProgress()
         {
             var newSeconds = GetTime();
-            float normalized = SecondsToFraction(newSeconds);
+            float normalized = Mathf.Clamp01(SecondsToFraction(newSeconds));
 
             // Skips setting the slider when unchanged, so programClick is not left set without a
             // matching callback.
