@@ -70,7 +70,7 @@ namespace SytaRen.AudioPlayer {
             IPlayer mock;
 
             if (clip == null) {
-                mock = new PlayerMock(toTime - fromTime);
+                mock = new PlayerMock(toTime);
             }
             else {
                 mock = new PlayerAudio(clip, player);
@@ -83,6 +83,9 @@ namespace SytaRen.AudioPlayer {
             if (this.index == index) {
                 float time = children[index].Item2.GetTime();
                 bool playing = children[index].Item2.CurrentState == PlayState.Playing;
+
+                children[index].Item2.OnPlayChanged.RemoveAllListeners();
+                children[index].Item2.Pause();
 
                 children[index] = newValue;
                 children[index].Item2.SetTime(time);
