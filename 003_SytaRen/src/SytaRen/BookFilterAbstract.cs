@@ -156,13 +156,14 @@ namespace SytaRen
 
         private void AddChildrenListeners(bool isExpanded)
         {
-            // listenersAdded is never set true here, so each expand adds the listeners again.
+            // Listeners are added once, on the first expand.
             if (!listenersAdded && isExpanded)
             {
                 foreach (Toggle t in GetChildren())
                 {
                     t.onValueChanged.AddListener(ChildToggleChanged);
                 }
+                listenersAdded = true;
             }
         }
 
