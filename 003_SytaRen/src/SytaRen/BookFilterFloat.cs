@@ -39,8 +39,12 @@ namespace SytaRen
             if (zeroIsNull)
             {
                 // With zeroIsNull, zeros are left out of min/max so they do not stretch the first
-                // bin; if every value is zero, Min on the empty set throws.
+                // bin; if every value is zero, only the zero option is offered.
                 intBooks = books.Where(b => bookToFloat(b) > 0);
+                if (!intBooks.Any())
+                {
+                    return new List<int[]> { new int[] { 0, 0 } };
+                }
             }
             float min = intBooks.Min(bookToFloat);
             float max = intBooks.Max(bookToFloat);
