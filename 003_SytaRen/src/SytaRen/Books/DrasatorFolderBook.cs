@@ -64,9 +64,12 @@ namespace SytaRen.Books {
         public override int GetFirstRealChapter() => 0;
 
         public override Sprite GetImage(string id) {
+            if (string.IsNullOrEmpty(id)) return null;
             if (!imageCache.ContainsKey(id)) {
                 // Image ids are treated as paths relative to the book folder.
-                byte[] bytes = File.ReadAllBytes(Path.Combine(folder, id));
+                string imagePath = Path.Combine(folder, id);
+                if (!File.Exists(imagePath)) return null;
+                byte[] bytes = File.ReadAllBytes(imagePath);
                 Texture2D texture = new Texture2D(0, 0);
                 texture.wrapMode = TextureWrapMode.Clamp;
                 texture.LoadImage(bytes);
