@@ -44,6 +44,7 @@ namespace SytaRen
 		private static Stack<ExtendedStackTraceInfo> _extendedStackTraceInfos;
 		public static bool DryRun;
 		private DateTime resetSpamCountersTime = DateTime.FromFileTime(0);
+		private int mainThreadId;
 
 		#region LogMessages
 
@@ -75,6 +76,12 @@ namespace SytaRen
 
 		void Application_logMessageReceivedThreaded(string condition, string stackTrace, LogType type)
 		{
+			// Main thread messages are handled by Application_logMessageReceived.
+			if (System.Threading.Thread.CurrentThread.ManagedThreadId == mainThreadId)
+			{
+				return;
+			}
+
 			if (type == LogType.Exception || type == LogType.Error)
 			{
 				LogErrorCount++;
@@ -475,6 +482,7 @@ namespace SytaRen
 			raygunClient = new RaygunClient(Configuration.RAYGUN_API_KEY);
 			raygunClient.ApplicationVersion = Configuration.VERSION;
 			RaygunErrorMessage.OnPostProcessStackTrace += ProcessStackTrace;
+			mainThreadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
 			Application.logMessageReceived += this.Application_logMessageReceived;
 			Application.logMessageReceivedThreaded += this.Application_logMessageReceivedThreaded;
 
