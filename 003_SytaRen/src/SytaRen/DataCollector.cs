@@ -69,8 +69,8 @@ namespace SytaRen
 
         public DataCollector()
         {
-            // The default store is sorted by key, which gives a stable key order. Duplicate relies
-            // on the store being an IDictionary<string,string>.
+            // The default store is sorted by key, which gives a stable key order. Duplicate copies
+            // any IDictionary store into a sorted string dictionary.
             data = new SortedDictionary<string, string>();
             tags = new List<string>();
             popPrefixAction = PopPrefix;
@@ -219,11 +219,11 @@ namespace SytaRen
         public DataCollector Duplicate()
         {
             // The data and tags are copied, so the copy can change without affecting this
-            // instance. The "as" cast gives null when the store is not an
-            // IDictionary<string,string>.
-            var res = new DataCollector(
-                new SortedDictionary<string, string>(CustomData as IDictionary<string, string>),
-                new List<string>(Tags));
+            // instance. Keys and values are copied as strings, whatever the store's type.
+            var copy = new SortedDictionary<string, string>();
+            foreach (DictionaryEntry entry in CustomData)
+                copy[entry.Key.ToString()] = entry.Value?.ToString();
+            var res = new DataCollector(copy, new List<string>(Tags));
 
             res.DontLogNextError = DontLogNextError;
             // The exception field is assigned directly instead of through the property, so its
