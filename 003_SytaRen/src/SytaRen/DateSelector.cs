@@ -165,6 +165,7 @@ namespace SytaRen
 
         private void OnYearChanged(int year)
         {
+            OnMonthChanged(GetMonth() - 1);
             NotifyListeners();
         }
 
