@@ -364,7 +364,7 @@ public static class DRASATORExtensions {
   /// trimmed, so "a = b\r" gives "a" -&gt; "b".
   /// </summary>
   private static Dictionary<string, string> SplitConfigString(string str) =>
-      str.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).
+      str.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).
           Select(l => l.Split(new[] { '=' }, 2)).
           ToDictionary(arr => arr[0].Trim(), arr => arr[1].Trim());
 
