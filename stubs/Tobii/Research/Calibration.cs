@@ -99,6 +99,11 @@ namespace Tobii.Research
         public CalibrationEyeData RightEye { get; }
     }
 
+    public enum CalibrationEyeValidity
+    {
+        ValidAndUsed
+    }
+
     public class CalibrationEyeData
     {
         public CalibrationEyeData(NormalizedPoint2D positionOnDisplayArea)
@@ -107,5 +112,8 @@ namespace Tobii.Research
         }
 
         public NormalizedPoint2D PositionOnDisplayArea { get; }
+
+        /// <summary>Only the device marks an eye otherwise.</summary>
+        public CalibrationEyeValidity Validity { get; } = CalibrationEyeValidity.ValidAndUsed;
     }
 }

@@ -70,9 +70,10 @@ namespace SytaRen.Extensions
 
         private static float AverageDistance(this ICollection<CalibrationSample> samples, NormalizedPoint2D target)
         {
-            // Both eyes of every sample are averaged together, including eyes whose data may be
-            // invalid.
-            var allEyes = samples.SelectMany(s => new[] { s.LeftEye, s.RightEye });
+            // Both eyes of every sample are averaged together, skipping eyes whose data is not
+            // valid and used.
+            var allEyes = samples.SelectMany(s => new[] { s.LeftEye, s.RightEye })
+                .Where(e => e.Validity == CalibrationEyeValidity.ValidAndUsed);
             return allEyes.AverageSafe(e => Vector2.Distance(e.PositionOnDisplayArea.ToVector(), target.ToVector()), float.MaxValue);
         }
     }
