@@ -82,7 +82,8 @@ namespace SytaRen.Extensions
                 result.BookOptions = new HashSet<long>(fields.BookOptions);
             }
 
-            // Font is not copied, so the copy keeps the ReadingSettings default for it.
+            // Font and font size are copied as they are.
+            result.Font = fields.Font;
             result.FontSize = fields.FontSize;
 
             result.StartRule = fields.StartRule;
