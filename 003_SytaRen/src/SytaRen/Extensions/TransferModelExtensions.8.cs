@@ -18,7 +18,7 @@ namespace SytaRen.Extensions
         public static float GetWordTypePercent(this BookInfo book, string wordType)
         {
             // A zero or negative word count returns 0 to avoid dividing by zero.
-            if (book.Metadata.WordCount <= 0)
+            if (book.Metadata == null || book.Metadata.WordCount <= 0)
             {
                 return 0;
             }
