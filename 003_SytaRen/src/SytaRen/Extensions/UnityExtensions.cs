@@ -737,9 +737,9 @@ namespace SytaRen.Extensions
 
                 if (exceptionHandler != null) exceptionHandler(e);
 
-                // Rethrowing an unhandled exception on a background thread can terminate the
-                // process under .NET rules, depending on how the runtime is configured.
-                throw;
+                // The exception is not rethrown, because an unhandled exception on a background
+                // thread can terminate the process under .NET rules.
+                return;
             }
         }
 
