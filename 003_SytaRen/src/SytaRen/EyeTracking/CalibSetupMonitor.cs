@@ -33,11 +33,11 @@ namespace SytaRen.EyeTracking {
     }
 
     /// <summary>
-    /// These start false while Start scales every checkmark to zero, so a first frame that reads
-    /// good never fires a scale-up tween.
+    /// These start true because Start scales every checkmark to zero, so a first frame that reads
+    /// good fires a scale-up tween.
     /// </summary>
-    private bool lastHorizontalBad = false;
-    private bool lastVerticalBad = false;
+    private bool lastHorizontalBad = true;
+    private bool lastVerticalBad = true;
 
     private void Start() {
       // Checkmarks start hidden and are only scaled up once a good reading is seen.
