@@ -132,7 +132,7 @@ namespace SytaRen.EyeTracking
 
             calibrationPoints = allCalibPoints.Take(points).ToList();
 
-            remainingPoints.AddRange(PrimitiveUtils.Range(0, 8));
+            remainingPoints.AddRange(Enumerable.Range(0, calibrationPoints.Count));
             remainingPoints.Shuffle();
         }
     }
