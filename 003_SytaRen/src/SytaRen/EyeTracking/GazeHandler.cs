@@ -40,10 +40,10 @@ namespace SytaRen.EyeTracking
     // Used for Dwell/Fixation Triggers
     static IGazeable lastHit;
     /// <summary>
-    /// This grows by Time.deltaTime per gaze sample, not per frame, so several samples in one frame
-    /// each add a full frame time.
+    /// This grows by Time.deltaTime once per frame, however many gaze samples arrive in that frame.
     /// </summary>
     float timeHovered = 0;
+    int lastHoverFrame = -1;
     const float PixelDistance = 3f;
     internal static bool isDwelling = false;
     /// <summary>
@@ -296,12 +296,17 @@ namespace SytaRen.EyeTracking
         if (gazeable != lastHit)
         {
           timeHovered = 0f;
+          lastHoverFrame = Time.frameCount;
           hasFixation = false;
           gazeable.OnGazeHoverStart(timestamp);
         }
         else
         {
-          timeHovered += Time.deltaTime;
+          if (lastHoverFrame != Time.frameCount)
+          {
+            timeHovered += Time.deltaTime;
+            lastHoverFrame = Time.frameCount;
+          }
           gazeable.OnGazeHover(timestamp);
           // Fixation fires once per continuous hover and rearms only after exit or a change of
           // target.
