@@ -232,6 +232,10 @@ namespace SytaRen.EyeTracking.Tobii
                     Debug.LogWarningFormat("No application key stored in build.");
                     runner.RunOnMain(() => EventManager.TriggerEvent(EventManager.Event.OnTrackerInvalid));
                 }
+                else if (gaze_result != tobii_error_t.TOBII_ERROR_NO_ERROR && gaze_result != tobii_error_t.TOBII_ERROR_ALREADY_SUBSCRIBED)
+                {
+                    onGazeDataDelegate = null;
+                }
             }
             if (onUserPositionGuideDelegate == null)
             {
