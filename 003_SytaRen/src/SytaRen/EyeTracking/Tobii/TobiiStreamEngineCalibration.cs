@@ -160,17 +160,17 @@ namespace SytaRen.EyeTracking.Tobii
             }
             else
             {
-                Assert(status);
+                if (!Check(status)) return;
                 tobii_display_area_t displayArea;
                 status = Interop.tobii_get_display_area(deviceContext, out displayArea);
-                Assert(status);
+                if (!Check(status)) return;
                 byte[] data;
                 status = Interop.tobii_calibration_retrieve(deviceContext, out data);
-                Assert(status);
+                if (!Check(status)) return;
 
                 List<tobii_calibration_point_data_t> pointDataList;
                 status = Interop.tobii_calibration_parse(apiContext, data, out pointDataList);
-                Assert(status);
+                if (!Check(status)) return;
 
                 CalibrationResult abstResult = pointDataList.ToAbstraction(displayArea, pointPosition.Count, screenSizeCM);
 
@@ -239,6 +239,26 @@ namespace SytaRen.EyeTracking.Tobii
         private IEnumerable<Vector2> InvalidCalibrationPoints(CalibrationResult abstResult)
         {
             return abstResult.PointAccuracies.Where(p => p.Accuracy > POINT_ACCURACY_THRESHOLD).Select(p => p.Coordinates.ToUnityVector());
+        }
+
+        private bool Check(tobii_error_t status)
+        {
+            Assert(status);
+            if (status == tobii_error_t.TOBII_ERROR_NO_ERROR)
+            {
+                return true;
+            }
+            // Exit calibration mode and grade an empty failed result, so the calibration is not
+            // left waiting for one.
+            Assert(Interop.tobii_calibration_stop(deviceContext));
+            CalibrationResult failed = new CalibrationResult()
+            {
+                WasSuccess = false,
+                Score = 0f,
+                PointAccuracies = new CalibrationResult.Point[0],
+            };
+            runner.RunOnMain(() => outer.OnCalibrationResult(failed));
+            return false;
         }
 
         private void Assert(tobii_error_t status)
