@@ -75,6 +75,10 @@ namespace SytaRen
 
         void CreateReportClicked()
         {
+            if (group == null)
+            {
+                return;
+            }
             Report report = new Report(group.Id);
             report.Info.InstitutionId = group.InstitutionId;
             report.Info.CreatorId = Login.CurrentUser.Id;
