@@ -118,14 +118,15 @@ namespace SytaRen
 
         private void OnEnable()
         {
-            // With no sessions set yet, this builds the dropdowns from an empty list, so the
-            // refresh below draws empty stats.
+            // With no sessions set yet, this builds the dropdowns from an empty list, and the
+            // refresh below fetches the sessions from the server.
+            bool fetchSessions = infos == null;
             if (infos == null)
             {
                 SetSessions(null);
             }
 
-            UpdateToFilters(infos);
+            UpdateToFilters(fetchSessions ? null : infos);
             UpdateChearButtonVisibility();
         }
 
