@@ -71,7 +71,7 @@ namespace SytaRen
 			// Users come from both the planned list and anyone who performed the reading; Union
 			// already removes duplicates. Every id must exist in the passed users, otherwise First
 			// throws InvalidOperationException.
-			var allUsers = reading.Users.Union(reading.MemberPerformed.Keys)
+			var allUsers = (reading.MemberPerformed != null ? reading.Users.Union(reading.MemberPerformed.Keys) : reading.Users)
 				.Distinct()
 				.Select(i => users.First(u => i == u.Id))
 				.OrderBy(s => s.FullName);
@@ -109,9 +109,8 @@ namespace SytaRen
 					}
 			
 					table.WriteInCell(rowIdx, 1, u.FullName, action);
-					// This check has no null guard, so a null MemberPerformed fails here even
-					// though the earlier test allowed it.
-					if (!reading.MemberPerformed.ContainsKey(u.Id))
+					// A null MemberPerformed means nobody has performed, as the earlier test allows.
+					if (reading.MemberPerformed == null || !reading.MemberPerformed.ContainsKey(u.Id))
 					{
 						// The toggle is shown only for students who have not performed; it starts
 						// on when the student is not excluded.
