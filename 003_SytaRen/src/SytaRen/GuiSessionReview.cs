@@ -453,11 +453,22 @@ namespace SytaRen
 		private void SaveSessionNote(string newNote)
 		{
 			// Skips the server call when the note is unchanged. The local copy is updated before
-			// the request, and it is not rolled back if saving fails.
-			if (newNote != data.Info.GetOwnNote(Login.CurrentUser.Id))
+			// the request, and it is rolled back if saving fails, so the next submit sends it again.
+			var info = data.Info;
+			var userId = Login.CurrentUser.Id;
+			var oldNote = info.GetOwnNote(userId);
+			if (newNote != oldNote)
 			{
-                data.Info.SetOwnNote(newNote, Login.CurrentUser.Id);
-				Server.SetSessionNote(data.Info.Id, newNote, OnNoteSaved);
+                info.SetOwnNote(newNote, userId);
+				Server.SetSessionNote(info.Id, newNote, (success, status) =>
+				{
+					// A later save may already have replaced the local copy; only this one is undone.
+					if (!success && info.GetOwnNote(userId) == newNote)
+					{
+						info.SetOwnNote(oldNote, userId);
+					}
+					OnNoteSaved(success, status);
+				});
 			}
 		}
 
