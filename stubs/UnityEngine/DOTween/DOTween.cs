@@ -67,6 +67,13 @@ namespace DG.Tweening
             tweens.Add(tween);
         }
 
+        internal static int Kill(object target, bool complete)
+        {
+            List<Tween> killed = tweens.FindAll(tween => tween.active && ReferenceEquals(tween.target, target));
+            killed.ForEach(tween => tween.Kill(complete));
+            return killed.Count;
+        }
+
         internal static void Remove(Tween tween)
         {
             tweens.Remove(tween);

@@ -9,7 +9,9 @@ namespace DG.Tweening
     {
         public static Tweener DOFade(this CanvasGroup target, float endValue, float duration)
         {
-            return DOTween.To(() => target.alpha, a => target.alpha = a, endValue, duration);
+            Tweener tween = DOTween.To(() => target.alpha, a => target.alpha = a, endValue, duration);
+            tween.target = target;
+            return tween;
         }
 
         public static Tweener DOFade(this Image target, float endValue, float duration)

@@ -1,5 +1,5 @@
 // Stands in for DOTween's ShortcutExtensions (DG.Tweening): tweens of a Transform's position,
-// scale and rotation.
+// scale and rotation, and the killing of a component's tweens.
 using UnityEngine;
 
 namespace DG.Tweening
@@ -12,6 +12,12 @@ namespace DG.Tweening
 
     public static class ShortcutExtensions
     {
+        /// <summary>Kills the tweens made for this component; returns how many.</summary>
+        public static int DOKill(this Component target, bool complete = false)
+        {
+            return DOTween.Kill(target, complete);
+        }
+
         public static Tweener DOMove(this Transform target, Vector3 endValue, float duration)
         {
             return DOTween.To(() => target.position, v => target.position = v, endValue, duration);

@@ -31,6 +31,7 @@ namespace DG.Tweening
         internal Ease ease = Ease.OutQuad;
         internal TweenCallback onComplete;
         internal TweenCallback onKill;
+        internal object target;
         internal bool isPlaying = true;
         internal bool active = true;
         internal bool nested;

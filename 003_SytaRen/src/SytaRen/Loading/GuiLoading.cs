@@ -199,6 +199,7 @@ namespace SytaRen.Loading
 		public float Show(bool reset, bool refresh, IEnumerable<IGuiScreen> subscreens = null)
 		{
 			gameObject.SetActive(true);
+			canvas.DOKill();
 			// Starts fully transparent. The canvas becomes visible only through FadeIn for faded
 			// tasks.
 			canvas.alpha = 0;
@@ -372,7 +373,10 @@ namespace SytaRen.Loading
 				bgConnTweener = null;
 			}
 
-			bgLoadingIcon.gameObject.SetActive(false);
+			if (bgLoadingIcon != null)
+			{
+				bgLoadingIcon.gameObject.SetActive(false);
+			}
 		}
 
 		void StartLoading(MonoBehaviour source, LoadingTask task)
