@@ -234,8 +234,12 @@ namespace SytaRen
 		private void OnStudentLoadComplete(LoadingCarry carry, bool status)
 		{
 			var bundle = carry.GetValue<NextReadingBundle>("next");
-			// Nothing checks the bundle for null. Only a missing PlannedReading is handled, and it
-			// is logged as "null" with an empty title.
+			// A failed load or a missing bundle stops here. A missing PlannedReading is logged as
+			// "null" with an empty title.
+			if (!status || bundle == null)
+			{
+				return;
+			}
 			var reading = bundle.PlannedReading;
 			Debug.LogFormat("To Perform PR={0} (\"{1}\")", reading == null ? "null" : reading.Id.ToString(), reading == null ? "" : reading.Title);
 
