@@ -107,12 +107,12 @@ namespace SytaRen {
         /// </summary>
         public int FirstIndex {
             get {
-                if (words.Count() == 0) {
+                if (!words.Any(w => w.HasIndex())) {
                     return -1;
                 }
 
-                // The empty check covers only an empty list. If words exist but none has an index,
-                // Min throws.
+                // The empty check also covers words that have no index, so Min always has a
+                // value.
                 return words.Where(w => w.HasIndex())
                     .Min(w => w.GetIndex());
             }
@@ -124,7 +124,7 @@ namespace SytaRen {
         /// </summary>
         public int LastIndex {
             get {
-                if (words.Count() == 0) {
+                if (!words.Any(w => w.HasIndex())) {
                     return -1;
                 }
 
