@@ -390,6 +390,10 @@ namespace SytaRen
 
             // The next page's layout is needed before building this one, because Page.LoadPageData
             // receives both neighbours.
+            if(layoutMeasures.GetPageLayout(pageIndex) == null)
+            {
+                LoadPageLayout(pageIndex);
+            }
             if(!endFound)
             {
                 if(layoutMeasures.GetPageLayout(pageIndex + 1) == null)
