@@ -319,7 +319,7 @@ namespace SytaRen.Plot
                         }
                         else if (pl.Axis == RectTransform.Axis.Vertical)
                         {
-                            var width = LayoutUtility.GetPreferredHeight(rt);
+                            var width = LayoutUtility.GetPreferredWidth(rt);
                             SetChildAlongAxis(rt, 0, GetLocalX(pl.Value) - rt.pivot.x * width);
                             // A vertical line is anchored at the top of the data range, not the
                             // padded top limit.
