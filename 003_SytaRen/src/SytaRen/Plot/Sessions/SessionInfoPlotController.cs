@@ -173,6 +173,7 @@ namespace SytaRen.Plot.Sessions
             // Calling Start here lets sessions be set before Unity has run Start on this
             // component.
             Start();
+            legendColors.Clear();
             
             // Hidden sessions are dropped here, so neither the plot nor the filters ever see them;
             // a null collection stays null.
@@ -213,7 +214,15 @@ namespace SytaRen.Plot.Sessions
             LoadingTask task = TaskFactory.Create("StudentPlotSessions")
                 .AddJob("GetUserSessionInfo", t => t.Server.GetSessionInfosForUsers(new[] {user.Id}, inst.Id,
                     false, null, (r, s) => t.MarkJobComplete("sessions", r, s)))
-                .SetOnComplete(OnSessionDownloadComplete);
+                .SetOnComplete((carry, success) =>
+                {
+                    // A result for a user that is no longer selected is dropped, so Update fetches
+                    // the sessions of the current user.
+                    if (user == _user)
+                        OnSessionDownloadComplete(carry, success);
+                    else
+                        isDownloading = false;
+                });
             this.EventManager.TriggerEvent(EventManager.Event.StartLoading, this, task);
         }
 
