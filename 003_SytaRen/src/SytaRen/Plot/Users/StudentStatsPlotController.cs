@@ -289,7 +289,7 @@ namespace SytaRen.Plot.Users
 						loading.GetCarry().SetValue("stats", users);
 					}
 					// This holds back further updates until the load completes. On failure
-					// OnSessionInfosLoaded returns early and the flag stays set.
+					// OnSessionInfosLoaded clears the flag and returns early.
 					isLoadingReadings = true;
 					EventManager.TriggerEvent(global::EventManager.Event.StartLoading, this, loading);
 				}
@@ -303,7 +303,10 @@ namespace SytaRen.Plot.Users
 		void OnSessionInfosLoaded(LoadingCarry carry, bool success)
 		{
 			if (!success)
+			{
+				isLoadingReadings = false;
 				return;
+			}
 
 			// This resets users, colours and filters from the loaded list before the readings are
 			// built. It clears userReadings, so the readings must be assigned after this call.
