@@ -38,9 +38,13 @@ namespace SytaRen.Reports
         {
             if (isSelected != isNowSelected)
             {
-                // Leaving the selected state clears the sprite instead of restoring the one saved
-                // on hover.
-                targetImage.sprite = isNowSelected ? selectedSprite : null;
+                // Entering the selected state saves the current sprite unless hover already saved
+                // it; leaving the selected state restores the saved sprite.
+                if (isNowSelected && previousSprite == null)
+                {
+                    previousSprite = targetImage.sprite;
+                }
+                targetImage.sprite = isNowSelected ? selectedSprite : previousSprite;
                 isSelected = isNowSelected;
             }
         }
