@@ -85,6 +85,13 @@ namespace SytaRen.Reports
 
                     i++;
                 }
+                else if (y == page.height - margins)
+                {
+                    // Nothing has been placed on this page yet, so a new page would not fit the
+                    // component either. It is skipped with a warning.
+                    Debug.LogWarningFormat("Component {0} does not fit on a page and was skipped.", i);
+                    i++;
+                }
                 else
                 {
                     //Going to new page because no space on this one.
@@ -147,7 +154,10 @@ namespace SytaRen.Reports
                     var config = GetElementConfig(comp, elem);
                     spaceUsed = PlaceElement(page, chosenPlace.ElementType, data, config, paperRect);
 
-                    ++added;
+                    if (spaceUsed > 0)
+                    {
+                        ++added;
+                    }
                 }
                 calc.SetActualHeight(elem, PaperToScreen(spaceUsed));
 
@@ -349,6 +359,11 @@ namespace SytaRen.Reports
         private int PlaceImage(pdfPage page, string resourcePath, Rect paperRect)
         {
             const string spritesPath = "Sprites/";
+            if (resourcePath == null)
+            {
+                Debug.LogWarning("Image resource path is missing.");
+                return 0;
+            }
             // Resource paths are always looked up under "Sprites/". The prefix is added only when
             // it is not already there.
             if (!resourcePath.StartsWith(spritesPath))
