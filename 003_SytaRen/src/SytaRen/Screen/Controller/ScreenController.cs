@@ -71,7 +71,7 @@ namespace SytaRen.Screen.Controller
         {
             // Skips the whole top block, not just one screen, so sub-screens of the current screen
             // are never returned as the previous one.
-            return this.screens.Count < 2 ? null : this.screens.Skip(this.GetTopBlock().Count).First();
+            return this.screens.Count < 2 ? null : this.screens.Skip(this.GetTopBlock().Count).FirstOrDefault();
         }
 
         public IGuiScreen GetCurrentScreen()
@@ -238,9 +238,10 @@ namespace SytaRen.Screen.Controller
             // Stored in a field so diagnostics can report it and so the private PushScreen can
             // clear it once this exact block is shown.
             pushingScreens = InstantiateScreens<T>();
-            T screen = pushingScreens.Last() as T;
+            List<IGuiScreen> block = pushingScreens;
+            T screen = block.Last() as T;
             beforeShow?.Invoke(screen);
-            Action pushScreen = () => this.PushScreen(pushingScreens, reset, refresh);
+            Action pushScreen = () => this.PushScreen(block, reset, refresh);
 
 
             // The returned screen may not be shown yet if async initialization delays the push.
