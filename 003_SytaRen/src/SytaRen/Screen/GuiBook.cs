@@ -327,7 +327,7 @@ namespace SytaRen.Screen
 
 				if (args.ReadingSettings != null)
 				{
-					data["AllowedHelp"] = string.Join(",", args.ReadingSettings.AllowedHelp.Select(rht => rht.ToString()));
+					data["AllowedHelp"] = args.ReadingSettings.AllowedHelp == null ? null : string.Join(",", args.ReadingSettings.AllowedHelp.Select(rht => rht.ToString()));
 					data["StartRule"] = args.ReadingSettings.StartRule;
 					data["StartValue"] = args.ReadingSettings.StartValue;
 					data["EndRule"] = args.ReadingSettings.EndRule;
@@ -1019,7 +1019,7 @@ namespace SytaRen.Screen
 		{
 			// The font joins the key only through its string hash, so two fonts whose hashes
 			// collide share one loader.
-			long[] key = new long[] { layoutVersion, bookId, bookVersion, font.GetHashCode() };
+			long[] key = new long[] { layoutVersion, bookId, bookVersion, font.GetHashCode() }.Concat(resolution.Select(r => (long)r)).ToArray();
 
 			if (!pageLoaders.ContainsKey(key))
 			{
