@@ -200,6 +200,10 @@ namespace SytaRen.Screen
                 var dataBookNull = dataInfoNull && data.Info.Book != null;
                 var bookId = dataBookNull ? data.Info.Book.Id : -1;
                 ExceptionLogger.LogError("SessionResultBookNull", $"session={data?.Id}\ndata?={dataNull}\ndata.Info?={dataInfoNull}\ndata.Info.Book?={dataBookNull}\nbookId={bookId}", LogType.Warning, false, false);
+                if (!dataInfoNull)
+                {
+                    return;
+                }
             }
 
             timeNow = data.Info.LengthSeconds;
