@@ -46,6 +46,8 @@ namespace SytaRen.Screen
         [SerializeField] private Image loadingSprite = null;
         [SerializeField] private TMP_Text labelLoading = null;
         private Tweener loadingTweener = null;
+        private bool gazeSubscribed = false;
+        private bool noEyesPending = false;
         [SerializeField] private RectTransform markerLeft = null;
         [SerializeField] private RectTransform markerRight = null;
 
@@ -106,9 +108,13 @@ namespace SytaRen.Screen
             {
                 Debug.LogWarning("CalibrationNoEyes: " + description);
                 ExceptionLogger.LogError("CalibrationNoEyes", description, LogType.Warning, false, true);
-                // This subscription is never removed here, so every gaze sample with good tracking
-                // logs another resolved message, and each failed check adds one more subscriber.
-                EventManager.SubscribeTo(EventManager.Event.OnGazeData, OnGazeDataReceived);
+                // The subscription is made once; the resolved message is logged once per warning.
+                noEyesPending = true;
+                if (!gazeSubscribed)
+                {
+                    gazeSubscribed = true;
+                    EventManager.SubscribeTo(EventManager.Event.OnGazeData, OnGazeDataReceived);
+                }
             }
         }
 
@@ -116,8 +122,9 @@ namespace SytaRen.Screen
         {
             if (gazeData is Gaze gaze)
             {
-                if (IsTrackingStatusGood(out string description))
+                if (noEyesPending && IsTrackingStatusGood(out string description))
                 {
+                    noEyesPending = false;
                     Debug.LogWarning("CalibrationNoEyesResolved: " + description);
                     ExceptionLogger.LogError("CalibrationNoEyesResolved", description, LogType.Log, false, true);
                 }
