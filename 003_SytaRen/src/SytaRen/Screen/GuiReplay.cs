@@ -572,6 +572,12 @@ namespace SytaRen.Screen
 
         private void OnReplayUserResponse ( LoadingTask task, List <User> response, HttpStatusCode status )
         {
+            if ( status != HttpStatusCode.OK || response == null )
+            {
+                task.MarkJobFailed ();
+                return;
+            }
+
             task.GetCarry().GetValue <ReplayArguments> ( "args" ).Users = response.ToDictionary ( u => u.Id, u => u );
             task.MarkJobSuccess ();
         }
