@@ -72,6 +72,7 @@ namespace SytaRen.Screen
             warningIcon.gameObject.SetActive(sticky);
 
             CanvasGroup cg = GetComponent<CanvasGroup>();
+            cg.DOKill();
             cg.DOFade(Toast.TOAST_ALPHA, Toast.FADE_TIME).SetEase(Toast.FADE_EASE);
 
             // Sticky toasts stay until they are tapped or hidden; the warning icon marks them.
