@@ -214,9 +214,8 @@ namespace SytaRen.Screen.Wizard
                     toProcess.Enqueue(additionalHelp);
                 }
             }
-            // Listeners get every available help, not only the toggled ones; they must call
-            // GetToggledHelp to learn the selection.
-            OnSelectionChanged.Invoke(GetAvailableHelp());
+            // Listeners get only the toggled helps, which is the current selection.
+            OnSelectionChanged.Invoke(GetToggledHelp());
         }
 
         /**
