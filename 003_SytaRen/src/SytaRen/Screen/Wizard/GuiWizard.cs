@@ -350,6 +350,7 @@ namespace SytaRen.Screen.Wizard
 
                 this.tabContents = new List<RectTransform>();
                 this.tabSideContentsLeft = new List<RectTransform>();
+                this.tabSideContentsRight = new List<RectTransform>();
                 this.components = new Dictionary<string, GameObject>();
 
                 // Set Data
