@@ -111,6 +111,7 @@ namespace SytaRen.Screen.Wizard
             
             var chainTypeDD = wizard.GetWizardComponent<TMP_Dropdown>("ddChainType");
             chainTypeDD.SetEnumOptionsLocalized<PlannedReadingChain.ChainInfo.ChainType>(0);
+            if (chain != null) chainTypeDD.value = (int)chain.Info.Type - 1;
             chainTypeDD.onValueChanged.AddListener(i => OnChainTypeChanged(wizard, i));
             switch (wizard.HasWizardComponent("switchSingle")) {
                 case true:
@@ -216,7 +217,9 @@ namespace SytaRen.Screen.Wizard
                     // This chain type allows only one book to be selected.
                     wizard.GetWizardComponent<GuiWizBookSelector>("books").SetToggleLimit(1);
                     break;
-                default: break;
+                default:
+                    wizard.GetWizardComponent<GuiWizBookSelector>("books").SetToggleLimit(0);
+                    break;
 			}
         }
 
