@@ -35,9 +35,9 @@ namespace SytaRen.Screen.Wizard
 		{
 			GuiWizard.Config config = new GuiWizard.Config(this);
 			config.CompleteButtonTextKey = "main.save";
-			// Header choice depends on the sign of Id, while the template components below depend
+			// Header choice and the template components below both depend
 			// on HasId().
-			config.HeaderTextKey = report.Id < 0 ? "wizard.report.header.edit" : "wizard.report.header.create";
+			config.HeaderTextKey = report.HasId() ? "wizard.report.header.edit" : "wizard.report.header.create";
 
 			var tab0Title = SmartLocalization.LanguageManager.Instance.GetTextValue("wizard.report.steps0");
 			var tab = config.AddTab(tab0Title);
