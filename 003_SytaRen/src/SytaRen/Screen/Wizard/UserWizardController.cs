@@ -280,10 +280,13 @@ namespace SytaRen.Screen.Wizard
                 {
                     return false;
                 }
-                // userSettings is set only when defaultSettings was given; otherwise this
-                // dereferences null.
-                userSettings.DefaultReading = readingSettings;
-                userSettings.InstitutionId = institution.Id;
+                // userSettings is set only when defaultSettings was given; otherwise it stays
+                // null and is passed on as it is.
+                if (userSettings != null)
+                {
+                    userSettings.DefaultReading = readingSettings;
+                    userSettings.InstitutionId = institution.Id;
+                }
             }
             onComplete(register, userSettings);
             return true;
