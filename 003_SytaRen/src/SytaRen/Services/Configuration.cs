@@ -189,7 +189,7 @@ namespace SytaRen.Services
 		static float ParseFloatDefault(string floatString, float defaultValue)
 		{
 			float result;
-			bool success = float.TryParse(floatString, out result);
+			bool success = float.TryParse(floatString, NumberStyles.Float, CultureInfo.InvariantCulture, out result);
 			return success ? result : defaultValue;
 		}
 
