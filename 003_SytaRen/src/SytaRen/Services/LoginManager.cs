@@ -255,7 +255,7 @@ namespace SytaRen.Services
           .AddJob("ChangePassword",
             t => Server.UpdateUser(data,
               (r, _) => t.MarkJobSuccess("user", r),
-              OnChangeError))
+              (e, c) => { t.MarkJobFailed(); OnChangeError(e, c); }))
           .SetOnComplete(OnPasswordChanged);
 
         task.ToRotate = ScreenInfo
@@ -267,10 +267,14 @@ namespace SytaRen.Services
     }
 
     /// <summary>
-    /// Shows the success toast whatever the success flag says.
+    /// Shows the success toast only when the update succeeded; failures back out in OnChangeError.
     /// </summary>
     private void OnPasswordChanged( LoadingCarry carry, bool success )
     {
+      if (!success)
+      {
+        return;
+      }
       Toast.Show(LanguageManager.Instance.GetTextValue("toast.passwordchanged"), false);
       EventManager.TriggerEvent(EventManager.Event.OnBack);
     }
