@@ -85,9 +85,10 @@ namespace SytaRen {
         private void UpdateData() {
             Clear();
 
-            // A missing user is only logged; the parallel settings job still reads user.Id.
+            // A missing user is logged and nothing is fetched.
             if(user == null) {
                 Debug.LogWarningFormat("No user set before fetching of data.");
+                return;
             }
 
             var curInst = Login.SelectedInstitution;
@@ -141,10 +142,15 @@ namespace SytaRen {
                     "SaveUserSettings",
                     t => t.Server.SaveUserSettings(this.settings,
                         (r, s) => t.MarkJobSuccess(),
-                        (e, s) => t.MarkJobSuccess()
+                        (e, s) => t.MarkJobFailed()
                     )
                 )
-                .SetOnComplete((_, __) => EventManager.TriggerEvent(EventManager.Event.OnBack));
+                .SetOnComplete((_, success) => {
+                    // After a failed save the wizard stays open, so the settings can be saved again.
+                    if (success) {
+                        EventManager.TriggerEvent(EventManager.Event.OnBack);
+                    }
+                });
 
             EventManager.TriggerEvent(EventManager.Event.StartLoading, this, task);
         }
