@@ -122,8 +122,8 @@ namespace SytaRen.Table
 			List<RectTransform> orphanedChildren = new List<RectTransform>();
 
 			// Children with a smaller span area are measured first, so single cells set the column
-			// and row sizes before wider spans only add what they still lack. A negative column
-			// span sorts last with int.MaxValue. Children of the other tables are merged in here,
+			// and row sizes before wider spans only add what they still lack. A negative row or
+			// column span sorts last with int.MaxValue. Children of the other tables are merged in here,
 			// so their widths shape these columns as well.
 			IEnumerable<RectTransform> children =
                 rectChildren
@@ -191,7 +191,7 @@ namespace SytaRen.Table
 				// Children without a TableLayoutElement fill free cells in row-major order, and
 				// only after every placed child has claimed its cells.
 				int[] c = FirstEmptyCell();
-				cellTaken.Add(c, child);
+				cellTaken.Add(new int[] { c[0], c[1] }, child);
 				AdjustCell(c, child);
 			}
 
@@ -276,7 +276,7 @@ namespace SytaRen.Table
 					float nonExpandedColWidth = TotalWidth(cell, columnWidths);
 					// Spans of more than one column also cover the gaps between them, so 2 columns
 					// of 50 with spacing.x = 4 give 104.
-					nonExpandedColWidth += (cell[3] - 1) * spacing.x; // note spacing of top and bottom padding will not be calculated from here. Add it in GetColumnBeginning.
+					nonExpandedColWidth += (LastColumn(cell, columnWidths) - cell[1]) * spacing.x; // note spacing of top and bottom padding will not be calculated from here. Add it in GetColumnBeginning.
 					TableLayoutElement.HorizontalAlignment horizontalAlignment = TableLayoutElement.HorizontalAlignment.Stretch;
 					TableLayoutElement element = child.GetComponent<TableLayoutElement>();
 					float finalWidth = GetFinalWidth(child, nonExpandedColWidth);
@@ -534,11 +534,11 @@ namespace SytaRen.Table
 
 		/// <summary>
 		/// The span is rows times columns and is used only to order measurement. A negative rowSpan
-		/// paired with a positive column span gives a negative product and sorts first.
+		/// or column span sorts last.
 		/// </summary>
 		protected int GetCellSpan(int[] cell)
 		{
-			if (cell[3] < 0)
+			if (cell[2] < 0 || cell[3] < 0)
 			{
 				return int.MaxValue;
 			}
@@ -822,7 +822,7 @@ namespace SytaRen.Table
 		{
 			int[] result = { 0, 0, 1, 1 };
 			// With no columns, the modulo by zero throws once the first cell is taken.
-			while (cellTaken.ContainsKey(result))
+			while (cellTaken.ContainsKey(new int[] { result[0], result[1] }))
 			{
 				int newCol = (result[1] + 1) % columnMinWidths.Count;
 				int newRow = newCol == 0 ? result[0] + 1 : result[0];
