@@ -192,9 +192,12 @@ namespace SytaRen.Table
 				{
 					Debug.LogWarningFormat("hoverBackground missing! {0}", this.GetBreadcrumb());
 				}
-				// Whenever nothing is hovered, this dereferences hoverBackground even with the
+				// Whenever nothing is hovered, this hides hoverBackground even with the
 				// display flag off. The warning above names the object when the field is unset.
-				this.hoverBackground.SetAlpha(false);
+				else
+				{
+					this.hoverBackground.SetAlpha(false);
+				}
 			}
 		}
 		private void OnDisable()
@@ -303,13 +306,12 @@ namespace SytaRen.Table
 				if (element != null)
 				{
 					TableLayoutElement tle = element.GetComponent<TableLayoutElement>();
-					// The column test uses column+columnSpan-1 as an exclusive bound. A
-					// single-span cell (columnSpan 1) is therefore never reported as hovered, and
-					// a span of n matches only its first n-1 columns.
+					// The column test uses column+columnSpan as an exclusive bound, so a span of
+					// n matches all n of its columns.
 					var curNow = tle.row - 1 <= r && tle.row + tle.rowSpan - 1 > r &&
-								 tle.column <= c && tle.column + tle.columnSpan - 1 > c;
+								 tle.column <= c && tle.column + tle.columnSpan > c;
 					var prev = tle.row - 1 <= lr && tle.row + tle.rowSpan - 1 > lr &&
-							   tle.column <= lc && tle.column + tle.columnSpan - 1 > lc;
+							   tle.column <= lc && tle.column + tle.columnSpan > lc;
 					if (curNow != prev)
 					{
 						onCellHover(curNow);
@@ -814,9 +816,12 @@ namespace SytaRen.Table
 				foreach (TableHeader th in headers)
 				{
 					ImageButton ib = th.GetSortingButton();
-					// This assumes every header prefab has a sorting ImageButton, unlike the
-					// sortable branch, which tolerates a missing one.
-					ib.gameObject.SetActive(false);
+					// Like the sortable branch, this tolerates a header without a sorting
+					// ImageButton.
+					if (ib != null)
+					{
+						ib.gameObject.SetActive(false);
+					}
 				}
 			}
 		}
