@@ -35,7 +35,7 @@ namespace SytaRen.Unity.Calendar
         [SerializeField]
         private DateTime curMonth = DateTime.Now;
         private DateTime? selectedDate = DateTime.Now;
-        private bool isDirty;
+        private bool isDirty = true;
 
         private CultureInfo _culture = CultureInfo.CurrentCulture;
 
