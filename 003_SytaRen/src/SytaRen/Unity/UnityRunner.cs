@@ -46,11 +46,13 @@ namespace SytaRen.Unity
             }
 
 
+            List<Action> repeating;
             lock (invokeInUpdate)
             {
-                // Repeating actions run under the lock every frame until removed with RemoveTask.
-                invokeInUpdate.ForEach(a => a.Invoke());
+                repeating = new List<Action>(invokeInUpdate);
             }
+            // Repeating actions run every frame, from a copy taken under the lock, until removed with RemoveTask.
+            repeating.ForEach(a => a.Invoke());
         }
 
         public MonoBehaviour GetMono()
@@ -74,7 +76,10 @@ namespace SytaRen.Unity
         }
         public void RemoveTask(Action toRemove)
         {
-            invokeInUpdate.Remove(toRemove);
+            lock (invokeInUpdate)
+            {
+                invokeInUpdate.Remove(toRemove);
+            }
         }
         public void RunInSeconds(Action action, float seconds)
         {
