@@ -116,7 +116,9 @@ namespace SytaRen.Web {
 
         public virtual HttpRequest Send(UnityWebRequest requestToLoad, Action<HttpResponse> onComplete = null) {
             requestToLoad.SetRequestHeader(SESSION_HEADER_KEY, DRASATORRaygun.SessionGuid);
-            requestToLoad.SetRequestHeader(AUTH_HEADER_KEY, GetTokenHeaderValue());
+            if (token != null) {
+                requestToLoad.SetRequestHeader(AUTH_HEADER_KEY, GetTokenHeaderValue());
+            }
             requestToLoad.SetRequestHeader(REQUEST_GUID_HEADER_KEY, Guid.NewGuid().ToString());
             return apiConn.Send(requestToLoad, onComplete);
         }
@@ -138,6 +140,7 @@ namespace SytaRen.Web {
             token = JsonConvert.DeserializeObject<IdentityServerToken>(tokenJson, Configuration.JSON_SETTINGS);
             // Do not accept tokens with token expiration zero, as they will be invalidated on the next request
             if (token.ExpiresIn == 0) {
+                token = null;
                 return null;
             }
             return token.OpenToken(clientSecret).GetClaim<long>("id");
