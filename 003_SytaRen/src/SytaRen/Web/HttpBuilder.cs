@@ -121,9 +121,9 @@ namespace SytaRen.Web
 				foreach (string param in splitParams)
 				{
 					string[] splitParam = param.Split(new char[]{'='}, 2);
-					// A parameter with no '=' throws IndexOutOfRangeException here. Values are
-					// stored as they are and escaped again in BuildURL.
-					AddURLParameter(splitParam[0], splitParam[1]);
+					// A parameter with no '=' gets an empty value. Keys and values are
+					// decoded here and escaped again in BuildURL.
+					AddURLParameter(UnityWebRequest.UnEscapeURL(splitParam[0]), splitParam.Length > 1 ? UnityWebRequest.UnEscapeURL(splitParam[1]) : string.Empty);
 				}
 			}
 

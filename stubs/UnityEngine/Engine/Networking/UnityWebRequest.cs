@@ -97,6 +97,12 @@ namespace UnityEngine.Networking
             return WebUtility.UrlEncode(s);
         }
 
+        /// <summary>Unescapes a URL query string ('+' becomes a space).</summary>
+        public static string UnEscapeURL(string s)
+        {
+            return WebUtility.UrlDecode(s);
+        }
+
         public void SetRequestHeader(string name, string value)
         {
             if (string.IsNullOrEmpty(name))
