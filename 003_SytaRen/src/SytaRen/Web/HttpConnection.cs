@@ -187,8 +187,8 @@ namespace SytaRen.Web
 			catch (Exception e)
 			{
 				Debug.LogException(e);
-				// The rethrow ends the coroutine before RemoveConnection, so the key stays
-				// registered and IsActive stays true.
+				// The rethrow ends the coroutine, so the key is removed here before it.
+				if (toTrack) RemoveConnection(key);
 				throw;
 			}
 			}
