@@ -59,9 +59,9 @@ namespace SytaRen.Web
         public bool IsValid()
         {
             // Username needs at least 3 characters, Password at least 5 and FullName at least 1,
-            // and InstitutionId must be 1 or more. A null string throws here instead of returning
+            // and InstitutionId must be 1 or more. A null string counts as empty and returns
             // false.
-            return Username.Length >= 3 && Password.Length >= 5 && FullName.Length >= 1 && InstitutionId >= 1;
+            return (Username?.Length ?? 0) >= 3 && (Password?.Length ?? 0) >= 5 && (FullName?.Length ?? 0) >= 1 && InstitutionId >= 1;
         }
 	}
 }
