@@ -726,10 +726,7 @@ namespace SytaRen.Web
         {
             return (r, s) =>
             {
-                if (s == OK)
-                {
-                    todo(ref r, ref s);
-                }
+                todo(ref r, ref s);
                 callback(r, s);
             };
         }
