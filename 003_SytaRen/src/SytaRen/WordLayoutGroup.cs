@@ -67,7 +67,7 @@ namespace SytaRen
 
         private float layouting_lineHeight;
 
-        private int lastMeasuredToken;
+        private int lastMeasuredToken = -1;
 
         private Vector2 lastMeasuredSize;
 
@@ -142,9 +142,11 @@ namespace SytaRen
             }
            
 
-            // Both areas are reset before parsing. Reset sets imageTokenIndex back to -1, and
-            // ParseTokens only sets it again when an img token is accepted.
+            // Both areas are reset before parsing. Reset sets imageTokenIndex back to -1; the
+            // caption area gets int.MaxValue again, and ParseTokens only sets the body's when an
+            // img token is accepted.
             imageTextArea.Reset();
+            imageTextArea.imageTokenIndex = int.MaxValue;
             Reset();
 
             tokenOpenTokens.Clear();
@@ -321,8 +323,8 @@ namespace SytaRen
                         }
 
                         // word is still null if a bullet does not fit before any text token has
-                        // been placed on this page.
-                        return word.TokenIndex + 1;
+                        // been placed on this page; the page then ends at the bullet.
+                        return word != null ? word.TokenIndex + 1 : i;
                     default:
 
                         if (bbToken?.Name == null)
