@@ -144,8 +144,9 @@ public class ToggleGroup : MonoBehaviour
 
     public void RemoveSlaveToggle(Toggle existingSlave)
     {
-        // Only the array shrinks; the toggle may stay in onToggles and keep its listener.
+        // The array shrinks and the toggle leaves onToggles; it keeps its listener, which is ignored.
         slaveToggles = slaveToggles.Except(existingSlave).ToArray();
+        onToggles.Remove(existingSlave);
     }
 
     public IEnumerable<Toggle> GetSlaveToggles()
@@ -156,6 +157,7 @@ public class ToggleGroup : MonoBehaviour
     public void ClearSlaveToggles()
     {
         slaveToggles = new Toggle[0];
+        onToggles.Clear();
     }
 
     private void OnGlobalChanged(bool isOn)
@@ -179,9 +181,18 @@ public class ToggleGroup : MonoBehaviour
             if (t.isOn != isOn && (toggleUninteractable || t.interactable))
             {
                 t.isOn = isOn;
+                if (isOn && !onToggles.Contains(t))
+                {
+                    onToggles.AddLast(t);
+                }
+                else if (!isOn)
+                {
+                    onToggles.Remove(t);
+                }
                 OnSlaveToggleChanged.Invoke(t, isOn);
             }
         }
+        EnforceMaxToggles();
         OnGlobalToggleChanged.Invoke(isOn);
 
         outerCall = true;
@@ -192,6 +203,7 @@ public class ToggleGroup : MonoBehaviour
         slaveToggles = slaveToggles
             .Where(t => !t.IsDestroyed())
             .ToArray();
+        onToggles.Where(t => t.IsDestroyed()).ToList().ForEach(t => onToggles.Remove(t));
     }
 
     private IEnumerable<Toggle> GetSlavesFromPolicy()
@@ -209,7 +221,7 @@ public class ToggleGroup : MonoBehaviour
 
     private void OnSlaveChanged(Toggle slave, bool isOn)
     {
-        if (!outerCall)
+        if (!outerCall || !slaveToggles.Contains(slave))
         {
             return;
         }
