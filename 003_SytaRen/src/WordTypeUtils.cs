@@ -25,12 +25,12 @@ public class ListWordType : IWordType
 
     public static ListWordType Get(string filename)
     {
-        // Resources paths carry no extension in Unity, so the appended ".txt" only yields a hit if
-        // the asset name itself ends in ".txt".
-        if (!filename.EndsWith(".txt"))
-            filename += ".txt";
+        // Resources paths carry no extension in Unity, so a trailing ".txt" is removed before
+        // loading.
+        if (filename.EndsWith(".txt"))
+            filename = filename.Substring(0, filename.Length - 4);
 
-        TextAsset a = Resources.Load<TextAsset>($"{FOLDER}{Path.DirectorySeparatorChar}{filename}");
+        TextAsset a = Resources.Load<TextAsset>($"{FOLDER}/{filename}");
         // A missing asset throws here rather than returning null, so the caller never gets null
         // back from this method.
         if (a == null)
@@ -80,9 +80,16 @@ public class WordTypeUtils
         if (cache.ContainsKey(name))
             return cache[name];
 
-        // ListWordType.Get throws instead of returning null, so the CalcWordType fallback is
-        // reached only if that changes.
-        IWordType t = ListWordType.Get(name);
+        // ListWordType.Get throws instead of returning null, so a missing list asset is caught
+        // and the CalcWordType fallback is used.
+        IWordType t = null;
+        try
+        {
+            t = ListWordType.Get(name);
+        }
+        catch (NullReferenceException)
+        {
+        }
         if (t == null)
             t = CalcWordType.Get(name);
 
