@@ -94,9 +94,8 @@ namespace SytaRen.Utilities.Extensions {
 
         public static T RemoveLast<T>(this IList<T> list) {
             var res = list.Last();
-            // Remove deletes the first equal element, not necessarily the last one, when the list
-            // has duplicates.
-            list.Remove(res);
+            // Removes by position, so the last element goes even when the list has duplicates.
+            list.RemoveAt(list.Count - 1);
             return res;
         }
 
