@@ -429,9 +429,9 @@ namespace SytaRen.Utilities.Extensions
 				var curV = default(V);
 				foreach( var t in coll ){
 					var newV = selector(t);
-					// curV.Equals is called on the previous key, so a null key followed by any
-					// item throws.
-					if( curBatch.Count == 0 || !curV.Equals(newV) ){
+					// Keys are compared with the default equality comparer, so null keys
+					// cluster like any other key.
+					if( curBatch.Count == 0 || !EqualityComparer<V>.Default.Equals(curV, newV) ){
 						if( curBatch.Count > 0 ){
 							yield return new Grouping<V, T>(curV, curBatch);
 							curBatch = new List<T>();
