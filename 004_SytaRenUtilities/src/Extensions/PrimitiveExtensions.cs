@@ -311,7 +311,8 @@ namespace SytaRen.Utilities.Extensions
             int monthCount = (future.Year - date.Year) * 12 + future.Month - date.Month - ( future.Day < date.Day ? 1 : 0 );
             // Starting on a month's last day, a shorter target month still counts as full: Jan 31
             // to Feb 28 gives 1.
-            if( DateTime.DaysInMonth( date.Year, date.Month ) == date.Day && date.Day > future.Day )
+            if( DateTime.DaysInMonth( date.Year, date.Month ) == date.Day && date.Day > future.Day
+                && DateTime.DaysInMonth( future.Year, future.Month ) == future.Day )
                 monthCount++;
             return monthCount;
         }
