@@ -39,8 +39,17 @@ namespace SytaRen.Utilities
 			string noExt = Path.GetFileNameWithoutExtension(filename);
 			string trailDigit = new string(noExt.ToCharArray().Reverse().TakeWhile(char.IsDigit).Reverse().ToArray());
 			string filePrefix = noExt.Substring(0, noExt.Length - trailDigit.Length);
-			// Trailing digits beyond int range make int.Parse throw.
-			int fileNum = string.IsNullOrEmpty(trailDigit) ? 1 : int.Parse(trailDigit) + 1;
+			// Trailing digits that do not fit a long are kept as part of the prefix.
+			long fileNum;
+			if (string.IsNullOrEmpty(trailDigit))
+				fileNum = 1;
+			else if (long.TryParse(trailDigit, out fileNum) && fileNum < long.MaxValue)
+				fileNum++;
+			else
+			{
+				filePrefix = noExt;
+				fileNum = 1;
+			}
 			string nextFilename;
 			do
 			{
