@@ -68,7 +68,7 @@ namespace SytaRen.Utilities.Text
 		/// </summary>
 		public static LetterSoundMappingResult InferLetterSounds(string cleanWord, string mapsTo, string csv, char separator)
 		{
-			var allMappings = csv.Split('\n').Select(l => l.Split(separator))
+			var allMappings = csv.Split('\n').Where(l => !string.IsNullOrWhiteSpace(l)).Select(l => l.Split(separator))
 				.Select(l => new LetterSoundMapping()
 				{
 					FromLetters = l[0],
