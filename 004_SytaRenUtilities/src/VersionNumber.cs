@@ -46,12 +46,13 @@ namespace SytaRen.Utilities
 		}
 		public override bool Equals(object obj)
 		{
-			// Equality only compares hash codes; "1.0" and "1" compare as equal with CompareTo.
-			return (obj is VersionNumber) && obj.GetHashCode() == GetHashCode();
+			// Equality compares the stored levels; "1.0" and "1" compare as equal with CompareTo.
+			var other = obj as VersionNumber;
+			return other != null && data.SequenceEqual(other.data);
 		}
 		public override int GetHashCode()
 		{
-			return new { data }.GetHashCode();
+			return data.Aggregate(17, (h, i) => unchecked(h * 31 + i));
 		}
 		public override string ToString()
 		{
