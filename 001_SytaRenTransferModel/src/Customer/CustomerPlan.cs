@@ -48,9 +48,8 @@ namespace SytaRen.TransferModel.Customer
 
         public override int GetHashCode()
         {
-            // Convert.ToInt32 throws OverflowException for an Id outside the int range, which
-            // breaks hashing for such plans.
-            return Convert.ToInt32(Id);
+            // Hashes the full long Id, so any Id value yields a hash.
+            return Id.GetHashCode();
         }
     }
 }

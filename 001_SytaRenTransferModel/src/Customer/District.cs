@@ -76,8 +76,8 @@ namespace SytaRen.TransferModel.Customer
 
         public override int GetHashCode()
         {
-            // Throws OverflowException when Id does not fit in an int.
-            return Convert.ToInt32(Id);
+            // Hashes the full long Id, so any Id value yields a hash.
+            return Id.GetHashCode();
         }
     }
 }

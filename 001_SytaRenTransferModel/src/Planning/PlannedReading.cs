@@ -55,6 +55,6 @@ namespace SytaRen.TransferModel.Planning
 
         public override bool Equals(object obj) => this.IdentityEquals(obj);
 
-        public override int GetHashCode() => Convert.ToInt32(Id);
+        public override int GetHashCode() => Id.GetHashCode();
     }
 }

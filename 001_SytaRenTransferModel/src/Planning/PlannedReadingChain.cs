@@ -63,8 +63,8 @@ namespace SytaRen.TransferModel.Planning
 
 		public override int GetHashCode()
 		{
-			// Convert.ToInt32 throws OverflowException once Id is outside the int range.
-			return System.Convert.ToInt32(Id);
+			// Hashes the full long Id, so any Id value yields a hash.
+			return Id.GetHashCode();
 		}
 
 		public class ChainInfo : IIdentity

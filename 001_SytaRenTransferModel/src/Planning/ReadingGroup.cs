@@ -49,8 +49,8 @@ namespace SytaRen.TransferModel.Planning
 
 		public override int GetHashCode()
 		{
-			// Throws OverflowException for ids beyond the int range.
-			return System.Convert.ToInt32(Id);
+			// Hashes the full long Id, so any Id value yields a hash.
+			return Id.GetHashCode();
 		}
     }
 }

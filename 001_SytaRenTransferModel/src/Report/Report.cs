@@ -120,8 +120,8 @@ namespace SytaRen.TransferModel.Report
         public override bool Equals(object obj) => this.IdentityEquals(obj);
 
         /// <summary>
-        /// Convert.ToInt32 throws OverflowException when Id is outside the int range.
+        /// Hashes the full long Id, so any Id value yields a hash.
         /// </summary>
-        public override int GetHashCode() => Convert.ToInt32(Id);
+        public override int GetHashCode() => Id.GetHashCode();
     }
 }

@@ -36,8 +36,8 @@ namespace SytaRen.TransferModel.Report
         public override bool Equals(object obj) => this.IdentityEquals(obj);
 
         /// <summary>
-        /// Identity-based, and it throws when Id is outside the int range.
+        /// Identity-based, from the full long Id.
         /// </summary>
-        public override int GetHashCode() => Convert.ToInt32(Id);
+        public override int GetHashCode() => Id.GetHashCode();
     }
 }

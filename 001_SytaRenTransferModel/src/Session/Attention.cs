@@ -71,11 +71,10 @@ namespace SytaRen.TransferModel.Session {
     }
 
     /// <summary>
-    /// Convert.ToInt32 throws OverflowException once Id leaves the int range, so ids above
-    /// 2147483647 make this object unusable as a hash key.
+    /// Hashes the full long Id, so any Id value can be a hash key.
     /// </summary>
     public override int GetHashCode () {
-      return Convert.ToInt32(this.Id);
+      return this.Id.GetHashCode();
     }
   }
 }

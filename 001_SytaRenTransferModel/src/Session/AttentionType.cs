@@ -86,11 +86,10 @@ namespace SytaRen.TransferModel.Session {
     }
 
     /// <summary>
-    /// Hashing by Id matches the id-based equality; ids outside the int range throw
-    /// OverflowException here.
+    /// Hashing by Id matches the id-based equality.
     /// </summary>
     public override int GetHashCode() {
-      return Convert.ToInt32(this.Id);
+      return this.Id.GetHashCode();
     }
   } 
 }

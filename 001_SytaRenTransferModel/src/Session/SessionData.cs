@@ -510,10 +510,10 @@ namespace SytaRen.TransferModel.Session {
     }
 
     /// <summary>
-    /// Uses Info.Id, so this throws if Info is null or if the id exceeds the int range.
+    /// Uses Info.Id, so this throws if Info is null.
     /// </summary>
     public override int GetHashCode () {
-      return Convert.ToInt32(this.Id);
+      return this.Id.GetHashCode();
     }
   }
 }

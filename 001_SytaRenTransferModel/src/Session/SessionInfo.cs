@@ -238,10 +238,10 @@ namespace SytaRen.TransferModel.Session {
     }
 
     /// <summary>
-    /// Convert.ToInt32 throws OverflowException for ids outside the int range.
+    /// Hashes the full long Id, so any Id value yields a hash.
     /// </summary>
     public override int GetHashCode() {
-      return Convert.ToInt32(this.Id);
+      return this.Id.GetHashCode();
     }
   }
 }

@@ -90,12 +90,12 @@ namespace SytaRen.TransferModel.User
         }
 
         /// <summary>
-        /// Hashes only the id, so unsaved users all share one hash and fall back to Equals; ids
-        /// beyond the int range make Convert throw.
+        /// Hashes only the id, so unsaved users all share one hash and fall back to Equals; the
+        /// full long id is hashed.
         /// </summary>
         public override int GetHashCode()
         {
-            return Convert.ToInt32(Id);
+            return Id.GetHashCode();
         }
     }
 }

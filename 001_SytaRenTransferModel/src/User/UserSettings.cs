@@ -83,8 +83,8 @@ namespace SytaRen.TransferModel.User
 
         public override int GetHashCode()
         {
-            // Ids beyond the int range make Convert throw.
-            return Convert.ToInt32(Id);
+            // Hashes the full long Id, so any Id value yields a hash.
+            return Id.GetHashCode();
         }
     }
 }
