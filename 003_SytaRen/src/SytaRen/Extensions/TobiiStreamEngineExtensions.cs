@@ -50,11 +50,16 @@ namespace SytaRen.Extensions {
 		}
 
 		/// <summary>
-		/// Both eyes are averaged even when only one eye's status is valid.
+		/// Both eyes are averaged when both are valid; otherwise the valid eye alone counts.
 		/// </summary>
 		private static float AverageDistance( tobii_calibration_point_data_t point, Vector2 screenSizeCM ) {
-			return (Distance( point.left_mapping_xy, point.point_xy, screenSizeCM ) +
-			       Distance( point.right_mapping_xy, point.point_xy, screenSizeCM ))/2;
+			bool left = point.left_status != tobii_calibration_point_status_t.TOBII_CALIBRATION_POINT_STATUS_FAILED_OR_INVALID;
+			bool right = point.right_status != tobii_calibration_point_status_t.TOBII_CALIBRATION_POINT_STATUS_FAILED_OR_INVALID;
+			if( left && right )
+				return (Distance( point.left_mapping_xy, point.point_xy, screenSizeCM ) +
+				       Distance( point.right_mapping_xy, point.point_xy, screenSizeCM ))/2;
+			return left ? Distance( point.left_mapping_xy, point.point_xy, screenSizeCM )
+			            : Distance( point.right_mapping_xy, point.point_xy, screenSizeCM );
 		}
 
 		/// <summary>
