@@ -210,13 +210,13 @@ namespace SytaRen.Screen.Wizard
             var columns = new List<ColumnSelector<BookInfo>>();
 
             //Title
-            columns.Add(new ColumnSelector<BookInfo>(b => b.Metadata.Title));
+            columns.Add(new ColumnSelector<BookInfo>(b => b.Metadata?.Title));
 
             //Lix
             columns.Add(new ColumnSelector<BookInfo>(b => b.GetLixInt()));
 
             //Difficult - Complexity
-            columns.Add(new ColumnSelector<BookInfo>(b => b.Metadata.WordCount));
+            columns.Add(new ColumnSelector<BookInfo>(b => b.Metadata?.WordCount ?? 0));
 
             //Level - Default Sound Words
             columns.Add(new ColumnSelector<BookInfo>(b => $"{b.GetWordTypePercent("wordtype.defaultsound"):0}%", 

@@ -200,7 +200,7 @@ namespace SytaRen.Screen.Wizard {
         bookFilter.table.SetColumnWeak(0);
         bookFilters = new BookFilterComposite(allBooks);
         selector.SetFilter(bookFilters);
-        BookFilterString publisherFilter = new("book.publisher", b => b.Metadata.Publisher);
+        BookFilterString publisherFilter = new("book.publisher", b => b.Metadata?.Publisher);
         publisherFilter.PlaceIn(bookFilter, 0, allBooks);
         bookFilters.AddBookFilter(publisherFilter);
         BookFilterBookBundle bundleFilter = new("book.bundle");
@@ -208,12 +208,12 @@ namespace SytaRen.Screen.Wizard {
         bookFilters.AddBookFilter(bundleFilter);
         BookFilterSearch searchFilter = new(wizard.GetWizardComponent<SearchField>("bookSearch"));
         bookFilters.AddBookFilter(searchFilter);
-        BookFilterFloat lixFilter = new("book.lix", b => b.Metadata.Lix);
+        BookFilterFloat lixFilter = new("book.lix", b => b.Metadata?.Lix ?? 0f);
         lixFilter.PlaceIn(bookFilter, 1, allBooks);
         bookFilters.AddBookFilter(lixFilter);
         // The let filter is the only one given a label for unknown values; the word type filter
         // shows its values with a "%" suffix.
-        BookFilterFloat letFilter = new("book.let", b => b.Metadata.Lettal, "", false, true, SmartLocalization.LanguageManager.Instance.GetTextValue("main.unknown"));
+        BookFilterFloat letFilter = new("book.let", b => b.Metadata?.Lettal ?? 0f, "", false, true, SmartLocalization.LanguageManager.Instance.GetTextValue("main.unknown"));
         letFilter.PlaceIn(bookFilter, 2, allBooks);
         bookFilters.AddBookFilter(letFilter);
         BookFilterFloat wordtypeFilter = new("wordtype.defaultsound", b => b.GetWordTypePercent("wordtype.defaultsound"), "%", false, false, null);
