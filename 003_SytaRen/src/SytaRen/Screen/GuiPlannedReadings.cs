@@ -232,7 +232,7 @@ namespace SytaRen.Screen
             // to, minus those already cached in users; the union of those two id sets is
             // deduplicated before filtering.
             var missingUserIds = task.GetCarry().GetValue<List<PlannedReading>>("readings")
-                .SelectMany(r => r.MemberPerformed.Keys)
+                .SelectMany(r => r.MemberPerformed?.Keys ?? Enumerable.Empty<long>())
                 .Union(group.Members)
                 .Distinct()
                 .Where(i => !users.Any(u => u.Id == i));

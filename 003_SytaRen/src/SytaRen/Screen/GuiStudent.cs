@@ -321,7 +321,7 @@ namespace SytaRen.Screen {
             // performed.
             readings = readings
                 .Where(r => !r.UsersExcluded.Contains(user.Id))
-                .Where(r => !r.MemberPerformed.ContainsKey(user.Id))
+                .Where(r => r.MemberPerformed == null || !r.MemberPerformed.ContainsKey(user.Id))
                 .ToList();
             if (books == null) {
                 Debug.LogWarning("No books received.");
