@@ -549,7 +549,7 @@ namespace SytaRen.Screen {
 
             LoadingTask task = TaskFactory.Create("GuiStudent.OnUserSettingsCompleted")
                 .AddJob("MaybeSaveUser", t => MaybeSaveUser(t, wizardUser))
-                .AddJob("SaveUserSettings", t => t.Server.SaveUserSettings(this.settings, (r, s) => t.MarkJobSuccess(-1), (e, s) => t.MarkJobSuccess(-1)))
+                .AddJob("SaveUserSettings", t => t.Server.SaveUserSettings(this.settings, (r, s) => t.MarkJobSuccess(-1), (e, s) => t.MarkJobFailed(-1)))
                 .SetOnComplete(OnUserSettingsSaved);
             EventManager.TriggerEvent(Event.StartLoading, this, task);
         }
@@ -581,7 +581,10 @@ namespace SytaRen.Screen {
                 user = carry.GetValue<User>("user");
                 RefreshStudentName();
             }
-            EventManager.TriggerEvent(Event.OnBack);
+            // After a failed save the wizard stays open, so the settings can be saved again.
+            if (success) {
+                EventManager.TriggerEvent(Event.OnBack);
+            }
         }
 
         private void ToggleDetails(long sessionId) {
