@@ -47,8 +47,12 @@ namespace SytaRen.Table
 		public void AddToHeader(GameObject go)
 		{
 			go.transform.SetParent(this.HorizontalLayout.transform, false);
-			// Keeps the sort button as the rightmost child after any added content.
-			this.GetSortingButton().transform.SetAsLastSibling();
+			// Keeps the sort button, if the header has one, as the rightmost child after any added
+			// content.
+			if (this.GetSortingButton() != null)
+			{
+				this.GetSortingButton().transform.SetAsLastSibling();
+			}
 		}
 
 		public void SetSortable(bool isSortable)
