@@ -87,6 +87,33 @@ namespace SytaRen.Test.Tests.App
         }
 
         [Fact]
+        public void TaskStartedWhileTheLastOneFadesOutRunsToItsEnd()
+        {
+            using var program = new TestProgram();
+            var overlay = program.AddLoadingOverlay();
+            var factory = program.Resolve<LoadingTask.Factory>();
+            var events = program.Resolve<EventManager>();
+            LoadingTask waiting = null;
+            var faded = factory.Create("Faded").AddJob("Wait", t => waiting = t);
+            faded.IsFaded = true;
+            events.TriggerEvent(EventManager.Event.StartLoading, null, faded);
+            program.Frames(10);
+            waiting.MarkJobSuccess();
+            program.Frames(3);
+            Assert.True(overlay.IsLoading());
+
+            bool? success = null;
+            events.TriggerEvent(EventManager.Event.StartLoading, null,
+                factory.Create("Next").AddJob("Wait", t => waiting = t).SetOnComplete((c, ok) => success = ok));
+            program.Frames(90);
+            waiting.MarkJobSuccess();
+            program.Frames(5);
+
+            Assert.True(success);
+            Assert.False(overlay.IsLoading());
+        }
+
+        [Fact]
         public void JobPastItsTimeoutFailsTheTask()
         {
             using var program = new TestProgram();
