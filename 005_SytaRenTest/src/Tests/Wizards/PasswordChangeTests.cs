@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using NSubstitute;
 using SytaRen.Extensions;
+using SytaRen.Loading;
 using SytaRen.ServerStandIn;
 using SytaRen.Services;
 using SytaRen.Test.Tests.Server;
@@ -54,6 +55,26 @@ namespace SytaRen.Test.Tests.Wizards
             Assert.True(app.Program.RunUntil(() => login.CurrentUser != changed));
             Assert.Empty(login.CurrentUser.Notices);
             Assert.Same(config, app.Shown);
+        }
+
+        [Fact]
+        public void AFailedPasswordChangeEndsItsLoadingWithoutTheSuccessToast()
+        {
+            using var server = BackEnd.Start(ServerProgram.Address);
+            server.Services.GetRequiredService<Store>().Read(s => s.Items("user").Single(u => (string) u["username"] == "elev")["notices"] =
+                new JArray(new JObject { ["first"] = (int) UserNotice.ChangePassword, ["second"] = null }));
+            using var app = new WizardProgram(ServerProgram.Start());
+            app.Program.Resolve<ILoginManager>().Login("elev", "elev123");
+            Assert.True(app.Program.RunUntil(() => app.Shown != null));
+            var wizard = app.Build(app.Shown);
+            app.Shown.WizardController.OnWizardConfigured(wizard);
+            wizard.GetWizardComponent<TMP_InputField>("inputPass").text = "hemmelig";
+            wizard.GetWizardComponent<TMP_InputField>("inputRepeat").text = "hemmelig";
+
+            server.StopAsync().Wait();
+            Assert.True(app.Shown.WizardController.OnWizardCompleted(wizard));
+            Assert.True(app.Program.RunUntil(() => app.Backs == 1 && !app.Program.Resolve<GuiLoading>().IsLoading()));
+            app.Toast.DidNotReceive().Show("toast.passwordchanged", false);
         }
 
         [Theory]
