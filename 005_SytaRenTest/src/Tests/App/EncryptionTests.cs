@@ -26,6 +26,12 @@ namespace SytaRen.Test.Tests.App
         }
 
         [Fact]
+        public void ConfigWithWindowsLineEndingsAndABlankLineReads()
+        {
+            Assert.Equal(new Dictionary<string, string> { ["a"] = "1", ["b"] = "2" }, new TextAsset("a=1\r\n\r\nb=2\r\n").ToConfigDict());
+        }
+
+        [Fact]
         public void WrongKeyGivesNoText()
         {
             new FileEncryptor("right-key").EncryptString("secret", File1);

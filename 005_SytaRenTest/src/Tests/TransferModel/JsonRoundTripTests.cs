@@ -19,6 +19,20 @@ namespace SytaRen.Test.Tests.TransferModel
 		static readonly JsonSerializerSettings Read = new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.None };
 
 		[Fact]
+		public void ModelsWithIdsBeyondTheIntRangeGoInASet()
+		{
+			const string json = "{\"id\":5000000000}";
+			var set = new System.Collections.Generic.HashSet<object> {
+				JsonConvert.DeserializeObject<BookInfo>(json, Read),
+				JsonConvert.DeserializeObject<SytaRen.TransferModel.Customer.Institution>(json, Read),
+				JsonConvert.DeserializeObject<SytaRen.TransferModel.Customer.InstitutionGroup>(json, Read),
+				JsonConvert.DeserializeObject<SytaRen.TransferModel.User.User>(json, Read),
+				JsonConvert.DeserializeObject<SessionInfo>(json, Read) };
+
+			Assert.Equal(5, set.Count);
+		}
+
+		[Fact]
 		public void SessionDataSurvivesSendAndRead()
 		{
 			var data = SessionQueryTests.Session(5,
