@@ -48,6 +48,14 @@ namespace SytaRen.Test.Tests.Reading
         }
 
         [Fact]
+        public void AListLongerThanAnImagePageGoesOnOnTheNextPage()
+        {
+            var layout = Layout("[img=\"pic.png\"] [/img] [list] " + string.Join(" ", Enumerable.Repeat("[*]", 12)) + " [/list] Slut.", 2);
+
+            Assert.Equal("•", layout.data[2].Words[0].WordRaw);
+        }
+
+        [Fact]
         public void ImagePageKeepsTheTextLeftAndTheCaptionRightAndASecondImageStartsANewPage()
         {
             var layout = Layout("[img=\"pic.png\"] [/img] Ræven løb hjem. [right] Et billede [/right] [img=\"to.png\"] [/img] Slut.", 2);
