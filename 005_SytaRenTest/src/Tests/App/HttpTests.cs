@@ -128,6 +128,19 @@ namespace SytaRen.Test.Tests.App
         }
 
         [Fact]
+        public void AConnectionWhoseCallbackThrowsIsClosed()
+        {
+            using var program = new TestProgram();
+            var connection = program.Resolve<HttpConnection.Factory>().Create("http://127.0.0.1:1");
+            bool called = false;
+
+            connection.Send(program.Resolve<HttpBuilder.Factory>().Create().SetPath("x"), _ => { called = true; throw new InvalidOperationException("callback broke"); });
+
+            Assert.True(program.RunUntil(() => called));
+            Assert.False(connection.IsActive());
+        }
+
+        [Fact]
         public void BuilderSplitsUrlsEscapesParametersAndChoosesTheMethod()
         {
             using var program = new TestProgram();
