@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using NSubstitute;
+using NSubstitute.ClearExtensions;
 using SytaRen.Screen;
 using SytaRen.TransferModel.Extensions;
 using SytaRen.TransferModel.Session;
@@ -111,6 +112,24 @@ namespace SytaRen.Test.Tests.Review
 			cover(Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), Vector2.zero), HttpStatusCode.OK);
 			program.RunUntil(() => loaded() != null, 60);
 			Assert.True(loaded());
+		}
+
+		[Fact]
+		public void AFailedUserRequestFailsTheLoad()
+		{
+			using var program = new TestProgram();
+			var replay = new Replay(program);
+			replay.Server.ClearSubstitute(ClearOptions.CallActions);
+			replay.Server.GetSessionSnippetsMisread(1, "med", 10, 0, Arg.Any<long[]>(),
+				Arg.InvokeDelegate<ResponseDelegate<SessionSnippets>>(Snippets(), HttpStatusCode.OK), Arg.Any<ErrorDelegate>());
+			ResponseDelegate<List<User>> users = null;
+			replay.Server.GetUsers(Arg.Any<IEnumerable<long>>(), Arg.Any<bool>(), Arg.Any<string>(), Arg.Do<ResponseDelegate<List<User>>>(d => users = d), Arg.Any<ErrorDelegate>());
+
+			var loaded = replay.Load(program, new GuiReplay.ReplayArguments(1, "med", 10, 0, new[] { 7L, 8L }));
+			users(null, HttpStatusCode.InternalServerError);
+
+			Assert.True(program.RunUntil(() => loaded() != null, 60));
+			Assert.False(loaded());
 		}
 
 		[Fact]
