@@ -122,6 +122,19 @@ namespace SytaRen.Test.Tests.Wizards
         }
 
         [Fact]
+        public void AReportRangeEndingOnALeapDayEndsOnTheMonthsLastDayInAnotherYear()
+        {
+            using var app = new WizardProgram();
+            var report = new Report { Info = new ReportInfo(5, new DateTimeOffset(2024, 3, 1, 0, 0, 0, TimeSpan.Zero), new DateTimeOffset(2024, 3, 9, 0, 0, 0, TimeSpan.Zero), 1) };
+            var end = app.Build(app.Open(EventManager.Event.OnEditReport, report)).GetWizardComponent<DateSelector>("dateEnd");
+
+            end.SetDate(new DateTime(2024, 2, 29));
+            end.SetYear(2025);
+
+            Assert.Equal(new DateTime(2025, 2, 28), end.GetDate());
+        }
+
+        [Fact]
         public void EditingATeacherSavesTheChosenNoteSharing()
         {
             using var app = new WizardProgram();
