@@ -77,6 +77,14 @@ namespace SytaRen.Test.Tests.Review
 			Assert.Equal(focus ? DRASATORConstants.COLOR_RED_REPLAY_FOCUS : DRASATORConstants.COLOR_GRAY_REPLAY_SECONDARY, attention.GetColor(time));
 		}
 
+		[Fact]
+		public void AScanpathAttentionWithALinkPastTheScanpathHasNoFocusWord()
+		{
+			var attention = new ResolvedScanpathAttention(new ScanpathAttention { Links = new List<int> { 1, 99 } }, Session());
+
+			Assert.Equal((false, (int?)null), (attention.IsTimeWithin(100f), attention.GetFocusWordIndex()));
+		}
+
 		[Theory]
 		[InlineData(12.0f, true)]
 		[InlineData(12.5f, true)]
