@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using newtonStaj = Newtonsoft.Json;
+using Newtonsoft.Json;
 
 namespace SytaRen.TransferModel.Basic
 {
@@ -16,7 +16,7 @@ namespace SytaRen.TransferModel.Basic
         public static JsonRect Zero = new JsonRect(0, 0, 0, 0);
         public static JsonRect One = new JsonRect(0, 0, 1, 1);
 
-        [newtonStaj.JsonProperty(PropertyName = "v")]
+        [JsonProperty(PropertyName = "v")]
         public float[] values
         {
             get
@@ -29,47 +29,47 @@ namespace SytaRen.TransferModel.Basic
                 X = value[0]; Y = value[1]; Width = value[2]; Height = value[3];
             }
         }
-        [newtonStaj.JsonIgnore]
+        [JsonIgnore]
         public float X
         {
             get;
             set;
         }
-        [newtonStaj.JsonIgnore]
+        [JsonIgnore]
         public float Y
         {
             get;
             set;
         }
-        [newtonStaj.JsonIgnore]
+        [JsonIgnore]
         public float Width
         {
             get;
             set;
         }
-        [newtonStaj.JsonIgnore]
+        [JsonIgnore]
         public float Height
         {
             get;
             set;
         }
-        [newtonStaj.JsonIgnore]
+        [JsonIgnore]
         public float XMax
         {
             get { return X + Width; }
         }
-        [newtonStaj.JsonIgnore]
+        [JsonIgnore]
         public float YMax
         {
             get { return Y + Height; }
         }
-        [newtonStaj.JsonIgnore]
+        [JsonIgnore]
         public JsonVector2 Center
         {
             get { return new JsonVector2(X + Width / 2.0f, Y + Height / 2.0f); }
         }
 
-        [newtonStaj.JsonIgnore]
+        [JsonIgnore]
         public JsonVector2 Size
         {
             get { return new JsonVector2(Width, Height); }

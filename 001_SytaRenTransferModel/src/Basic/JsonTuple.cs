@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Globalization;
-using newtonStaj = Newtonsoft.Json;
+using Newtonsoft.Json;
 
 namespace SytaRen.TransferModel.Basic
 {
@@ -13,13 +13,13 @@ namespace SytaRen.TransferModel.Basic
     {
         private static readonly char SEPARATOR_CHAR = '|';
 
-        [newtonStaj.JsonProperty(PropertyName = "first")]
+        [JsonProperty(PropertyName = "first")]
         public T1 First
         {
             get;
             set;
         }
-        [newtonStaj.JsonProperty(PropertyName = "second")]
+        [JsonProperty(PropertyName = "second")]
         public T2 Second
         {
             get;

@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Globalization;
-using newtonStaj = Newtonsoft.Json;
+using Newtonsoft.Json;
 
 namespace SytaRen.TransferModel.Basic
 {
@@ -12,7 +12,7 @@ namespace SytaRen.TransferModel.Basic
     public class JsonTuple3<T1, T2, T3> : JsonTuple<T1, T2>
     {
         private static readonly char SEPARATOR_CHAR = '|';
-        [newtonStaj.JsonProperty(PropertyName="third")]
+        [JsonProperty(PropertyName="third")]
         public T3 Third
         {
             get;

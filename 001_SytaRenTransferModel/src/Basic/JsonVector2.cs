@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using newtonStaj = Newtonsoft.Json;
+using Newtonsoft.Json;
 
 namespace SytaRen.TransferModel.Basic
 {
@@ -16,7 +16,7 @@ namespace SytaRen.TransferModel.Basic
         /// </summary>
         public static JsonVector2 Zero = new JsonVector2(0f, 0f);
         public static JsonVector2 One = new JsonVector2(1f, 1f);
-        [newtonStaj.JsonProperty(PropertyName = "v")]
+        [JsonProperty(PropertyName = "v")]
         public float[] Coords
         {
             get
@@ -29,20 +29,20 @@ namespace SytaRen.TransferModel.Basic
                 X = value[0]; Y = value[1];
             }
         }
-        [newtonStaj.JsonIgnore]
+        [JsonIgnore]
         public float X
         {
             get;
             set;
         }
-        [newtonStaj.JsonIgnore]
+        [JsonIgnore]
         public float Y
         {
             get;
             set;
         }
 
-        [newtonStaj.JsonIgnore]
+        [JsonIgnore]
         public float Magnitude
         {
             get
