@@ -135,7 +135,7 @@ namespace SytaRen.Screen
         /// </summary>
         public void Hide()
         {
-            VectrocityUtils.Clear(distanceLine);
+            VectrosityUtils.Clear(distanceLine);
             gameObject.SetActive(false);
         }
 
@@ -151,7 +151,7 @@ namespace SytaRen.Screen
             // against, so the line is removed.
             if (calibrationResult == null || recentMeters <= 0)
             {
-                VectrocityUtils.Clear(distanceLine);
+                VectrosityUtils.Clear(distanceLine);
             }
             else
             {
@@ -161,7 +161,7 @@ namespace SytaRen.Screen
                 float distantFactor = recentMeters / calibrationResult.EyeDistance;
                 Rect rectLine = EnlargeRect(bgTargetRect, distantFactor);
 
-                VectrocityUtils.DrawRect(ref distanceLine, rectLine, DRASATORConstants.COLOR_GOLDEN, 2);
+                VectrosityUtils.DrawRect(ref distanceLine, rectLine, DRASATORConstants.COLOR_GOLDEN, 2);
             }
         }
 

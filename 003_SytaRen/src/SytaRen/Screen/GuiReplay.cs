@@ -388,10 +388,10 @@ namespace SytaRen.Screen
             base.gameObject.SetActive(false);
             bookBorder.enabled = false;
 
-            VectrocityUtils.Clear(rawScanpathLine);
-            VectrocityUtils.Clear(cleanedScanpathLine);
-            VectrocityUtils.Clear(rectangleLine);
-            VectrocityUtils.Clear(highlightLine);
+            VectrosityUtils.Clear(rawScanpathLine);
+            VectrosityUtils.Clear(cleanedScanpathLine);
+            VectrosityUtils.Clear(rectangleLine);
+            VectrosityUtils.Clear(highlightLine);
 
             attIconHandler.RemoveAttentions ();
 
@@ -1231,7 +1231,7 @@ namespace SytaRen.Screen
             }
             else
             {
-                VectrocityUtils.Clear(highlightLine);
+                VectrosityUtils.Clear(highlightLine);
             }
         }
 
@@ -1272,7 +1272,7 @@ namespace SytaRen.Screen
                 }
                 else
                 {
-                    VectrocityUtils.Clear(rectangleLine);
+                    VectrosityUtils.Clear(rectangleLine);
                 }
 
                 attNoteArea.SetNotes(curAttention.Attention.Notes);
@@ -1289,7 +1289,7 @@ namespace SytaRen.Screen
                 attNoteArea.Hide();
 
                 if (rectangleLine != null)
-                    VectrocityUtils.Clear(rectangleLine);
+                    VectrosityUtils.Clear(rectangleLine);
 
                 // Re-activate all GuiAttentions
                 foreach (var guiAttention in attIconHandler.GetAttentionIcons(curAttention))
@@ -1367,7 +1367,7 @@ namespace SytaRen.Screen
             }
             else if ( scanpathLine != null )
             {
-                VectrocityUtils.Clear(scanpathLine);
+                VectrosityUtils.Clear(scanpathLine);
             }
 
             DrawFixationBubbles(scanpathPoints, startTime, relativeTime, bookRect);
@@ -1494,7 +1494,7 @@ namespace SytaRen.Screen
             // Safety for prequels that are played with the wrong time coordinate which results in wordIndexes that begin on lower pages
             if (curPageChange != null && bookLayout.GetPage ( wordIndex ) != curPageChange.GetValueInt () )
             {
-                VectrocityUtils.Clear ( line );
+                VectrosityUtils.Clear ( line );
                 return;
             }
 
@@ -1528,7 +1528,7 @@ namespace SytaRen.Screen
             }
 
             var rectOnScreen = SessionBookAreaToGlobal ( relativeInBook, time );
-            VectrocityUtils.DrawRect ( ref line, rectOnScreen, color, 3 );
+            VectrosityUtils.DrawRect ( ref line, rectOnScreen, color, 3 );
         }
 
         private void DrawRectImage ( ref VectorLine line, float time, Color color )
@@ -1543,12 +1543,12 @@ namespace SytaRen.Screen
             if (relativeInBook != null)
             {
                 var rectOnScreen = SessionBookAreaToGlobal(relativeInBook, time);
-                VectrocityUtils.DrawRect(ref line, rectOnScreen, color, 3);
+                VectrosityUtils.DrawRect(ref line, rectOnScreen, color, 3);
             }
             else
             {
                 Debug.LogWarningFormat("Tried to draw rect of Image, but there is no image on page {0}", curPage);
-                VectrocityUtils.Clear(line);
+                VectrosityUtils.Clear(line);
             }
         }
 

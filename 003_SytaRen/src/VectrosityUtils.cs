@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using SytaRen.Utilities.Extensions;
 using Vectrosity;
 
-public static class VectrocityUtils {
+public static class VectrosityUtils {
 	/// <summary>
 	/// Reuses the line: it clears the points and redraws so the old shape disappears.
 	/// </summary>
