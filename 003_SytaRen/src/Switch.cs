@@ -28,7 +28,7 @@ public class Switch : MonoBehaviour
 
     public class OnSwitchChangedEvent : UnityEvent<int> { }
 
-    OnSwitchChangedEvent oSC = null;
+    OnSwitchChangedEvent onSwitchChangedEvent = null;
 
     /// <summary>
     /// Creates the event lazily so listeners can subscribe before Awake.
@@ -38,15 +38,15 @@ public class Switch : MonoBehaviour
         get
         {
             Awake();
-            return oSC;
+            return onSwitchChangedEvent;
         }
     }
 
     public void Awake()
     {
-        if (oSC == null)
+        if (onSwitchChangedEvent == null)
         {
-            oSC = new OnSwitchChangedEvent();
+            onSwitchChangedEvent = new OnSwitchChangedEvent();
             toggleGroup = this.SecureComponent<ToggleGroup>();
         }
     }

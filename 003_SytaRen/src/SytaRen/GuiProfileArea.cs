@@ -127,7 +127,7 @@ namespace SytaRen
             }
 
             UpdateToFilters(fetchSessions ? null : infos);
-            UpdateChearButtonVisibility();
+            UpdateClearButtonVisibility();
         }
 
         private void OnDisable()
@@ -232,7 +232,7 @@ namespace SytaRen
             // The chains handler does the reverse for books.
             UpdateDropdownChains(GetSessionSubset(infos));
             UpdateToFilters(infos);
-            UpdateChearButtonVisibility();
+            UpdateClearButtonVisibility();
         }
 
         private void OnDropdownAbstractionChanged(int index)
@@ -240,7 +240,7 @@ namespace SytaRen
             // This handler has no allowUpdate check of its own. UpdateToFilters returns early
             // while updates are suppressed.
             UpdateToFilters(infos);
-            UpdateChearButtonVisibility();
+            UpdateClearButtonVisibility();
         }
 
         private void OnDropDownChainsChanged(int index)
@@ -250,12 +250,12 @@ namespace SytaRen
             }
             UpdateDropdownBooks(GetSessionSubset(infos));
             UpdateToFilters(infos);
-            UpdateChearButtonVisibility();
+            UpdateClearButtonVisibility();
         }
 
         #endregion
 
-        private void UpdateChearButtonVisibility()
+        private void UpdateClearButtonVisibility()
         {
             bool anyDropdownChanged = ddBooks.value > 0 || ddAbstraction.value > 0 || ddChains.value > 0;
             // Only the alpha changes. The button stays in the layout whether or not any filter is
@@ -278,7 +278,7 @@ namespace SytaRen
             allowUpdate = true;
 
             UpdateToFilters(infos);
-            UpdateChearButtonVisibility();
+            UpdateClearButtonVisibility();
         }
 
         private IEnumerable<SessionInfo> GetSessionSubset(IEnumerable<SessionInfo> curSessions)
@@ -515,16 +515,16 @@ namespace SytaRen
                     s => fix.WordIndex
                 );
 
-                Action said = () => EventManager.TriggerEvent(global::EventManager.Event.InvokeTransition, this,
+                Action showReplay = () => EventManager.TriggerEvent(global::EventManager.Event.InvokeTransition, this,
                     TransitionShowReplay(args));
 
                 TableLayoutUtils.PlaceInCell(i, 0, icn, wordsTable);
                 TableLayoutUtils.WriteToCellPrefab(i, 1, 1, 1, fix.Word, tableTextPrefab, wordsTable,
-                    said);
+                    showReplay);
 
                 TMP_Text text = TableLayoutUtils.WriteToCellPrefab(i, 2, 1, 1, fix.Duration.ToLocalString(2, Culture), tableTextPrefab,
                     wordsTable,
-                    said);
+                    showReplay);
                 text.color = DRASATORConstants.COLOR_PROFILE_NUMBER;
             }
 
@@ -557,7 +557,7 @@ namespace SytaRen
             var wte = wts.Select(wt => problemWords.Where(pw => wt.ContainsWord(pw.Word))).ToList();
             pwtTable.Clear();
             // This row index is separate from i, so skipped word types leave no empty rows.
-            int swi = 0;
+            int rowIndex = 0;
             for (int i = 0; i < wts.Count; i++)
             {
                 if (wte[i].Count() == 0) continue;
@@ -567,10 +567,10 @@ namespace SytaRen
                 // Sums each word's full evidence count.
                 string wtCount = wte[finalI].Sum(e => e.Evidence.Count).ToString();
                 Action wtAction = () => OnWordTypeProblemClicked(wts[finalI], wte[finalI]);
-                pwtTable.WriteInCell(swi, 0, wtName, wtAction);
-                TMP_Text valueText = pwtTable.WriteInCell(swi, 1, wtCount, wtAction);
+                pwtTable.WriteInCell(rowIndex, 0, wtName, wtAction);
+                TMP_Text valueText = pwtTable.WriteInCell(rowIndex, 1, wtCount, wtAction);
                 valueText.color = DRASATORConstants.COLOR_PROFILE_NUMBER;
-                swi++;
+                rowIndex++;
             }
 
             firstUpdate = false;

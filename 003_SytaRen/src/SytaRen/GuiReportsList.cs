@@ -131,17 +131,17 @@ namespace SytaRen
 
 		private void CreateReportClicked()
 		{
-			var from = DateTime.Now;
-			// to lies a week before from, and the Report receives the earlier date first, so the
-			// range covers the past week; for example, today minus 7 days up to now.
-			var to = from.AddDays(-7); // default one week back in time
+			var dateEnd = DateTime.Now;
+			// dateStart lies a week before dateEnd, and the Report receives the earlier date first,
+			// so the range covers the past week; for example, today minus 7 days up to now.
+			var dateStart = dateEnd.AddDays(-7); // default one week back in time
 			Report report;
 
 			if(user != null){
-				report = new Report(to, from, new[]{ user.Id });
+				report = new Report(dateStart, dateEnd, new[]{ user.Id });
 			}else{
 				// Without a selected student the new report starts with no included students.
-				report = new Report(to, from, new long[]{});
+				report = new Report(dateStart, dateEnd, new long[]{});
 			}
 			
 			report.Info.InstitutionId = Login.SelectedInstitution.Id;

@@ -133,7 +133,7 @@ namespace SytaRen
             }
 
             float latest;
-            float before1;
+            float previous;
             float average;
             string boxTitle;
             if (info.IsEyeTracked)
@@ -143,19 +143,19 @@ namespace SytaRen
                 latest = info.SeenWPM;
                 // With no earlier session the previous bar shows 0 rather than throwing on the
                 // missing index.
-                before1 = bookSessions.Count() > 1 ? bookSessions[1].SeenWPM : 0;
+                previous = bookSessions.Count() > 1 ? bookSessions[1].SeenWPM : 0;
                 average = bookSessions.GetAverageSeenWPM();
                 boxTitle = LanguageManager.Instance.GetTextValue("teacher.students.columns2");
             }
             else
             {
                 latest = info.PresentedWPM;
-                before1 = bookSessions.Count() > 1 ? bookSessions[1].PresentedWPM : 0;
+                previous = bookSessions.Count() > 1 ? bookSessions[1].PresentedWPM : 0;
                 average = bookSessions.GetAveragePresentedWPM();
                 boxTitle = LanguageManager.Instance.GetTextValue("teacher.students.columns3");
             }
 
-            boxPlot.SetValues(before1, latest, average);
+            boxPlot.SetValues(previous, latest, average);
             boxSubtitle.text = boxTitle;
 
             if (info.IsEyeTracked)

@@ -258,7 +258,7 @@ namespace SytaRen {
             if ((index < FirstIndex || index > LastIndex) || !found) {
                 var str = string.Format(message, index, FirstIndex, LastIndex);
                 var data = new DataCollector();
-                using (var nonan = data.Prefix("Words")) {
+                using (data.Prefix("Words")) {
                     for (int i = 0; i < words.Count; i++) {
                         Word word = words[i];
                         using (data.Prefix(i)) {

@@ -71,11 +71,11 @@ namespace SytaRen {
         /// Metadata is a linked list with the newest entry at the head, so an added key shadows an
         /// older entry of the same type.
         /// </summary>
-        public void AddMeta(Type type, string item2) {
+        public void AddMeta(Type type, string value) {
           var tempNext = wordMeta;
           wordMeta = new WordMeta {
             Key = type,
-            Value = item2,
+            Value = value,
             Next = tempNext
           };
         }

@@ -28,10 +28,10 @@ namespace SytaRen.Audio
                 // The mapping is tab-separated with one header line. Lines without a second column
                 // are dropped, and duplicate letter sounds are removed because ToDictionary throws
                 // on repeated keys.
-                var sou = soundFileMapping.text.Split('\n').Skip(1).Select(l => l.Split('\t')).Where(l => l.Length > 1);
+                var mappingRows = soundFileMapping.text.Split('\n').Skip(1).Select(l => l.Split('\t')).Where(l => l.Length > 1);
                 // Only the file name without its extension is kept, since Resources.Load paths
                 // omit extensions.
-                dictSoundFile = LINQExtensions.DistinctBy(sou, l => l.First()).ToDictionary(l => l[0], l => Path.GetFileNameWithoutExtension(l[1].Trim()));
+                dictSoundFile = LINQExtensions.DistinctBy(mappingRows, l => l.First()).ToDictionary(l => l[0], l => Path.GetFileNameWithoutExtension(l[1].Trim()));
 
                 isAwake = true;
             }

@@ -46,11 +46,11 @@ namespace SytaRen.Extensions
         {
             // Converts the two opposite corners separately and rebuilds width and height from
             // their difference.
-            var v11 = rect.Normalize(new JsonVector2(rectInside.X, rectInside.Y));
-            var v22 = rect.Normalize(new JsonVector2(rectInside.XMax, rectInside.YMax));
+            var minCorner = rect.Normalize(new JsonVector2(rectInside.X, rectInside.Y));
+            var maxCorner = rect.Normalize(new JsonVector2(rectInside.XMax, rectInside.YMax));
 
             // Example: bounds (0,0,200,100) with inner (50,25,100,50) gives (0.25,0.25,0.5,0.5).
-            return new JsonRect(v11.X, v11.Y, v22.X-v11.X, v22.Y-v11.Y);
+            return new JsonRect(minCorner.X, minCorner.Y, maxCorner.X-minCorner.X, maxCorner.Y-minCorner.Y);
         }
     }
 }

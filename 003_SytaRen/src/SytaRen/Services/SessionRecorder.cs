@@ -213,7 +213,7 @@ namespace SytaRen.Services
                 }
             }
 
-            bool scanOk = GetScanpath();
+            bool scanOk = StopScanpathTracking();
             if (!scanOk)
             {
                 Debug.LogWarningFormat("Tracking.StopTracking success={0}!", scanOk);
@@ -262,7 +262,7 @@ namespace SytaRen.Services
             return recording;
         }
 
-        private bool GetScanpath()
+        private bool StopScanpathTracking()
         {
             return Tracking.StopTracking();
         }

@@ -1009,13 +1009,13 @@ namespace SytaRen.Web
 			if (!r.HasBody())
 				return null;
 
-			var tmp = DownloadHandlerAudioClip.GetContent(r.GetUnityWebRequest());
+			var clip = DownloadHandlerAudioClip.GetContent(r.GetUnityWebRequest());
 
 			// The clip is named after the last segment of the request URL.
-			tmp.name = r.GetUnityWebRequest().url.Split('/').Last();
-			if (tmp.length <= 0)
+			clip.name = r.GetUnityWebRequest().url.Split('/').Last();
+			if (clip.length <= 0)
 				return null;
-			return tmp;
+			return clip;
 		}
 
 		private Action<HttpResponse> BuildBookResponseHandler(TransferModel.Book.BookInfo bookInfo, ResponseDelegate<Books.Book> callback, ErrorDelegate errorCallback) {
@@ -1294,10 +1294,10 @@ namespace SytaRen.Web
                 var uwr = response.GetUnityWebRequest();
                 if (uwr.result == UnityWebRequest.Result.Success)
                 {
-                    var tmp =response.GetJsonBody<List<TransferModel.Highlighting.HighLightingSet>>(null);
-                    if (tmp?.Count>0)
+                    var highlightSets =response.GetJsonBody<List<TransferModel.Highlighting.HighLightingSet>>(null);
+                    if (highlightSets?.Count>0)
                     {
-                        callback(tmp, (HttpStatusCode)uwr.responseCode);
+                        callback(highlightSets, (HttpStatusCode)uwr.responseCode);
                         return;
                     }
                 }

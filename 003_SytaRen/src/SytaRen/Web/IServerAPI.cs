@@ -330,14 +330,14 @@ namespace SytaRen.Web
     /// Gets the planned reading for a student.
     /// </summary>
     /// <param name="userId">The user id.</param>
-    /// <param name="instititutionId">The institution id.</param>
+    /// <param name="institutionId">The institution id.</param>
     /// <param name="callback">The delegate to call when the response is ready..</param>
     /// <param name="errorCallback">(Optional) The delegate to call when an error has occurred.</param>
     /// <returns>
     /// Returns a <see cref="HttpRequest"/> object that is fulfilled when the response is ready. When it is ready the successful response
     /// is a list of planned readings.
     /// </returns>
-    HttpRequest GetPlannedReadingsForStudent(long userId, long instititutionId,
+    HttpRequest GetPlannedReadingsForStudent(long userId, long institutionId,
       ResponseDelegate<List<PlannedReading>> callback, ErrorDelegate errorCallback);
     /// <summary>
     /// Gets the next planned reading.
