@@ -80,8 +80,7 @@ public class CanvasExporter : MonoBehaviour
     public byte[] GrabToPNGBytes(Rect subset)
     {
         var tex = GrabToTexture2D(subset);
-        byte[] bytes = tex.EncodeToPNG();
-        return bytes;
+        return tex.EncodeToPNG();
     }
 
     public Texture2D GrabToTexture2D(Rect subset)

@@ -31,8 +31,8 @@ public class RadialBarChart : MonoBehaviour
             seconds = (value - (minutes * 60));
             minutesLabel.text = minutes.ToString();
             secondsLabel.text = seconds.ToString("00");
-            progressInner.fillAmount = (((float)seconds) / 60f);
-            progressOuter.fillAmount = (float)(((value) / 3600) % 1);
+            progressInner.fillAmount = seconds / 60f;
+            progressOuter.fillAmount = (value / 3600) % 1;
         }
 
     }

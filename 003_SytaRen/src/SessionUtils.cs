@@ -131,8 +131,7 @@ public static class SessionUtils
 
     public static int GetAttentionCount(IEnumerable<Attention> atts, long attType)
     {
-        var count = atts.Count(a => a.TypeId == attType);
-        return count;
+        return atts.Count(a => a.TypeId == attType);
     }
 
     /// <summary>

@@ -859,8 +859,7 @@ namespace SytaRen
 				// wrap into color enclosing and set
 				parts[change.Item1] = BuildColorCharString(ch, change.Item2);
 			}
-			var res = parts.BuildString();
-			return res;
+			return parts.BuildString();
 		}
 
 		private string BuildColorCharString(char c, Color color)

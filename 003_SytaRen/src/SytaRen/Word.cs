@@ -117,7 +117,7 @@ namespace SytaRen {
         public int FontSize {
             // Font size is stored as a float in the label and rounded here, so 13.5 reads back as
             // 14.
-            get { return (int)Mathf.RoundToInt(Label.fontSize); }
+            get { return Mathf.RoundToInt(Label.fontSize); }
             set { Label.fontSize = value; }
         }
 
@@ -162,7 +162,7 @@ namespace SytaRen {
         }
 
         public int GetCharacterIndex(Vector2 screenPos) {
-            return TMPro.TMP_TextUtilities.FindNearestCharacter(Label, (Vector3)screenPos, null, true);
+            return TMPro.TMP_TextUtilities.FindNearestCharacter(Label, screenPos, null, true);
         }
 
         public LibraryExtensions.SimpleTextMeasure MeasureText(string str) {

@@ -109,8 +109,7 @@ namespace SytaRen.Books {
                 i--;
             }
 
-            IEnumerable<string> result = activeTokens.Where(kv => kv.Value).Select(kv => kv.Key);
-            return result;
+            return activeTokens.Where(kv => kv.Value).Select(kv => kv.Key);
         }
 
         private void LoadFrontPage() {
@@ -143,8 +142,7 @@ namespace SytaRen.Books {
 
         private bool HasLoadedLastChapter() {
             // Once the last real chapter is loaded, indexes beyond the end give null.
-            var a = lastLoadedChapter >= book.GetLastRealChapter();
-            return a;
+            return lastLoadedChapter >= book.GetLastRealChapter();
         }
     }
 }

@@ -67,8 +67,7 @@ namespace SytaRen.Cache {
 
         public bool HasAll<T>(params string[] ids) {
             SecureType<T>();
-            bool result = GetCache<T>().HasAll<T>(ids);
-            return result;
+            return GetCache<T>().HasAll<T>(ids);
         }
 
         public int PurgeExpired() {

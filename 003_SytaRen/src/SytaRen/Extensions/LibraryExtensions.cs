@@ -474,8 +474,7 @@ namespace SytaRen.Extensions
             var value = @this.GetTextValue(key);
             // The localized value must use {0}-style placeholders; a placeholder beyond the given
             // parameters throws FormatException.
-            var result = string.Format(value, parameters);
-            return result;
+            return string.Format(value, parameters);
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace SytaRen.Extensions
                 graph.SetLegends(data.Legends[0], data.Legends[1], data.Legends.Skip(2).ToArray());
                 foreach (var point in data.Points)
                 {
-                    graph.AddPoint(point.Text, (float)point.ColumnValue, point.PlotValues, point.ColumnFraction, null);
+                    graph.AddPoint(point.Text, point.ColumnValue, point.PlotValues, point.ColumnFraction, null);
                 }
                 for (int i = 0; i < data.Toggled.Count; i++)
                 {

@@ -29,8 +29,7 @@ namespace SytaRen.EyeTracking
         
         public override string ToString()
         {
-        	string s  = string.Format("Eye(time={0}, norm={1}, pupilSize={2})", TimeStamp.ToShortTimeString(), Normalized, PupilSize);
-			return s;
+        	return string.Format("Eye(time={0}, norm={1}, pupilSize={2})", TimeStamp.ToShortTimeString(), Normalized, PupilSize);
         }
 	}
 }

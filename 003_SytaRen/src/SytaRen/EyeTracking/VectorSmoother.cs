@@ -24,8 +24,7 @@ namespace SytaRen.EyeTracking {
 
     public Vector2 AddPoint(Vector2 newPoint) {
       Enqueue(newPoint);
-      var result = WeightedAverage();
-      return result;
+      return WeightedAverage();
     }
 
     void Enqueue(Vector2 p) {

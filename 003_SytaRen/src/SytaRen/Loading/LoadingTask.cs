@@ -375,11 +375,9 @@ namespace SytaRen.Loading
             // total run time.
             if (index >= jobsStarted.Count)
             {
-                DateTimeOffset ticks = DateTimeOffset.UtcNow;
-                return (ticks - jobsStarted[0]).TotalSeconds;
+                return (DateTimeOffset.UtcNow - jobsStarted[0]).TotalSeconds;
             }
-            DateTimeOffset ticks1 = DateTimeOffset.UtcNow;
-            return (ticks1 - jobsStarted[index]).TotalSeconds;
+            return (DateTimeOffset.UtcNow - jobsStarted[index]).TotalSeconds;
         }
 
         /// <summary>
