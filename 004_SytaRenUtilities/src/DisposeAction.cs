@@ -8,9 +8,9 @@ namespace SytaRen.Utilities
 	public struct DisposeAction : IDisposable
 	{
 		private Action disposeAction;
-		public DisposeAction(Action popAction)
+		public DisposeAction(Action action)
 		{
-			this.disposeAction = popAction;
+			this.disposeAction = action;
 		}
 		public void Dispose()
 		{

@@ -155,10 +155,10 @@ namespace SytaRen.Utilities
 			if (includeTrailing)
 			{
 				// From the first non-zero part onward every smaller unit is shown, zeros included.
-				int lastJ = selectedParts.IndexOf(b => b);
-				if (lastJ > 0)
+				int firstNonZeroPart = selectedParts.IndexOf(b => b);
+				if (firstNonZeroPart > 0)
 				{
-					Range(lastJ, selectedParts.Length - 1).ForEach((i) =>
+					Range(firstNonZeroPart, selectedParts.Length - 1).ForEach((i) =>
 								  {
 									  selectedParts[i] = true;
 								  });

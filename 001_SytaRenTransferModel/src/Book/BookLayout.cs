@@ -192,7 +192,7 @@ namespace SytaRen.TransferModel.Book
                         wordY = (int)(wordY * 1.0);
                     }
 
-                    BookLayoutWordEntry wordIndixies = new BookLayoutWordEntry()
+                    BookLayoutWordEntry wordEntry = new BookLayoutWordEntry()
                     {
                         page = pageEntry.index,
                         line = currLine.index,
@@ -202,11 +202,11 @@ namespace SytaRen.TransferModel.Book
 
                     wordIndex++;
                     // A repeated WordIndex overwrites the earlier mapping instead of throwing.
-                    WordTranslation[word.WordIndex] = wordIndixies.index;
+                    WordTranslation[word.WordIndex] = wordEntry.index;
                     currLine.centerY += word.Rect.Center.Y;
 
-                    Words.Add(wordIndixies.index, wordIndixies);
-                    currLine.lastWord = wordIndixies.index;
+                    Words.Add(wordEntry.index, wordEntry);
+                    currLine.lastWord = wordEntry.index;
                 }
 
                 // Closes the page's final line, which the loop itself never averages.
@@ -420,8 +420,7 @@ namespace SytaRen.TransferModel.Book
             public override object ConvertTo(System.ComponentModel.ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value, Type destinationType)
             {
                 WordHelpPair wordHelp = value as WordHelpPair;
-                string result = wordHelp.ToString();
-                return result;
+                return wordHelp.ToString();
             }
         }
     }

@@ -77,9 +77,8 @@ namespace SytaRen.TransferModel.Session {
       builder.Append("]\nEyeDistance=");
       builder.Append(EyeDistance);
       builder.Append("\nScreenSize=");
-      // The cast to object makes Append call ScreenSize.ToString(), so a null vector appends
-      // nothing.
-      builder.Append((object)ScreenSize);
+      // Append calls ScreenSize.ToString(), so a null vector appends nothing.
+      builder.Append(ScreenSize);
       return builder.ToString();
     }
 

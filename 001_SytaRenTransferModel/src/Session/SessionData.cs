@@ -38,7 +38,7 @@ namespace SytaRen.TransferModel.Session {
     /// </summary>
     public partial class SessionEvent {
       /// <summary>
-      /// Event type as defined in the Sevent class
+      /// Event type as defined in SessionEventType
       /// </summary>
       /// <value>The type of the event.</value>
       [JsonProperty(PropertyName="event_type")]

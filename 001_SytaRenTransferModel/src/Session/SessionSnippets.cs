@@ -169,8 +169,7 @@ namespace SytaRen.TransferModel.Session
                 }
                 _scanpath = scanpath;
             }
-            var result = _scanpath.SelectMany(l => l);
-            return result;
+            return _scanpath.SelectMany(l => l);
         }
 
         public IEnumerable<SessionData.ScanpathPoint> GetScanpathBetween(float startTime, float endTime)

@@ -85,13 +85,12 @@ namespace SytaRen.Utilities.Ejrbook
 
 		public static IEnumerable<string> StringToTokens( string input )
 		{
-			var input2 = spaceRegex.Replace(input," ");
-			var list = tokenizer.Matches(input2)
+			var singleSpaced = spaceRegex.Replace(input," ");
+			return tokenizer.Matches(singleSpaced)
 						.Cast<Match>()
 						.Select(m=> m.Value.Trim())
 						.Where(s=>!string.IsNullOrEmpty(s))
 						.ToList();
-			return list;
 		}
 
 		public static string TokensToString( IEnumerable<string> tokens )
@@ -123,8 +122,7 @@ namespace SytaRen.Utilities.Ejrbook
 			//Lets get all the grouped texts, and ignore the BBToken.
 			//So all groups of text but contain the sentences separated into individual sentences
 			//and BBTokens will also be duplicated with a new context
-			var SentencesPerBatchGeneric = batchedGeneric.Select(GetTextOnly).SelectMany(TextUtilities.SeparateSentences).Where(l=>l.Count()>0).ToList();
-			return SentencesPerBatchGeneric;
+			return batchedGeneric.Select(GetTextOnly).SelectMany(TextUtilities.SeparateSentences).Where(l=>l.Count()>0).ToList();
 		}
 
 		#endregion

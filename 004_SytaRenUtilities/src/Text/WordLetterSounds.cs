@@ -77,10 +77,9 @@ namespace SytaRen.Utilities.Text {
             var clusterWithIndex = GetSoundSequence().Skip(soundIndex).First().Value;
             var start =
                 GetMergedParanthesis().TakeWhile(l => l != clusterWithIndex).Sum(l => l.Letter.Length);
-            var end = clusterWithIndex.Letter.Length;
-            // Enumerable.Range takes a start and a count, so end is a length here, not an end
-            // position.
-            return Enumerable.Range(start, end).ToArray();
+            var length = clusterWithIndex.Letter.Length;
+            // Enumerable.Range takes a start and a count.
+            return Enumerable.Range(start, length).ToArray();
         }
 
         /// <summary>

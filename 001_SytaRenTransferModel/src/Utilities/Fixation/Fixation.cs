@@ -94,8 +94,8 @@ namespace SytaRen.TransferModel.Utilities.Fixation
                 {
                     // Points with a negative or missing word index are left out of the vote.
                     var hitMembers = points.Where(p => p.WordIndex >= 0).GroupBy(p => p.WordIndex.Value);
-                    var mostOccuringHit = hitMembers.OrderByDescending(g => g.Sum(p => p.Duration)).FirstOrDefault();
-                    return mostOccuringHit?.Key;
+                    var longestWordGroup = hitMembers.OrderByDescending(g => g.Sum(p => p.Duration)).FirstOrDefault();
+                    return longestWordGroup?.Key;
                 }
 
                 return null;
@@ -110,7 +110,7 @@ namespace SytaRen.TransferModel.Utilities.Fixation
                     return hit.Value;
 
                 // Computed once; later calls return the cached hit type.
-                hit = GetAvgHitType();
+                hit = GetDominantHitType();
 
                 return hit.Value;
             }
@@ -127,9 +127,7 @@ namespace SytaRen.TransferModel.Utilities.Fixation
                 {
                     // Uses the first point's parent layout, so all points are assumed to come from
                     // the same session layout.
-                    var measure = points.First().Parent.BookLayout.GetWordLayout(WordIndex.Value);
-
-                    word = measure;
+                    word = points.First().Parent.BookLayout.GetWordLayout(WordIndex.Value);
 
                     return word;
                 }
@@ -164,7 +162,7 @@ namespace SytaRen.TransferModel.Utilities.Fixation
             );
         }
 
-        private ScanpathPoint.HitType GetAvgHitType()
+        private ScanpathPoint.HitType GetDominantHitType()
         {
             // The hit type with the greatest total duration wins, not the most frequent one.
             return points
