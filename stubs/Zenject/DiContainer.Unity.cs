@@ -18,7 +18,7 @@ namespace Zenject
         {
             var component = gameObject.AddComponent(typeof(TContract));
             Inject(component);
-            return (TContract)(object)component;
+            return (TContract)component;
         }
 
         public TContract InstantiateComponentOnNewGameObject<TContract>()

@@ -301,8 +301,7 @@ namespace TMPro
         {
             SetTextInternal(m_text);
             float fontSize = m_fontSize;
-            Vector2 size = CalculatePreferredValues(ref fontSize, new Vector2(width - m_margin.x - m_margin.z, height), false, m_enableWordWrapping);
-            return size;
+            return CalculatePreferredValues(ref fontSize, new Vector2(width - m_margin.x - m_margin.z, height), false, m_enableWordWrapping);
         }
 
         /// <summary>

@@ -11,16 +11,16 @@ namespace SytaRen.Test.Tests.App
 {
     public class EncryptionTests
     {
-        private static readonly string File1 = Path.Combine(TestProgram.Root, "encrypted.dat");
+        private static readonly string EncryptedFile = Path.Combine(TestProgram.Root, "encrypted.dat");
 
         [Fact]
         public void EncryptedFileDecryptsWithTheSameKeyAndReadsAsConfig()
         {
-            new FileEncryptor("CacheKey-2024").EncryptString("a = 1\nurl=http://x/?q=2\r\n\nname= Æble \n", File1);
+            new FileEncryptor("CacheKey-2024").EncryptString("a = 1\nurl=http://x/?q=2\r\n\nname= Æble \n", EncryptedFile);
 
-            Assert.NotEqual("a = 1", File.ReadAllText(File1).Substring(0, 5));
-            Assert.Equal("a = 1\nurl=http://x/?q=2\r\n\nname= Æble \n", new FileEncryptor("CacheKey").DecryptFileToString(File1));
-            var text = Encoding.UTF8.GetString(new FileEncryptor("CacheKey-other").DecryptBytes(File.ReadAllBytes(File1)));
+            Assert.NotEqual("a = 1", File.ReadAllText(EncryptedFile).Substring(0, 5));
+            Assert.Equal("a = 1\nurl=http://x/?q=2\r\n\nname= Æble \n", new FileEncryptor("CacheKey").DecryptFileToString(EncryptedFile));
+            var text = Encoding.UTF8.GetString(new FileEncryptor("CacheKey-other").DecryptBytes(File.ReadAllBytes(EncryptedFile)));
             var config = new TextAsset(text).ToConfigDict();
             Assert.Equal(new Dictionary<string, string> { ["a"] = "1", ["url"] = "http://x/?q=2", ["name"] = "Æble" }, config);
         }
@@ -34,18 +34,18 @@ namespace SytaRen.Test.Tests.App
         [Fact]
         public void WrongKeyGivesNoText()
         {
-            new FileEncryptor("right-key").EncryptString("secret", File1);
+            new FileEncryptor("right-key").EncryptString("secret", EncryptedFile);
 
-            Assert.Null(new FileEncryptor("wrong-key").DecryptFileToString(File1));
+            Assert.Null(new FileEncryptor("wrong-key").DecryptFileToString(EncryptedFile));
         }
 
         [Fact]
         public void ShortKeyIsPaddedWithZeros()
         {
             byte[] data = Encoding.UTF8.GetBytes("short key");
-            new FileEncryptor("abc").EncryptBytes(data, File1);
+            new FileEncryptor("abc").EncryptBytes(data, EncryptedFile);
 
-            Assert.Equal(data, new FileEncryptor(new byte[] { 97, 98, 99, 0, 0, 0, 0, 0 }).DecryptFileToBytes(File1));
+            Assert.Equal(data, new FileEncryptor(new byte[] { 97, 98, 99, 0, 0, 0, 0, 0 }).DecryptFileToBytes(EncryptedFile));
         }
 
         [Theory]

@@ -87,14 +87,14 @@ namespace SytaRen.Test.Tests.App
         [Theory]
         [InlineData(EventManager.Event.OnTrackerNotFound, "error.tracker.notfound", false)]
         [InlineData(EventManager.Event.OnTrackerInvalid, "error.tracker.invalid", true)]
-        public void TrackerErrorsShowAToast(EventManager.Event e, string text, bool flag)
+        public void TrackerErrorsShowAToast(EventManager.Event e, string text, bool sticky)
         {
             using var program = new TestProgram();
             Navigation(program);
 
             program.Resolve<EventManager>().TriggerEvent(e);
 
-            program.Resolve<IToast>().Received(1).Show(text, flag);
+            program.Resolve<IToast>().Received(1).Show(text, sticky);
         }
     }
 }

@@ -64,8 +64,8 @@ namespace SytaRen.Test.Tests.EyeTracking
             var sdk = Substitute.For<ITobiiProSDK>();
             sdk.HasFoundTracker().Returns(true);
             TrackerSetup.SetField(tracker, "tobiipro", sdk);
-            var area = false;
-            sdk.When(s => s.SetDisplayArea(Arg.Any<DisplayArea>())).Do(call => area = true);
+            var displayAreaSet = false;
+            sdk.When(s => s.SetDisplayArea(Arg.Any<DisplayArea>())).Do(call => displayAreaSet = true);
             var back = 0;
             program.Resolve<EventManager>().SubscribeTo(EventManager.Event.OnBack, () => back++);
 
@@ -78,7 +78,7 @@ namespace SytaRen.Test.Tests.EyeTracking
             float[] stored = new Configuration().TRACKER_POSITION;
             Assert.Equal(first, stored[0], 4);
             Assert.Equal(second, stored[1], 4);
-            Assert.True(program.RunUntil(() => area, 500));
+            Assert.True(program.RunUntil(() => displayAreaSet, 500));
             Assert.Equal(1, back);
             Assert.Equal(0, trackerNotFound);
         }

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace SytaRen.Test.Tests.Review
 {
-	/// <summary>F8: the attention patterns of a session resolved against its gaze and book, as replay and review list them.</summary>
+	/// <summary>The attention patterns of a session resolved against its gaze and book, as replay and review list them.</summary>
 	public class AttentionResolutionTests
 	{
 		/// <summary>

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace SytaRen.Test.Tests.Review
 {
-	/// <summary>F5: a student's sessions plotted through the program's filter chains, legend bins and scenarios.</summary>
+	/// <summary>A student's sessions plotted through the program's filter chains, legend bins and scenarios.</summary>
 	public class PlotFilterTests
 	{
 		static readonly DateTime Day = DateTime.Today;

@@ -16,7 +16,7 @@ using Xunit;
 namespace SytaRen.Test.Tests.Review
 {
 	/// <summary>
-	/// F7: what the replay screen loads before it is shown (its drawing, audio and book need the
+	/// What the replay screen loads before it is shown (its drawing, audio and book need the
 	/// screen's prefab).
 	/// </summary>
 	public class ReplayLoadingTests

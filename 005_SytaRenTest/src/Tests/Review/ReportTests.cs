@@ -18,7 +18,7 @@ using Xunit;
 
 namespace SytaRen.Test.Tests.Review
 {
-	/// <summary>H2 and H3: a report's components, their merge per student, their layout, and the PDF export.</summary>
+	/// <summary>A report's components, their merge per student, their layout, and the PDF export.</summary>
 	public class ReportTests
 	{
 		static Report FromTemplate(params ReportComponentType[] components)

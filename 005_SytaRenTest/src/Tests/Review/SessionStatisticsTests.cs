@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SytaRen.Test.Tests.Review
 {
-	/// <summary>L4: the figures a finished reading gets before upload, and the summaries the teacher sees.</summary>
+	/// <summary>The figures a finished reading gets before upload, and the summaries the teacher sees.</summary>
 	public class SessionStatisticsTests
 	{
 		[Fact]

@@ -88,9 +88,9 @@ namespace SytaRen.Test.Tests.Server
             var bookObject = new GameObject("GuiBook");
             bookObject.SetActive(false);
             var book = program.Container.InstantiateComponent<GuiBook>(bookObject);
-            var fields = BindingFlags.NonPublic | BindingFlags.Instance;
-            typeof(GuiBook).GetField("startArgs", fields).SetValue(book, new GuiBook.BookStartArgs { BookLayout = new BookLayout(), ReadingSettings = new ReadingSettings() });
-            typeof(GuiBook).GetField("bookInfo", fields).SetValue(book, new BookInfo { Id = 1 });
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            typeof(GuiBook).GetField("startArgs", flags).SetValue(book, new GuiBook.BookStartArgs { BookLayout = new BookLayout(), ReadingSettings = new ReadingSettings() });
+            typeof(GuiBook).GetField("bookInfo", flags).SetValue(book, new BookInfo { Id = 1 });
             var events = program.Resolve<EventManager>();
             events.TriggerEvent(EventManager.Event.OnBeginBook, book, book);
             program.Frames(3);

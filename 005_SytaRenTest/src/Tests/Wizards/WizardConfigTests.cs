@@ -4,7 +4,7 @@ using SytaRen.Screen.Wizard;
 using SytaRen.TransferModel.Book;
 using SytaRen.TransferModel.Planning;
 using Xunit;
-using Type = SytaRen.Screen.Wizard.GuiWizard.WizComponentType;
+using WizComponentType = SytaRen.Screen.Wizard.GuiWizard.WizComponentType;
 
 namespace SytaRen.Test.Tests.Wizards
 {
@@ -33,14 +33,14 @@ namespace SytaRen.Test.Tests.Wizards
         {
             var config = new GuiWizard.Config(null);
             var tab = config.AddTab("second");
-            tab.AddComponent("title", Type.Header);
-            tab.AddSideComponent(GuiWizard.WizardTab.Position.Right, "summary", Type.Header);
-            Assert.Null(tab.AddComponentAfter("missing", "x", Type.Input));
-            Assert.Null(tab.AddComponentNextTo("missing", "x", Type.Hint));
+            tab.AddComponent("title", WizComponentType.Header);
+            tab.AddSideComponent(GuiWizard.WizardTab.Position.Right, "summary", WizComponentType.Header);
+            Assert.Null(tab.AddComponentAfter("missing", "x", WizComponentType.Input));
+            Assert.Null(tab.AddComponentNextTo("missing", "x", WizComponentType.Hint));
             Assert.Null(tab.AddSwitchAfter("missing", "x", 2));
 
-            tab.AddComponentNextTo("summary", "stats", Type.Hint);
-            tab.AddComponentAfter("title", "input", Type.Input);
+            tab.AddComponentNextTo("summary", "stats", WizComponentType.Hint);
+            tab.AddComponentAfter("title", "input", WizComponentType.Input);
             tab.AddSwitchAfter("title", "mode", 2).AddComponentRef(1, "input");
             config.AddTabFirst("first");
             Assert.Equal(new[] { "first", "second" }, config.Tabs.Select(t => t.Text));
