@@ -327,23 +327,23 @@ namespace SytaRen.Plot
                         }
                         break;
                     case PlotArea pa:
-                        var limits = GetLimitsX();
-                        var limits2 = GetLimitsY();
+                        var limitsX = GetLimitsX();
+                        var limitsY = GetLimitsY();
 
                         // Areas extending past the displayed maximum are clipped to it and told
                         // so, for example so they can mark the cut edge.
-                        pa.SetLimitedRight(pa.XMax.Value > limits[1]);
-                        pa.SetLimitedTop(pa.YMax.Value > limits2[1]);
+                        pa.SetLimitedRight(pa.XMax.Value > limitsX[1]);
+                        pa.SetLimitedTop(pa.YMax.Value > limitsY[1]);
 
-                        var x1 = GetLocalX(pa.XMin.Value);
-                        // x2 and y1 are sizes, not positions. Y grows downward in layout space, so
-                        // the top edge y2 is the start and the size runs down to YMin.
-                        var x2 = GetLocalX(Math.Min(limits[1], pa.XMax.Value)) - x1;
-                        var y2 = GetLocalY(Math.Min(limits2[1], pa.YMax.Value));
-                        var y1 = GetLocalY(pa.YMin.Value) - y2;
+                        var areaLeft = GetLocalX(pa.XMin.Value);
+                        // Y grows downward in layout space, so the top edge areaTop is the start and
+                        // areaHeight runs down to YMin.
+                        var areaWidth = GetLocalX(Math.Min(limitsX[1], pa.XMax.Value)) - areaLeft;
+                        var areaTop = GetLocalY(Math.Min(limitsY[1], pa.YMax.Value));
+                        var areaHeight = GetLocalY(pa.YMin.Value) - areaTop;
 
-                        SetChildAlongAxis(rt, 0, x1, x2);
-                        SetChildAlongAxis(rt, 1, y2, y1);
+                        SetChildAlongAxis(rt, 0, areaLeft, areaWidth);
+                        SetChildAlongAxis(rt, 1, areaTop, areaHeight);
 
                         break;
                 }

@@ -275,13 +275,13 @@ namespace SytaRen.Reports
             {
                 string prevInstance = PreviousInstance(splitted);
 
-                var negative = new ComponentType.PlacedElement();
-                negative.Name = name;
-                negative.RelativeTo = prevInstance;
-                negative.AnchorMin = new SytaRen.TransferModel.Basic.JsonVector2(0, 1);
-                negative.AnchorMax = new SytaRen.TransferModel.Basic.JsonVector2(1, 1);
-                negative.Size = source.Size;
-                return negative;
+                var stackedInstance = new ComponentType.PlacedElement();
+                stackedInstance.Name = name;
+                stackedInstance.RelativeTo = prevInstance;
+                stackedInstance.AnchorMin = new SytaRen.TransferModel.Basic.JsonVector2(0, 1);
+                stackedInstance.AnchorMax = new SytaRen.TransferModel.Basic.JsonVector2(1, 1);
+                stackedInstance.Size = source.Size;
+                return stackedInstance;
             }
 
             return source;
@@ -320,11 +320,11 @@ namespace SytaRen.Reports
             return source.RelativeTo == null || sortedElements.Any(e => e == source.RelativeTo);
         }
 
-        private string MentionedMost(List<string> global, List<string> anchored)
+        private string MentionedMost(List<string> aggregates, List<string> anchored)
         {
             // The aggregate chosen is the one the most still-unsorted anchored elements refer to,
             // so adding it unblocks the most elements.
-            return global.OrderByDescending(e => anchored.Count(a => GetPE(a).RelativeTo.Equals(e))).First();
+            return aggregates.OrderByDescending(e => anchored.Count(a => GetPE(a).RelativeTo.Equals(e))).First();
         }
 
         /// <summary>

@@ -195,12 +195,12 @@ namespace SytaRen.Screen
 
                 // Each flag is true when that level is present. The checks stop at the first
                 // missing level, and the book id is -1 when there is no book.
-                var dataNull = data != null;
-                var dataInfoNull = dataNull && data.Info != null;
-                var dataBookNull = dataInfoNull && data.Info.Book != null;
-                var bookId = dataBookNull ? data.Info.Book.Id : -1;
-                ExceptionLogger.LogError("SessionResultBookNull", $"session={data?.Id}\ndata?={dataNull}\ndata.Info?={dataInfoNull}\ndata.Info.Book?={dataBookNull}\nbookId={bookId}", LogType.Warning, false, false);
-                if (!dataInfoNull)
+                var hasData = data != null;
+                var hasInfo = hasData && data.Info != null;
+                var hasBook = hasInfo && data.Info.Book != null;
+                var bookId = hasBook ? data.Info.Book.Id : -1;
+                ExceptionLogger.LogError("SessionResultBookNull", $"session={data?.Id}\ndata?={hasData}\ndata.Info?={hasInfo}\ndata.Info.Book?={hasBook}\nbookId={bookId}", LogType.Warning, false, false);
+                if (!hasInfo)
                 {
                     return;
                 }

@@ -262,11 +262,11 @@ namespace SytaRen.Screen
                 storyItems[i] = item;
 
                 // Chain resume/continue progress text
-                var plannedBook = GetReadingBundle().PlannedReading;
-                if (plannedBook?.Chain != null)
+                var plannedReading = GetReadingBundle().PlannedReading;
+                if (plannedReading?.Chain != null)
                 {
-                    var currentBookIndex = plannedBook.Chain.ChainIndex;
-                    var chainLength = plannedBook.Chain.ChainLength;
+                    var currentBookIndex = plannedReading.Chain.ChainIndex;
+                    var chainLength = plannedReading.Chain.ChainLength;
                     // The chain index is zero-based but shown one-based. For example, index 0 of 3
                     // passes 1 and 3.
                     item.SetButtonText(true, SmartLocalization.LanguageManager.Instance.GetTextValueFormatted("bookselect.button.chain", currentBookIndex + 1, chainLength));

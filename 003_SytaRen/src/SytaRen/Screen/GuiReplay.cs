@@ -932,8 +932,8 @@ namespace SytaRen.Screen
         public void AttentionClicked(ResolvedAttention att)
         {
             float time = att.GetStartTime();
-            float kaboom = player.CurrentState == PlayState.Playing ? -ATTENTION_CLICK_AHEAD : 0;
-            SetTime(time + kaboom, true, att);
+            float clickAheadOffset = player.CurrentState == PlayState.Playing ? -ATTENTION_CLICK_AHEAD : 0;
+            SetTime(time + clickAheadOffset, true, att);
 
             // Delayed play
             if (player.CurrentState != PlayState.Playing)
@@ -1039,7 +1039,7 @@ namespace SytaRen.Screen
             // A manual marker lasts TEACHER_ATTENTION_DURATION but is cut to the current page. It
             // never starts before the previous page change or ends after the next one; on the last
             // page it ends at the player length.
-            var duration = GetClampedTime(player.GetTime(), Configuration.TEACHER_ATTENTION_DURATION);
+            var markerSpan = GetClampedTime(player.GetTime(), Configuration.TEACHER_ATTENTION_DURATION);
 
             var manualAttention = new WordAttention()
             {
@@ -1048,8 +1048,8 @@ namespace SytaRen.Screen
                 WordIndex = wordIndex,
                 Hidden = false,
                 Manmade = true,
-                StartTime = duration.Item1,
-                EndTime = duration.Item2,
+                StartTime = markerSpan.Item1,
+                EndTime = markerSpan.Item2,
                 Strength = 10 // float.MinValue/Max doesnt work because of math
             };
 
@@ -1064,7 +1064,7 @@ namespace SytaRen.Screen
             attIconHandler.AddAttention(resolved, AttentionClicked);
             ReflectToggleAttentions();
 
-            SetTime(duration.Item1, true, resolved);
+            SetTime(markerSpan.Item1, true, resolved);
         }
 
         private void OnSessionEventClicked(SessionEvent sessionEvent)

@@ -369,9 +369,9 @@ namespace SytaRen.Screen {
                 element.horizontalAlignment = TableLayoutElement.HorizontalAlignment.Stretch;
                 element.verticalAlignment = TableLayoutElement.VerticalAlignment.Stretch;
 
-                string imageString = LanguageManager.Instance.GetTextValue("student.sessions.planned.profile");
-                var image = plannedTable.WriteInCell(readings.Count, 1, 1, -1, imageString);
-                image.alignment = TextAlignmentOptions.Center;
+                string profileText = LanguageManager.Instance.GetTextValue("student.sessions.planned.profile");
+                var profileLabel = plannedTable.WriteInCell(readings.Count, 1, 1, -1, profileText);
+                profileLabel.alignment = TextAlignmentOptions.Center;
             } else {
                 string noReadingText = LanguageManager.Instance.GetTextValue("student.sessions.planned.empty");
                 TMP_Text text = plannedTable.WriteInCell(0, 0, 1, -1, noReadingText);

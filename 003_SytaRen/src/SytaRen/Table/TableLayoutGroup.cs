@@ -516,10 +516,9 @@ namespace SytaRen.Table
 
 		protected float GetLayoutHeight(RectTransform rt)
 		{
-			float minw = LayoutUtility.GetMinHeight(rt);
-			float preferredW = LayoutUtility.GetPreferredHeight(rt);
-			float finalWidth = Mathf.Max(minw, preferredW);
-			return finalWidth;
+			float minHeight = LayoutUtility.GetMinHeight(rt);
+			float preferredHeight = LayoutUtility.GetPreferredHeight(rt);
+			return Mathf.Max(minHeight, preferredHeight);
 		}
 
 		protected virtual float PosOfColumn(int column, List<float> widths)

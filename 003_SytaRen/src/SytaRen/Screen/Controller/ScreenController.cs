@@ -410,7 +410,7 @@ namespace SytaRen.Screen.Controller
             newBlock.Where(s => !this.screens.Contains(s))
                     .ForEach(s => this.screens.Insert(0, s));
 
-            float hideDuration = 0.0f;
+            float longestShowDuration = 0.0f;
 
             for (int i = 0; i < newBlock.Count(); i++)
             {
@@ -422,16 +422,16 @@ namespace SytaRen.Screen.Controller
                 var before = i == newBlock.Count - 1 ? newBlock.Take(newBlock.Count - 1) : (IEnumerable<IGuiScreen>)new IGuiScreen[] { };
                 var showDuration = s.Show(reset, refresh, before);
 
-                hideDuration = Math.Max(hideDuration, showDuration); // take only the longest hide duration for screens
+                longestShowDuration = Math.Max(longestShowDuration, showDuration); // take only the longest show duration for screens
             }
 
             if (oldBlock != null)
             {
                 // Old screens stay up until the longest show animation ends, avoiding a blank
                 // frame during the transition.
-                if (hideDuration > 0.0f)
+                if (longestShowDuration > 0.0f)
                 {
-                    this.StartCoroutine(this.HideScreensInSeconds(oldBlock, hideDuration));
+                    this.StartCoroutine(this.HideScreensInSeconds(oldBlock, longestShowDuration));
 
                 }
                 else

@@ -588,8 +588,8 @@ namespace SytaRen.Screen.Wizard
             int goIndex = go.transform.GetSiblingIndex();
             // Only later siblings within the same tab container are affected. Earlier rows and
             // other tabs keep their components.
-            string[] movedKeys = tabContents[tabIndex].GetChildren().Where((t) => t.GetSiblingIndex() > goIndex).Select((t) => components.First((kv) => kv.Value == t.gameObject).Key).ToArray();
-            foreach (string k in movedKeys)
+            string[] keysToDestroy = tabContents[tabIndex].GetChildren().Where((t) => t.GetSiblingIndex() > goIndex).Select((t) => components.First((kv) => kv.Value == t.gameObject).Key).ToArray();
+            foreach (string k in keysToDestroy)
             {
                 DestroyWizardComponent(k);
             }

@@ -249,10 +249,10 @@ namespace SytaRen.Screen.Wizard
                 return false;
             }
 
-            RequestError.ErrorType formValid = IsFormValid(wizard);
-            if (formValid != RequestError.ErrorType.Unknown)
+            RequestError.ErrorType formError = IsFormValid(wizard);
+            if (formError != RequestError.ErrorType.Unknown)
             {
-                _onUserError.Invoke(formValid);
+                _onUserError.Invoke(formError);
                 return false;
             }
 
