@@ -10,7 +10,7 @@ using System.Linq;
 using SytaRen.Extensions;
 using SmartLocalization;
 
-using ISessionInfo = SytaRen.TransferModel.Session.SessionInfo;
+using SessionInfo = SytaRen.TransferModel.Session.SessionInfo;
 using ReplayArguments = SytaRen.Screen.GuiReplay.ReplayArguments;
 
 namespace SytaRen.Reports {
@@ -111,14 +111,14 @@ namespace SytaRen.Reports {
         /// <summary>
         /// Format per session in notes-list
         /// </summary>
-        private string FormatSessionNote(ISessionInfo session)
+        private string FormatSessionNote(SessionInfo session)
         {
             // Start time is shown in the device's local time, formatted with the injected culture.
             string localtime = session.GlobalStartTime.LocalDateTime.ToString(DRASATORConstants.TIMESTAMP_FORMAT_LOCALTIME, Culture);
             return string.Format("{0}: {1}", localtime, session.GetOwnNote(Login.CurrentUser.Id));
         }
 
-        private Action CreateReplayEvent(ISessionInfo session)
+        private Action CreateReplayEvent(SessionInfo session)
         {
             // create replay action
             var args = new ReplayArguments(session.Id);

@@ -780,7 +780,7 @@ namespace SytaRen.Table
 					}
 					else
 					{
-						var finalI = headers[i].TableLayout.column;
+						var headerColumn = headers[i].TableLayout.column;
 
 						ImageButton ib = headers[i].GetSortingButton();
 
@@ -799,7 +799,7 @@ namespace SytaRen.Table
 								btn.enabled = true;
 								// The listeners are added each time this runs. Enabling sorting
 								// twice makes one click sort twice, flipping the direction back.
-								btn.onClick.AddListener(() => this.OnHeaderClicked(finalI));
+								btn.onClick.AddListener(() => this.OnHeaderClicked(headerColumn));
 							}
 						}
 						else
@@ -1571,13 +1571,13 @@ namespace SytaRen.Table
 			le.preferredWidth = obj.textComponent.MeasureText(newText, false).LineWidth + this.ParentPadding(obj.textComponent, 0);
 		}
 
-		private void UpdateDDPrefWidth(TMP_Dropdown obj, int newIndex)
+		private void UpdateDDPrefWidth(TMP_Dropdown dropdown, int newIndex)
 		{
-			RectTransform dd = obj.captionText.GetComponent<RectTransform>();
-			float pad = dd.offsetMin.x - dd.offsetMax.x;
+			RectTransform captionRect = dropdown.captionText.GetComponent<RectTransform>();
+			float pad = captionRect.offsetMin.x - captionRect.offsetMax.x;
 
-			float w = obj.captionText.GetTextInfo(obj.options[newIndex].text).lineInfo[0].maxAdvance;
-			LayoutElement le = obj.GetComponent<LayoutElement>();
+			float w = dropdown.captionText.GetTextInfo(dropdown.options[newIndex].text).lineInfo[0].maxAdvance;
+			LayoutElement le = dropdown.GetComponent<LayoutElement>();
 			le.preferredWidth = w + pad;
 		}
 
@@ -1724,10 +1724,10 @@ namespace SytaRen.Table
 					// Both values must be strings, or the cast throws. Two numeric strings compare
 					// as numbers, so "10" comes after "9". Any other pair compares as ordinal
 					// text.
-					var f1float = float.TryParse((string)first, out f1);
-					var f2float = float.TryParse((string)second, out f2);
+					var firstIsNumber = float.TryParse((string)first, out f1);
+					var secondIsNumber = float.TryParse((string)second, out f2);
 
-					if (f1float && f2float)
+					if (firstIsNumber && secondIsNumber)
 					{
 						return f1.CompareTo(f2);
 					}

@@ -311,10 +311,10 @@ namespace SytaRen.Plot.Dynamic
                 point.gameObject.SetActive(toShow);
                 if (toShow)
                 {
-                    var prevIgnore = !point.IgnoreForBounds;
+                    var wasCountedForBounds = !point.IgnoreForBounds;
                     maxBounds[0] = Math.Max(maxBounds[0], (float) propX);
                     maxBounds[1] = Math.Max(maxBounds[1], (float) propY);
-                    point.IgnoreForBounds = toShow && !prevIgnore;
+                    point.IgnoreForBounds = toShow && !wasCountedForBounds;
                 }
                 else
                 {

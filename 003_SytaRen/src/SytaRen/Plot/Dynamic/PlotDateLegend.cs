@@ -218,30 +218,30 @@ namespace SytaRen.Plot.Dynamic
 			max = max.AddDays(1.0).StartOfDay();
 			// Bin count is the span in days, limited to 1.._bins; e.g. a 3-day span with 10 bins
 			// gives 3 bins.
-			int num = Mathf.Clamp(Mathf.CeilToInt((float)(max - min).TotalDays), 1, _bins);
-			int value = num * 12;
+			int binCount = Mathf.Clamp(Mathf.CeilToInt((float)(max - min).TotalDays), 1, _bins);
+			int unitLimit = binCount * 12;
 			TimeSpan timeSpan = max - min;
-			if (timeSpan.TotalDays <= (double)value)
+			if (timeSpan.TotalDays <= (double)unitLimit)
 			{
 				// Span rounded up to a multiple of the bin count; e.g. 10 days over 3 bins gives
 				// 12 / 3 = 4 days per step.
-				int stepDays = CeilToMultiple(Mathf.CeilToInt((float)timeSpan.TotalDays), num) / num;
+				int stepDays = CeilToMultiple(Mathf.CeilToInt((float)timeSpan.TotalDays), binCount) / binCount;
 				return (from d in CreateRanges(min, (DateTime d) => d.AddDays(stepDays))
 					select d).ToList();
 			}
-			if (timeSpan.TotalDays / 7.0 <= (double)value)
+			if (timeSpan.TotalDays / 7.0 <= (double)unitLimit)
 			{
-				int stepWeeks = CeilToMultiple(Mathf.CeilToInt((float)timeSpan.TotalDays / 7f), num) / num;
+				int stepWeeks = CeilToMultiple(Mathf.CeilToInt((float)timeSpan.TotalDays / 7f), binCount) / binCount;
 				return (from d in CreateRanges(min, (DateTime d) => d.AddDays(stepWeeks * 7))
 					select d).ToList();
 			}
-			if (min.MonthsUntil(max) + 1 <= value)
+			if (min.MonthsUntil(max) + 1 <= unitLimit)
 			{
-				int stepMonths = CeilToMultiple(min.MonthsUntil(max) + 1, num) / num;
+				int stepMonths = CeilToMultiple(min.MonthsUntil(max) + 1, binCount) / binCount;
 				return (from d in CreateRanges(min, (DateTime d) => d.AddMonths(stepMonths))
 					select d).ToList();
 			}
-			int stepYears = CeilToMultiple(min.YearsUntil(max) + 1, num) / num;
+			int stepYears = CeilToMultiple(min.YearsUntil(max) + 1, binCount) / binCount;
 			return (from d in CreateRanges(min, (DateTime d) => d.AddYears(stepYears))
 				select d).ToList();
 		}
@@ -271,8 +271,8 @@ namespace SytaRen.Plot.Dynamic
 		/// </summary>
 		private int CeilToMultiple(int value, int multipleOf)
 		{
-			int num = value % multipleOf;
-			return value + ((num == 0) ? 0 : (multipleOf - num));
+			int remainder = value % multipleOf;
+			return value + ((remainder == 0) ? 0 : (multipleOf - remainder));
 		}
 
 		/// <summary>

@@ -59,7 +59,7 @@ namespace SytaRen.Plot.Filter
                 var ranges = PrimitiveUtils.Bin(min, max, Math.Min(_bins, data.Count()));
                 var strings = ranges.Select(r => $"{r[0]} - {r[1]}").ToList();
                 options.AddRange(ranges.Select((r, i) =>
-                    new Option<T>(strings[i], (t, _) => IndexInRange(r, _mapper(t)))
+                    new Option<T>(strings[i], (t, _) => IsInRange(r, _mapper(t)))
                 ));
             }
 
@@ -71,6 +71,6 @@ namespace SytaRen.Plot.Filter
         }
 
         // Check if value lies in range.
-        private bool IndexInRange(int[] range, float value) => range[0] <= value && range[1] >= value;
+        private bool IsInRange(int[] range, float value) => range[0] <= value && range[1] >= value;
     }
 }

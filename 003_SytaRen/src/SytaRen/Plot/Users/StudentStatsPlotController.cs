@@ -374,7 +374,7 @@ namespace SytaRen.Plot.Users
 			foreach (var sessionInfo in sessions)
 			{
 				// Instantiate
-				GameObject prefab = Instantiate(subDotPrefab);
+				GameObject subDot = Instantiate(subDotPrefab);
 
 				// Visual position and target position
 				float x = parent.X;
@@ -385,13 +385,13 @@ namespace SytaRen.Plot.Users
 				float targetY = GetScenarioPropertyValue(RectTransform.Axis.Vertical, sessionInfo).Value;
 
 				// Position and target position
-				PlotPoint point = layout.AddPoint(x, y, prefab);
+				PlotPoint point = layout.AddPoint(x, y, subDot);
 				// Sub-dots do not widen the plot bounds, so hovering never rescales the axes.
 				point.IgnoreForBounds = true;
 				point.DOMovePoint(new Vector2(targetX, targetY), animateTime);
 
 				// Fade
-				var lineRenderers = prefab.GetComponentsInChildren<UILineRenderer>();
+				var lineRenderers = subDot.GetComponentsInChildren<UILineRenderer>();
 				foreach (var lr in lineRenderers)
 				{
 					lr.DOColor(lr.color.WithAlpha(1f), animateTime);

@@ -27,9 +27,9 @@ namespace SytaRen.Screen.Controller
         {
             // Initialize runs before the caller's beforeShow, so the callback can rely on the
             // screen arguments already being applied.
-            Action<T> beforeShow2 = (t) => { t.Initialize(screenArgument); beforeShow?.Invoke(t); };
+            Action<T> initializeThenBeforeShow = (t) => { t.Initialize(screenArgument); beforeShow?.Invoke(t); };
 
-            return controller.PushTabScreen<T>(reset, refresh, beforeShow2, targetTabIndex);
+            return controller.PushTabScreen<T>(reset, refresh, initializeThenBeforeShow, targetTabIndex);
         }
 
         public static T PushTabScreen<T, Arg1, Arg2>(this IScreenController controller,
@@ -41,9 +41,9 @@ namespace SytaRen.Screen.Controller
             int targetTabIndex = 0
         ) where T : GuiTabScreen, IInitializable<Arg1, Arg2>
         {
-            Action<T> beforeShow2 = (t) => { t.Initialize(firstArgument, secondArgument); beforeShow?.Invoke(t); };
+            Action<T> initializeThenBeforeShow = (t) => { t.Initialize(firstArgument, secondArgument); beforeShow?.Invoke(t); };
 
-            return controller.PushTabScreen<T>(reset, refresh, beforeShow2, targetTabIndex);
+            return controller.PushTabScreen<T>(reset, refresh, initializeThenBeforeShow, targetTabIndex);
         }
 
         public static T PushScreen<T, Arg>(this IScreenController controller,
@@ -55,9 +55,9 @@ namespace SytaRen.Screen.Controller
         {
             // The arguments are applied through beforeShow, so they are set before any async
             // loading starts and before Show.
-            Action<T> beforeShow2 = (t) => { t.Initialize(screenArgument); beforeShow?.Invoke(t); };
+            Action<T> initializeThenBeforeShow = (t) => { t.Initialize(screenArgument); beforeShow?.Invoke(t); };
 
-            return controller.PushScreen<T>(reset, refresh, beforeShow2);
+            return controller.PushScreen<T>(reset, refresh, initializeThenBeforeShow);
         }
 
         public static T PushScreen<T, Arg1, Arg2>(this IScreenController controller,
@@ -68,9 +68,9 @@ namespace SytaRen.Screen.Controller
             Action<T> beforeShow = null
         ) where T : class, IGuiScreen, IInitializable<Arg1, Arg2>
         {
-            Action<T> beforeShow2 = (t) => { t.Initialize(firstArgument, secondArgument); beforeShow?.Invoke(t); };
+            Action<T> initializeThenBeforeShow = (t) => { t.Initialize(firstArgument, secondArgument); beforeShow?.Invoke(t); };
 
-            return controller.PushScreen<T>(reset, refresh, beforeShow2);
+            return controller.PushScreen<T>(reset, refresh, initializeThenBeforeShow);
         }
 
         public static T SecureScreen<T, Arg>(this IScreenController controller,
@@ -82,9 +82,9 @@ namespace SytaRen.Screen.Controller
         {
             // When T is already on top, the existing instance is initialized again with the new
             // arguments instead of being replaced.
-            Action<T> beforeShow2 = (t) => { t.Initialize(screenArgument); beforeShow?.Invoke(t); };
+            Action<T> initializeThenBeforeShow = (t) => { t.Initialize(screenArgument); beforeShow?.Invoke(t); };
 
-            return controller.SecureScreen<T>(reset, refresh, beforeShow2);
+            return controller.SecureScreen<T>(reset, refresh, initializeThenBeforeShow);
         }
 
 
@@ -96,9 +96,9 @@ namespace SytaRen.Screen.Controller
                                                         Action<T> beforeShow = null)
                                                         where T : class, IGuiScreen, IInitializable<Arg1, Arg2>
         {
-            Action<T> beforeShow2 = (t) => { t.Initialize(firstArgument, secondArgument); beforeShow?.Invoke(t); };
+            Action<T> initializeThenBeforeShow = (t) => { t.Initialize(firstArgument, secondArgument); beforeShow?.Invoke(t); };
 
-            return controller.SecureScreen<T>(reset, refresh, beforeShow2);
+            return controller.SecureScreen<T>(reset, refresh, initializeThenBeforeShow);
         }
 
     }

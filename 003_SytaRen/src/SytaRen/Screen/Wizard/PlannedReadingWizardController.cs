@@ -246,12 +246,12 @@ namespace SytaRen.Screen.Wizard
                 chainController.OnWizardCompleted(wizard);
                 // readingSettings is filled by the settings controller callback during its
                 // OnWizardCompleted above.
-                var tObj = chainController.GetModel() as PlannedReadingChain.IPRCSettings;
-                tObj.ReadingSettings = readingSettings;
+                var chainSettings = chainController.GetModel() as PlannedReadingChain.IPRCSettings;
+                chainSettings.ReadingSettings = readingSettings;
             
                 chain.Info.Title = wizard.GetWizardInputText("inputTitle");
                 chain.Info.Type = wizard.GetWizardComponent<TMP_Dropdown>("ddChainType").GetTag<PlannedReadingChain.ChainInfo.ChainType>();
-                chain.Settings = tObj;
+                chain.Settings = chainSettings;
                 
                 // Chain readings inherit creator, group, institution and users from the reading
                 // the wizard was opened with.
