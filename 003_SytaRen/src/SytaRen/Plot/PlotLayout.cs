@@ -184,7 +184,7 @@ namespace SytaRen.Plot
             //Update tick positions to match interval values
             for (int i = 0; i < shownTicks.Count; i++)
             {
-                setPos((PlotPoint)shownTicks[i], intervalVals[i]);
+                setPos(shownTicks[i], intervalVals[i]);
             }
         }
 
@@ -260,9 +260,7 @@ namespace SytaRen.Plot
         {
             var left = Math.Max(padding.left, LayoutUtility.GetPreferredWidth(axisYLabel.rectTransform));
             var bottom = Math.Max(padding.bottom, LayoutUtility.GetPreferredHeight(axisXLabel.rectTransform));
-            var padding_ = new Vector4(left, padding.top, padding.right, bottom);
-
-            return padding_;
+            return new Vector4(left, padding.top, padding.right, bottom);
         }
 
         //work.x = width, work.y = height
@@ -273,9 +271,7 @@ namespace SytaRen.Plot
             var height = (rectTransform.rect.height - padding[1] - padding[3]);
             var width = (rectTransform.rect.width - padding[0] - padding[2]);
 
-            Vector2 workingArea = new Vector2(width, height);
-
-            return workingArea;
+            return new Vector2(width, height);
         }
 
         public override void CalculateLayoutInputVertical()

@@ -269,10 +269,9 @@ namespace SytaRen.Reports
 
         public IEnumerable<ReportElementView> GetElements()
         {
-            IEnumerable<ReportElementView> elements = elemContainer.GetChildren()
+            return elemContainer.GetChildren()
                 .Select(t => t.GetComponent<ReportElementView>())
                 .Where(e => e != null && e.gameObject != null);
-            return elements;
         }
 
         #region Navigation Methods
@@ -436,8 +435,7 @@ namespace SytaRen.Reports
 
         private float GetHeight(ReportElementView e)
         {
-            float height = Mathf.Max(LayoutUtility.GetPreferredHeight(e.rectTransform), LayoutUtility.GetMinHeight(e.rectTransform));
-            return height;
+            return Mathf.Max(LayoutUtility.GetPreferredHeight(e.rectTransform), LayoutUtility.GetMinHeight(e.rectTransform));
         }
 
         #endregion
@@ -555,8 +553,7 @@ namespace SytaRen.Reports
 
         private bool IsOfNameType(string name, string nameType)
         {
-            bool isOfType = DRASATORUtils.SeparateNumber(name).Item1.Equals(nameType);
-            return isOfType;
+            return DRASATORUtils.SeparateNumber(name).Item1.Equals(nameType);
         }
 
         private ReportElementView CreateElement(string name)

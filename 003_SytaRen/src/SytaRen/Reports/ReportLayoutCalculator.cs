@@ -260,9 +260,7 @@ namespace SytaRen.Reports
             float width = this.width;
             float height = GetCurrentHeight();
 
-            Rect rekt = Rect.MinMaxRect(x, y, width, height);
-
-            return rekt;
+            return Rect.MinMaxRect(x, y, width, height);
         }
 
         private ComponentType.PlacedElement GetPE(string name)

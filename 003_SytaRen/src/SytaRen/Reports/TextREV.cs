@@ -48,7 +48,7 @@ namespace SytaRen.Reports
         public override object GetData()
         {
             return (input.text != null && input.text.Length > 0)
-                ? (object)input.text
+                ? input.text
                 : null;
         }
 
@@ -149,9 +149,7 @@ namespace SytaRen.Reports
             var rectSize = label.GetComponent<RectTransform>().Size();
             // Measures the text at the label's current width with unbounded height, so wrapped
             // lines are counted.
-            var textHeight = label.GetPreferredValues(rectSize.x, float.MaxValue).y;
-
-            return textHeight;
+            return label.GetPreferredValues(rectSize.x, float.MaxValue).y;
         }
     }
 }

@@ -1567,9 +1567,7 @@ namespace SytaRen.Screen
             float w = rect.Width / bookLayoutResolution.x * screenRect.width;
             float h = rect.Height / bookLayoutResolution.y * screenRect.height;
 
-            Rect field = Rect.MinMaxRect ( x, y - h, x + w, y );
-
-            return field;
+            return Rect.MinMaxRect ( x, y - h, x + w, y );
         }
 
         /// <summary>

@@ -124,7 +124,7 @@ namespace SytaRen.Screen {
             sessionsTable.SetCustomSortingByTag(2);
             // Sorts the corrected column by whether the cell holds an element, so sessions with
             // the check image group apart from those without one.
-            sessionsTable.SetCustomSorting(6, e => ((e != null) as IComparable));
+            sessionsTable.SetCustomSorting(6, e => (e != null));
             // This default sort matches the condition that keeps chain lines visible further down,
             // so keep the two in sync.
             sessionsTable.SortByColumn(1, false);

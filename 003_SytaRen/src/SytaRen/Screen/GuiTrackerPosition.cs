@@ -139,7 +139,7 @@ namespace SytaRen.Screen
                 // if we have a user - start calibration afterwards!
                 if (Login.CurrentUser != null)
                 {
-                    EventManager.TriggerEvent(global::EventManager.Event.InvokeTransition, (MonoBehaviour)null,
+                    EventManager.TriggerEvent(global::EventManager.Event.InvokeTransition, null,
                         ScreenTransition.CreatePushTransition<GuiCalibration>());
                 }
             }

@@ -55,8 +55,7 @@ namespace SytaRen.Table
 			{
 				float original = values[i];
 				values[i] = Math.Max(0, original - value);
-				float remaining = value - original;
-				value = remaining;
+				value -= original;
 			}
 		}
 

@@ -61,8 +61,7 @@ namespace SytaRen.Table
 		public bool ContainsRow(int row)
 		{
 			// Span counts the start row, so row 2 with rowSpan 3 covers rows 2 to 4 inclusive.
-			var contains = row >= this.row && row <= (this.row + rowSpan - 1);
-			return contains;
+			return row >= this.row && row <= (this.row + rowSpan - 1);
 		}
 
 		public bool ContainsColumn(int col)

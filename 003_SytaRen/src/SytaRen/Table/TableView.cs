@@ -1012,8 +1012,7 @@ namespace SytaRen.Table
 				}
 			}
 
-			IEnumerable<int> validOrd = validRows.OrderBy(r => r);
-			return validOrd;
+			return validRows.OrderBy(r => r);
 		}
 
 		/// <summary>

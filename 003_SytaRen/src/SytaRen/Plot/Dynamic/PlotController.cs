@@ -205,8 +205,7 @@ namespace SytaRen.Plot.Dynamic
         {
             // Result depends on the current scenario through the base filter, so a scenario is
             // needed before calling this.
-            var ret = _filters.Evaluate(_data);
-            return ret;
+            return _filters.Evaluate(_data);
         }
 
         /// <summary>

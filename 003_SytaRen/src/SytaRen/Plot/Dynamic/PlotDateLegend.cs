@@ -221,7 +221,7 @@ namespace SytaRen.Plot.Dynamic
 			int binCount = Mathf.Clamp(Mathf.CeilToInt((float)(max - min).TotalDays), 1, _bins);
 			int unitLimit = binCount * 12;
 			TimeSpan timeSpan = max - min;
-			if (timeSpan.TotalDays <= (double)unitLimit)
+			if (timeSpan.TotalDays <= unitLimit)
 			{
 				// Span rounded up to a multiple of the bin count; e.g. 10 days over 3 bins gives
 				// 12 / 3 = 4 days per step.
@@ -229,7 +229,7 @@ namespace SytaRen.Plot.Dynamic
 				return (from d in CreateRanges(min, (DateTime d) => d.AddDays(stepDays))
 					select d).ToList();
 			}
-			if (timeSpan.TotalDays / 7.0 <= (double)unitLimit)
+			if (timeSpan.TotalDays / 7.0 <= unitLimit)
 			{
 				int stepWeeks = CeilToMultiple(Mathf.CeilToInt((float)timeSpan.TotalDays / 7f), binCount) / binCount;
 				return (from d in CreateRanges(min, (DateTime d) => d.AddDays(stepWeeks * 7))

@@ -71,7 +71,7 @@ namespace SytaRen.Plot.Dynamic
 			_toggles = new Dictionary<V, Toggle>(_valueEquality);
 			// Without a comparer, values must implement IComparable for the sort in
 			// ValuesFromData.
-			_comparer = comparer ?? ((Func<V, IComparable>)((V v) => (IComparable)v));
+			_comparer = comparer ?? (v => (IComparable)v);
 			SetSelector(selector);
 		}
 
@@ -190,7 +190,7 @@ namespace SytaRen.Plot.Dynamic
 
 		public object GetSettings()
 		{
-			return new Dictionary<V, bool>((IDictionary<V, bool>)_toggleHistory);
+			return new Dictionary<V, bool>(_toggleHistory);
 		}
 
 		public void SetSettings(object settings)

@@ -364,8 +364,7 @@ namespace SytaRen.Plot.Sessions
             double timeLerp = offset / diff;
             float legendLerp = legendColorCurve.Evaluate((float) timeLerp);
             
-            Color middleColor = Color.Lerp(colorLegendFrom, colorLegendTo, legendLerp);
-            return middleColor;
+            return Color.Lerp(colorLegendFrom, colorLegendTo, legendLerp);
         }
         
         /// <summary>

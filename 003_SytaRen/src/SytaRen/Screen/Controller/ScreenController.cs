@@ -290,8 +290,7 @@ namespace SytaRen.Screen.Controller
                 this.screens.Last().Show(false);
             }
 
-            IGuiScreen result = this.screens.Last();
-            return result;
+            return this.screens.Last();
         }
 
         public T ResetScreenStackTo<T>(bool popLast = true, bool pushIfNotFound = true, bool refresh = true) where T : class, IGuiScreen
@@ -419,7 +418,7 @@ namespace SytaRen.Screen.Controller
 
                 // Only the last (main) screen is given its sub-screens as context; the sub-screens
                 // themselves get an empty list.
-                var before = i == newBlock.Count - 1 ? newBlock.Take(newBlock.Count - 1) : (IEnumerable<IGuiScreen>)new IGuiScreen[] { };
+                var before = i == newBlock.Count - 1 ? newBlock.Take(newBlock.Count - 1) : new IGuiScreen[] { };
                 var showDuration = s.Show(reset, refresh, before);
 
                 longestShowDuration = Math.Max(longestShowDuration, showDuration); // take only the longest show duration for screens
@@ -530,14 +529,14 @@ namespace SytaRen.Screen.Controller
         {
             var result = new List<IGuiScreen>();
 
-            IGuiScreen screen = (IGuiScreen)InstantiateScreen<T>();
+            IGuiScreen screen = InstantiateScreen<T>();
 
             var subscreens = screen.RequiredSubscreens();
             if (subscreens != null)
             {
-                IEnumerable<IGuiScreen> instantiatedSubcreens = subscreens.Select(InstantiateScreen);
+                IEnumerable<IGuiScreen> instantiatedSubscreens = subscreens.Select(InstantiateScreen);
 
-                result.AddRange(instantiatedSubcreens);
+                result.AddRange(instantiatedSubscreens);
             }
             result.Add(screen);
 

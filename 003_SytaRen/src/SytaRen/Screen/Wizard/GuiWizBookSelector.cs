@@ -329,7 +329,7 @@ namespace SytaRen.Screen.Wizard
                 if (b.IsAccessible)
                 {
                     bool on = selected != null ? selected.Contains(finalBook.Id) : false;
-                    var toggle = table.AddToggleInCell(newRow, columns.Count - 1, on, o => OnBookToggleChanged(finalBook, o), tag: finalBook);
+                    table.AddToggleInCell(newRow, columns.Count - 1, on, o => OnBookToggleChanged(finalBook, o), tag: finalBook);
                 }
                 else
                 {

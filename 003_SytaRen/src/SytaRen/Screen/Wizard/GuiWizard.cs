@@ -616,8 +616,7 @@ namespace SytaRen.Screen.Wizard
             {
                 // The first selectable on the current tab whose navigation is not None is the one
                 // chosen, so items with navigation turned off are skipped.
-                var zeroth = this.tabContents[this.wizard.GetSelectedTab()].gameObject.GetSubclassComponentsInDescendants<Selectable>().FirstOrDefault((s) => s.navigation.mode != Navigation.Mode.None);
-                return zeroth;
+                return this.tabContents[this.wizard.GetSelectedTab()].gameObject.GetSubclassComponentsInDescendants<Selectable>().FirstOrDefault((s) => s.navigation.mode != Navigation.Mode.None);
             }
             else
                 return null;
