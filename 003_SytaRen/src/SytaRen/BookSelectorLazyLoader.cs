@@ -84,13 +84,13 @@ namespace SytaRen
             var filteredBooks = GetFilteredBooks();
 
             var orderedBooks = orderBy.Item2 ?
-                  filteredBooks.OrderBy(b => columns[orderBy.Item1].Comparrison(b), columns[orderBy.Item1].Comparer)
-                : filteredBooks.OrderByDescending(b => columns[orderBy.Item1].Comparrison(b), columns[orderBy.Item1].Comparer);
+                  filteredBooks.OrderBy(b => columns[orderBy.Item1].SortKey(b), columns[orderBy.Item1].Comparer)
+                : filteredBooks.OrderByDescending(b => columns[orderBy.Item1].SortKey(b), columns[orderBy.Item1].Comparer);
 
             if (thenOrderBy != null)
                 orderedBooks = thenOrderBy.Item2 ?
-                      orderedBooks.ThenBy(b => columns[thenOrderBy.Item1].Comparrison(b), columns[thenOrderBy.Item1].Comparer)
-                    : orderedBooks.ThenByDescending(b => columns[thenOrderBy.Item1].Comparrison(b), columns[thenOrderBy.Item1].Comparer);
+                      orderedBooks.ThenBy(b => columns[thenOrderBy.Item1].SortKey(b), columns[thenOrderBy.Item1].Comparer)
+                    : orderedBooks.ThenByDescending(b => columns[thenOrderBy.Item1].SortKey(b), columns[thenOrderBy.Item1].Comparer);
 
             return orderedBooks
                     .Skip(page * BATCH_SIZE)

@@ -305,8 +305,8 @@ namespace SytaRen.Screen
                     UpdateMetadata(curTime);
 
                     // Seeking backwards replays everything from zero, because events can only be
-                    // applied forward. Lines 1443–1449 rebuild the starting book, page and help
-                    // state.
+                    // applied forward. The lastTime == 0 block of PerformEvents rebuilds the starting
+                    // book, page and help state.
                     if (curTime < lastUpdateTime)
                         PerformEvents(0f, curTime);
                     else
@@ -1395,14 +1395,14 @@ namespace SytaRen.Screen
 
                 // Fixations that ended earlier in the window fade out. Alpha is 0 at the window
                 // start and FIXATION_MAX_ALPHA at the current time.
-                float growthProgres = (absFix.EndTime - startTime) / (relativeTime - startTime);
+                float growthProgress = (absFix.EndTime - startTime) / (relativeTime - startTime);
 
                 // Ease this value for better visualisation
                 float scaleRaw = Mathf.Min(1.0f, (Mathf.Min(absFix.EndTime, relativeTime) - absFix.StartTime) / FIXATION_MAX_SIZE);
                 float scale = Mathf.Lerp(FIXATION_START_SIZE, 1.0f, fixationPointEase.Evaluate(scaleRaw));
 
-                float alpha = Mathf.Lerp(0f, FIXATION_MAX_ALPHA, growthProgres);
-                float textAlpha = Mathf.Min(1.0f, Mathf.Lerp(0f, 1.0f, growthProgres));
+                float alpha = Mathf.Lerp(0f, FIXATION_MAX_ALPHA, growthProgress);
+                float textAlpha = Mathf.Min(1.0f, Mathf.Lerp(0f, 1.0f, growthProgress));
 
                 // Create an instance of the FixationImage from a cache
                 var cacheInstance = prefabCache.Get<FixationPoint>(fixationPointPrefab);

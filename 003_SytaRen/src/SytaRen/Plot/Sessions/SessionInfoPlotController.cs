@@ -298,7 +298,7 @@ namespace SytaRen.Plot.Sessions
             // Splits the span into whole months, then leftover weeks and days. For example, 14
             // months and 10 days reads as 1 year 2 months 1 week 3 days.
             int months = from.MonthsUntil(to);
-            int mSpilt = months % 12;
+            int mSplit = months % 12;
             int ySplit = months / 12;
 
             // The leftover days are counted from the date reached after adding the whole months,
@@ -315,11 +315,11 @@ namespace SytaRen.Plot.Sessions
                 builder.Append(' ');
             }
 
-            if (mSpilt > 0)
+            if (mSplit > 0)
             {
-                builder.Append(mSpilt);
+                builder.Append(mSplit);
                 builder.Append(' ');
-                builder.Append(LanguageManager.Instance.GetTextValue(mSpilt == 1 ? "main.time.month" : "main.time.months"));
+                builder.Append(LanguageManager.Instance.GetTextValue(mSplit == 1 ? "main.time.month" : "main.time.months"));
                 builder.Append(' ');
             }
             

@@ -31,13 +31,13 @@ namespace SytaRen.Screen.Wizard
         public class OnBookHoverEvent : UnityEvent<BookInfo> { }
 
         /// <summary>
-        /// Text gives what a cell shows, and Comparrison gives the value stored as the cell tag for
+        /// Text gives what a cell shows, and SortKey gives the value stored as the cell tag for
         /// sorting. A null Comparer means the table's default ordering.
         /// </summary>
         public struct ColumnSelector<T>
         {
             public Func<T, string> Text { get; set; }
-            public Func<T, IComparable> Comparrison { get; set; }
+            public Func<T, IComparable> SortKey { get; set; }
             public IComparer<IComparable> Comparer { get; set; }
 
             public ColumnSelector(Func<T, string> text)
@@ -47,13 +47,13 @@ namespace SytaRen.Screen.Wizard
             /// The displayed text is the comparable value's ToString, for example a Lix of 32 is
             /// shown as "32".
             /// </summary>
-            public ColumnSelector(Func<T, IComparable> comparible)
-                : this(b => comparible(b).ToString(), comparible, null) { }
+            public ColumnSelector(Func<T, IComparable> sortKey)
+                : this(b => sortKey(b).ToString(), sortKey, null) { }
 
-            public ColumnSelector(Func<T, string> text, Func<T, IComparable> comparrison, IComparer<IComparable> comparer)
+            public ColumnSelector(Func<T, string> text, Func<T, IComparable> sortKey, IComparer<IComparable> comparer)
             {
                 Text = text;
-                Comparrison = comparrison;
+                SortKey = sortKey;
                 Comparer = comparer;
             }
         }
@@ -323,7 +323,7 @@ namespace SytaRen.Screen.Wizard
                 // only for accessible books.
                 for (int i = 0; i < columns.Count - 1; i++)
                 {
-                    table.WriteInCell(newRow, i, columns[i].Text(b), onclick, tag: columns[i].Comparrison(b));
+                    table.WriteInCell(newRow, i, columns[i].Text(b), onclick, tag: columns[i].SortKey(b));
                 }
 
                 if (b.IsAccessible)
