@@ -67,11 +67,9 @@ namespace DG.Tweening
             tweens.Add(tween);
         }
 
-        internal static int Kill(object target, bool complete)
+        internal static void Kill(object target)
         {
-            List<Tween> killed = tweens.FindAll(tween => tween.active && ReferenceEquals(tween.target, target));
-            killed.ForEach(tween => tween.Kill(complete));
-            return killed.Count;
+            tweens.FindAll(tween => tween.active && ReferenceEquals(tween.target, target)).ForEach(tween => tween.Kill());
         }
 
         internal static void Remove(Tween tween)

@@ -12,10 +12,10 @@ namespace DG.Tweening
 
     public static class ShortcutExtensions
     {
-        /// <summary>Kills the tweens made for this component; returns how many.</summary>
-        public static int DOKill(this Component target, bool complete = false)
+        /// <summary>Kills the tweens made for this component, without completing them.</summary>
+        public static void DOKill(this Component target)
         {
-            return DOTween.Kill(target, complete);
+            DOTween.Kill(target);
         }
 
         public static Tweener DOMove(this Transform target, Vector3 endValue, float duration)

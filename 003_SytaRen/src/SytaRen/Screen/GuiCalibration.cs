@@ -46,7 +46,6 @@ namespace SytaRen.Screen
         [SerializeField] private Image loadingSprite = null;
         [SerializeField] private TMP_Text labelLoading = null;
         private Tweener loadingTweener = null;
-        private bool gazeSubscribed = false;
         private bool noEyesPending = false;
         [SerializeField] private RectTransform markerLeft = null;
         [SerializeField] private RectTransform markerRight = null;
@@ -108,13 +107,10 @@ namespace SytaRen.Screen
             {
                 Debug.LogWarning("CalibrationNoEyes: " + description);
                 ExceptionLogger.LogError("CalibrationNoEyes", description, LogType.Warning, false, true);
-                // The subscription is made once; the resolved message is logged once per warning.
+                // A repeated subscription is skipped by EventManager; the resolved message is logged
+                // once per warning.
                 noEyesPending = true;
-                if (!gazeSubscribed)
-                {
-                    gazeSubscribed = true;
-                    EventManager.SubscribeTo(EventManager.Event.OnGazeData, OnGazeDataReceived);
-                }
+                EventManager.SubscribeTo(EventManager.Event.OnGazeData, OnGazeDataReceived);
             }
         }
 
