@@ -59,9 +59,9 @@ public class SessionSurvey {
             case AnswerType.Thumbs:
                 return System.Convert.ToInt32(obj);
             case AnswerType.Smileys:
-                // Smiley answers must come back as a boxed long, as a JSON number would; a boxed
-                // int throws on the cast.
-                return System.Convert.ToInt32(((long)obj));
+                // Smiley answers are a boxed int when made here and a boxed long when read from
+                // JSON; both convert.
+                return System.Convert.ToInt32(obj);
         }
         return -1;
     }

@@ -208,6 +208,7 @@ namespace SytaRen.Web
 		public HttpRequest SetUserVisible(long userId, long toUserId, bool isVisible, ResponseDelegate<bool> callback, ErrorDelegate errorCallback) {
 			var builder = HttpFactory.Create().SetPath("api/v1/user/visible")
 				.AddURLParameter("userid", userId.ToString())
+				.AddURLParameter("touserid", toUserId.ToString())
 				.SetJsonBody(isVisible);
 			return HttpConnection.Send(builder, BuildSuccessResponseHandler(callback, errorCallback));
 		}
@@ -788,7 +789,7 @@ namespace SytaRen.Web
 		/// completion callback.
 		/// </summary>
 		public void SaveAudio(long sessionId, AudioClip audio, ResponseDelegate<bool> callback, ErrorDelegate errorCallback) {
-			var samples = new float[audio.samples];
+			var samples = new float[audio.samples * audio.channels];
 			audio.GetData(samples, 0);
 			int sampleRate = audio.frequency;
 			int channels = audio.channels;

@@ -37,6 +37,7 @@ namespace SytaRen.Test.Tests.Reading
 
             var given = data.SurveyAnswers.Single();
             Assert.Equal((12L, 2L, "booksurvey.questions2", (object)2), (given.SessionId, given.SurveyId, given.Question, given.Answer));
+            Assert.Equal("<sprite=\"Icon_Smiley_03\" index=0>", DRASATORUtils.BuildSurveyAnswerString(data.SurveyAnswers));
             program.Resolve<IServerAPI>().Received(1).SetSurveyAnswer(given, null);
             Assert.Equal(typeof(GuiBookResult), transition.DestinationScreen);
         }
@@ -50,7 +51,7 @@ namespace SytaRen.Test.Tests.Reading
             var server = program.Resolve<IServerAPI>();
             var before = cache.GetPresentFiles().ToList();
 
-            server.SaveAudio(0, AudioClip.Create("mic", 4, 1, 8000, false), null, null);
+            server.SaveAudio(0, AudioClip.Create("mic", 4, 2, 8000, false), null, null);
             Assert.True(program.RunUntil(() => cache.GetPresentFiles().Count() > before.Count, 100));
             server.SetSurveyAnswer(new SurveyAnswer(0, 2, "booksurvey.questions2", 3L, 1f), null);
 
@@ -59,6 +60,8 @@ namespace SytaRen.Test.Tests.Reading
             // Left in the cache, they would be resent by later tests' logins.
             files.ForEach(cache.DeleteCache);
             Assert.Equal(new[] { "api/v1/file/audio", "api/v1/session/info/survey" }, cached.Select(c => c.Request.GetPath()));
+            // Four stereo frames of 16-bit samples after the WAV header.
+            Assert.Equal(44 + 16, cached[0].Request.GetBody(System.Text.Encoding.Latin1).Length);
             // Resent files get the id of the session upload through this dependency.
             Assert.Equal(System.Tuple.Create("api/v1/session/data", "sessionid"), cached[0].Dependency);
             Assert.Equal(cached[0].Dependency, cached[1].Dependency);
