@@ -85,18 +85,19 @@ namespace SytaRen.Reports
                     .OrderBy((e) => e.transform.GetSiblingIndex())
                     .Select((e) => e.GetData() as string)
                     .ToList();
-                // Same note texts in the same order means nothing to rebuild, so hidden states and
-                // click listeners stay as they are.
-                if (currentNotes.SequenceEqual(notes.Select((t) => t.Item1)))
-                {
-                    return;
-                }
 
                 GetElement("header").SetData(SessionUtils.GetAttentionTypeLocalizedName((long)attentionType));
                 GetElement("icon").SetData(SessionUtils.GetAttentionIconKey((long)attentionType)+ "_small_default");
 
                 int count = GetAttentionCount((long)attentionType);
                 GetElement("count").SetData(count.ToString());
+
+                // Same note texts in the same order means nothing to rebuild, so hidden states and
+                // click listeners stay as they are.
+                if (currentNotes.SequenceEqual(notes.Select((t) => t.Item1)))
+                {
+                    return;
+                }
 
                 // Hidden flags are captured by text before the note elements are destroyed, so a
                 // note that survives the rebuild keeps its hidden state.
