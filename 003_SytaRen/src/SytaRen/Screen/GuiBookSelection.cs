@@ -205,7 +205,7 @@ namespace SytaRen.Screen
             {
                 return GetReadingBundle().PlannedReading.Settings.StartRule;
             }
-            if (GetReadingBundle().UserSettings != null)
+            if (GetReadingBundle().UserSettings != null && GetReadingBundle().UserSettings.DefaultReading != null)
             {
                 return GetReadingBundle().UserSettings.DefaultReading.StartRule;
             }

@@ -126,6 +126,21 @@ namespace SytaRen.Test.Tests.Reading
         }
 
         [Fact]
+        public void UserSettingsWithoutADefaultReadingStartFromPageOne()
+        {
+            var bundle = new NextReadingBundle
+            {
+                BookOptions = new List<BookInfo> { Book },
+                BookProgress = new Dictionary<long, int>(),
+                UserSettings = new UserSettings { DefaultReading = null },
+            };
+
+            var offered = Offer(bundle).Single();
+
+            Assert.Equal((true, false, 0), (offered.play, offered.resume, offered.onPlay.StartPage));
+        }
+
+        [Fact]
         public void ReadingSettingsWithoutPlanOrDefaultAreTheLegacyOnes()
         {
             var bundle = new NextReadingBundle { BookOptions = new List<BookInfo> { Book, new BookInfo { Id = 5 } } };
