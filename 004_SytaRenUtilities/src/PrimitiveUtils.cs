@@ -156,7 +156,7 @@ namespace SytaRen.Utilities
 			{
 				// From the first non-zero part onward every smaller unit is shown, zeros included.
 				int firstNonZeroPart = selectedParts.IndexOf(b => b);
-				if (firstNonZeroPart > 0)
+				if (firstNonZeroPart >= 0)
 				{
 					Range(firstNonZeroPart, selectedParts.Length - 1).ForEach((i) =>
 								  {

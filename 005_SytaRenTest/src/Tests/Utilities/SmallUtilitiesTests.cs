@@ -33,6 +33,12 @@ namespace SytaRen.Test.Tests.Utilities
 		}
 
 		[Fact]
+		public void TrailingUnitsAfterADayShowTheirZeros()
+		{
+			Assert.Equal("1 day 0 hours 0 minutes 5 seconds", PrimitiveUtils.TimeToText(86405, includeTrailing: true));
+		}
+
+		[Fact]
 		public void CrontabBuildsFiveFields()
 		{
 			var crontab = new Crontab(dayOfWeek: null).SetValues(Crontab.Field.Minute, 0, 30).SetRange(Crontab.Field.Hour, 8, 16);
