@@ -122,6 +122,7 @@ namespace SytaRen.Test.Tests.EyeTracking
             Assert.All(gazes, g => Assert.Equal(756f, g.Coordinates.y, 1));
             Assert.Equal(3f, gazes[0].LeftPupilSize);
             Assert.Null(gazes[0].RightPupilSize);
+            Assert.Null(gazes[0].RightRawCoords);
             Assert.Equal(4, eyes.Count);
             Assert.Equal(0.7f, eyes[0].Value.Normalized.x, 4);
             Assert.Equal(0.6f, eyes[0].Value.Normalized.y, 4);

@@ -113,7 +113,6 @@ namespace SytaRen.EyeTracking.Tobii
                     serviceController.Start();
                     
                     // Throws a timeout exception if the service is not Running within 10 s.
-                    // Neither catch below handles it, so it propagates to the caller.
                     serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
                     Debug.LogFormat("Started windows service '{0}'", SERVICE_NAME);
                 }
@@ -134,6 +133,10 @@ namespace SytaRen.EyeTracking.Tobii
 				Debug.LogWarningFormat("Unable to find '{0}' windows service.", SERVICE_NAME);
 				ExceptionLogger.LogError("TobiiServiceNotFound", string.Format("Unable to find '{0}' windows service.", SERVICE_NAME), LogType.Warning);
             }
+			catch (System.ServiceProcess.TimeoutException)
+			{
+				Debug.LogWarningFormat("Windows service '{0}' did not start in time.", SERVICE_NAME);
+			}
             return false;
         }
 
@@ -318,8 +321,8 @@ namespace SytaRen.EyeTracking.Tobii
 			// device timestamp is the delay that ValidateTimestamps checks and that
 			// GetTrackingStats reports.
 			DateTime arrivalTimeStamp = DateTime.Now;
-            Vector2? leftEyeGaze = GetValidGazes(data.LeftEye).FirstOrDefault();
-            Vector2? rightEyeGaze = GetValidGazes(data.RightEye).FirstOrDefault();
+            Vector2? leftEyeGaze = GetValidGazes(data.LeftEye).Cast<Vector2?>().FirstOrDefault();
+            Vector2? rightEyeGaze = GetValidGazes(data.RightEye).Cast<Vector2?>().FirstOrDefault();
             // Null when neither eye's gaze point is valid. In that case no Gaze event fires, but
             // eye data may still be sent below.
             Vector2? averageGazeCoords = GetAverageGazeCoords(data.LeftEye, data.RightEye);
